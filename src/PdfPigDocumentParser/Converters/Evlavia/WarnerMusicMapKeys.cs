@@ -1,0 +1,21 @@
+namespace PdfPigDocumentParser.Converters.Evlavia
+{
+    /// <summary>
+    /// Values follow the member names through nameof, so a rename alters the map key.
+    /// </summary>
+    public static class WarnerMusicMapKeys
+    {
+        public const string InvoiceInfo = nameof(InvoiceInfo);
+        public const string PayUntil = nameof(PayUntil);
+        public const string IssuerInfo = nameof(IssuerInfo);
+        public const string RecipientInfo = nameof(RecipientInfo);
+        public const string FirstPageTable = nameof(FirstPageTable);
+        public const string ItemsTable = nameof(ItemsTable);
+        public const string TotalTable = nameof(TotalTable);
+        /// <summary>
+        /// The key text includes the trailing semicolon.
+        /// </summary>
+        public const string IssuedBy = nameof(IssuedBy) + ";";
+        public const string InvoiceComments = nameof(InvoiceComments) + ";";
+    }
+}

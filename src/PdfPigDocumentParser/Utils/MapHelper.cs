@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using PdfPigDocumentParser.Enums;
+using PdfPigDocumentParser.Models.Exceptions;
+using Tabula;
+using UglyToad.PdfPig.Content;
+
+
+namespace PdfPigDocumentParser.Utils
+{
+internal class MapHelper
+{
+    /// <summary>
+    /// Scans the candidate words top to bottom, then left to right, and builds a run of consecutive
+    /// phrase words whose bottom edges differ by less than 2 units.
+    /// </summary>
+    public static List<Word> FindSentence(List<Word> significantWords, string targetPhrase)
+    {
+        string[] phraseWords = targetPhrase.Split();
+        var words = significantWords.Where(x => phraseWords.Contains(x.Text)).OrderBy(x => x.BoundingBox.BottomRight.Y).ThenBy(x => x.BoundingBox.BottomRight.X);
+
+        var matchingWords = new List<Word>();
+        List<Word> buffer = null;
+        foreach (Word word in words)
+        {
+            // A run can only start on the first phrase word. A word that breaks the run is dropped
+            // and does not start a new one.
+            if (buffer == null && word.Text == phraseWords.First())
+            {
+                buffer = new List<Word>() { word };
+            }
+            else if (buffer != null)
+            {
+                // buffer.Count is the position of the next expected phrase word. It stays within
+                // range because the run is cleared as soon as its last word is added.
+                if (word.Text == phraseWords[buffer.Count] && Math.Abs(word.BoundingBox.BottomRight.Y - buffer.Last().BoundingBox.BottomRight.Y) < 2)
+                {
+                    buffer.Add(word);
+                    if (word.Text == phraseWords.Last()) {
+                        matchingWords.Add(word);
+                        buffer = null;
+                    }
+                }
+                else {
+                    buffer = null;
+                }
+            }
+        }
+        // Returns the run still being built when the loop ends, so it is null whenever the full
+        // phrase was matched or nothing was started.
+        return buffer;
+    }
+
+    /// <summary>
+    /// Finds one occurrence of the phrase whose words lie on the same line, within 1 unit of the
+    /// first word's bottom edge. Word order is not checked.
+    /// </summary>
+    public static List<Word> FindPhrase(List<Word> significantWords, string targetPhrase, bool throwOnFail = true)
+    {
+        string[] phraseWords = targetPhrase.Split();
+        // Grouping by text collapses repeated phrase words, so a phrase such as "A A" yields one
+        // group.
+        var words = significantWords.Where(x => phraseWords.Contains(x.Text)).OrderBy(x => x.BoundingBox.BottomRight.Y).GroupBy(x => x.Text).ToList();
+
+        if (!words.Any())
+        {
+            if (throwOnFail)
+            {
+                throw new PdfConvertException(PdfParseError.DocumentMapKeywordNotFound, $"Failed to match a document keyword phrase <{targetPhrase}>, no phrase words found");
+            }
+            return null;
+        }
+
+        var rows = new List<List<Word>>();
+
+        foreach (string word in phraseWords)
+        {
+            var grouping = words.FirstOrDefault(x => x.Key == word);
+            if (grouping != null)
+            {
+                rows.Add(grouping.ToList());
+            }
+        }
+
+        // Fails unless every distinct phrase word occurs somewhere in the list. When the phrase
+        // repeats a word, the counts can differ even when all the words were found.
+        if (phraseWords.Count() != words.Count())
+        {
+            if (throwOnFail)
+            {
+                throw new PdfConvertException(PdfParseError.DocumentMapKeywordNotFound, $"Failed to match a document keyword phrase <{targetPhrase}>");
+            }
+            return null;
+        }
+
+        List<Word> matchedWords;
+        // Each occurrence of the first phrase word is tried as an anchor. Every later word then
+        // needs at least one occurrence on the anchor's line.
+        for (int i = 0; i < rows.First().Count(); i++)
+        {
+            Word prev = rows.First()[i];
+            matchedWords = new List<Word>() { prev };
+
+            var foundMatch = true;
+            for (int z = 1; z < rows.Count(); z++)
+            {
+                List<Word> row = rows[z];
+                var foundRowMatch = false;
+                for (var k = 0; k < row.Count(); k++)
+                {
+                    Word next = row[k];
+                    if (prev.BoundingBox.BottomRight.Y - next.BoundingBox.BottomRight.Y < -1)
+                    {
+                        // skip words above the first row, not a match
+                    }
+                    else if (prev.BoundingBox.BottomRight.Y - next.BoundingBox.BottomRight.Y > 1)
+                    {
+                        // skip words on a lower line, not a match
+                    }
+                    else
+                    {
+                        // this is a match!
+                        matchedWords.Add(next);
+                        foundRowMatch = true;
+                        break;
+                    }
+                }
+                if (!foundRowMatch)
+                {
+                    foundMatch = false;
+                    break;
+                }
+            }
+            if (foundMatch) {
+                return matchedWords;
+            }
+        }
+
+        if (throwOnFail)
+        {
+            throw new PdfConvertException(PdfParseError.DocumentMapKeywordNotFound, $"Failed to match a document keyword phrase <{targetPhrase}>");
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Counts how many map entries before tableIndex repeat the previous entry. That count selects
+    /// which text element of the cell to read.
+    /// </summary>
+    public static string GetRowValueFromHeaderMap(IReadOnlyList<Cell> row, List<int> map, int tableIndex)
+    {
+        int tablesUpToNow = 0;
+        int buffer = 0;
+        int lastType = -1;
+        for (int i = 0; i < map.Count; i++)
+        {
+            if (lastType == map[i])
+            {
+                buffer++;
+            }
+            else
+            {
+                lastType = map[i];
+                buffer = 0;
+            }
+
+            if (i == tableIndex)
+            {
+                break;
+            }
+            if (map[i] == tableIndex)
+            {
+                tablesUpToNow++;
+            }
+
+        }
+
+        // map[tableIndex] is the cell column, so tableIndex must be below map.Count. A missing
+        // cell or missing text elements gives null.
+        var columnCell = row.ElementAtOrDefault(map[tableIndex]);
+
+        if (columnCell == null)
+        {
+            return null;
+        }
+
+        var columnTextElements = columnCell.TextElements;
+        if (columnTextElements == null)
+        {
+            return null;
+        }
+
+        return columnTextElements.ElementAtOrDefault(buffer)?.GetText();
+    }
+}
+}
