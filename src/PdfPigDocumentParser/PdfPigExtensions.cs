@@ -105,12 +105,14 @@ namespace PdfPigDocumentParser
         }
 
         /// <summary>
-        /// An index out of range gives null. Otherwise the cell's text parse decides the result.
+        /// An index out of range gives null. Otherwise the cell's text parse decides the result;
+        /// with treatPercentDecimalAsDecimal a percent sign ("21 %") is dropped before it.
         /// </summary>
-        public static decimal? GetDecimalAt(this IReadOnlyList<Cell> row, int index, bool useRegex = false)
+        public static decimal? GetDecimalAt(this IReadOnlyList<Cell> row, int index, bool useRegex = false, bool treatPercentDecimalAsDecimal = false)
         {
             if (row == null || !row.Any()) return null;
             var cell = row.ElementAtOrDefault(index);
+            if (cell != null && treatPercentDecimalAsDecimal) return PdfPigDocumentParser.Utils.TypeHelper.AsDecimal(cell.GetText().Replace("%", ""), useRegex);
             return cell == null ? (decimal?)null : cell.GetDecimal(useRegex);
         }
 

@@ -40,11 +40,9 @@ public class PdfConverterContext
 
         Algorithm = new BasicExtractionAlgorithm();
 
-        _objectExtractor = new ObjectExtractor(pdfDocument);
-
         try
         {
-            _firstPage = _objectExtractor.Extract(1);
+            _firstPage = ObjectExtractor.Extract(pdfDocument, 1);
         }
         catch (Exception ex)
         {
@@ -83,13 +81,12 @@ public class PdfConverterContext
     public List<DocumentMapPage> PagedDocumentMap { get; set; }
     private PageArea _firstPage;
     public BasicExtractionAlgorithm Algorithm { get; }
-    private ObjectExtractor _objectExtractor;
 
     /// <summary>
     /// Returns null when the key is missing from DocumentMap. DocumentMap itself must already be
     /// set.
     /// </summary>
-    public List<Table> ExtractTables(string mapKey, int page = 1)
+    public IReadOnlyList<Table> ExtractTables(string mapKey, int page = 1)
     {
         if (!DocumentMap.ContainsKey(mapKey)) return null;
 
@@ -99,44 +96,44 @@ public class PdfConverterContext
         }
         else
         {
-            var p = _objectExtractor.Extract(page);
+            var p = ObjectExtractor.Extract(PdfDocument, page);
             return Algorithm.Extract(p.GetArea(DocumentMap[mapKey]));
         }
     }
 
     /// <summary>
-    /// If no extractor is passed, the context's own extractor is used, so that argument is never
+    /// If no document is passed, the context's own document is used, so that argument is never
     /// null here.
     /// </summary>
-    public List<Table> ExtractTablesPaged(string mapKey, int page = 1, ObjectExtractor objectExtractor = null, IExtractionAlgorithm algorithm = null)
+    public IReadOnlyList<Table> ExtractTablesPaged(string mapKey, int page = 1, PdfDocument pdf = null, IExtractionAlgorithm algorithm = null)
     {
         var pageMap = PagedDocumentMap.FirstOrDefault(x => x.PageNumber == page);
         if (pageMap == null) return null;
         if (!pageMap.PageMap.ContainsKey(mapKey)) return null;
 
-        if (objectExtractor == null)
+        if (pdf == null)
         {
-            objectExtractor = _objectExtractor;
+            pdf = PdfDocument;
         }
         if (algorithm == null)
         {
             algorithm = Algorithm;
         }
 
-        // This branch needs objectExtractor to be null, which the defaulting above never leaves
+        // This branch needs pdf to be null, which the defaulting above never leaves
         // it. Page 1 is therefore extracted again.
-        if (page == 1 && objectExtractor == null)
+        if (page == 1 && pdf == null)
         {
             return algorithm.Extract(_firstPage.GetArea(pageMap.PageMap[mapKey]));
         }
         else
         {
-            var p = objectExtractor.Extract(page);
+            var p = ObjectExtractor.Extract(pdf, page);
             return algorithm.Extract(p.GetArea(pageMap.PageMap[mapKey]));
         }
     }
 
-    public List<Table> ExtractFirstTableByKey(string mapKey)
+    public IReadOnlyList<Table> ExtractFirstTableByKey(string mapKey)
     {
         // Throws NullReferenceException when no page holds the key, because FirstOrDefault returns
         // null.

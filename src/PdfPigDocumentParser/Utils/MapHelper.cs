@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using PdfPigDocumentParser.Enums;
 using PdfPigDocumentParser.Models.Exceptions;
 using Tabula;
@@ -9,7 +10,7 @@ using UglyToad.PdfPig.Content;
 
 namespace PdfPigDocumentParser.Utils
 {
-internal class MapHelper
+internal static class MapHelper
 {
     /// <summary>
     /// Scans the candidate words top to bottom, then left to right, and builds a run of consecutive
@@ -54,14 +55,16 @@ internal class MapHelper
 
     /// <summary>
     /// Finds one occurrence of the phrase whose words lie on the same line, within 1 unit of the
-    /// first word's bottom edge. Word order is not checked.
+    /// first word's bottom edge. Word order is not checked. With comparisonIgnoringWhitespaces, white
+    /// space inside a word's text is ignored when it is compared.
     /// </summary>
-    public static List<Word> FindPhrase(List<Word> significantWords, string targetPhrase, bool throwOnFail = true)
+    public static List<Word> FindPhrase(this List<Word> significantWords, string targetPhrase, bool throwOnFail = true, bool comparisonIgnoringWhitespaces = false)
     {
         string[] phraseWords = targetPhrase.Split();
+        Func<Word, string> text = x => comparisonIgnoringWhitespaces ? Regex.Replace(x.Text, @"\s", "") : x.Text;
         // Grouping by text collapses repeated phrase words, so a phrase such as "A A" yields one
         // group.
-        var words = significantWords.Where(x => phraseWords.Contains(x.Text)).OrderBy(x => x.BoundingBox.BottomRight.Y).GroupBy(x => x.Text).ToList();
+        var words = significantWords.Where(x => phraseWords.Contains(text(x))).OrderBy(x => x.BoundingBox.BottomRight.Y).GroupBy(text).ToList();
 
         if (!words.Any())
         {
@@ -148,7 +151,7 @@ internal class MapHelper
     /// Counts how many map entries before tableIndex repeat the previous entry. That count selects
     /// which text element of the cell to read.
     /// </summary>
-    public static string GetRowValueFromHeaderMap(IReadOnlyList<Cell> row, List<int> map, int tableIndex)
+    public static string GetRowValueFromHeaderMap(this IReadOnlyList<Cell> row, List<int> map, int tableIndex)
     {
         int tablesUpToNow = 0;
         int buffer = 0;

@@ -22,7 +22,7 @@ public static class TypeHelper
     /// Drops any text before the first digit, removes spaces and the other separator, and maps the
     /// cent separator to '.'. With "," set, "EUR 1.234,50" becomes 1234.50.
     /// </summary>
-    public static decimal? AsDecimal(string text, bool useRegex = false)
+    public static decimal? AsDecimal(this string text, bool useRegex = false)
     {
         var numbers = "0123456789";
         int i = text?.IndexOfAny(numbers.ToCharArray()) ?? -1;
@@ -53,7 +53,7 @@ public static class TypeHelper
     /// Unlike the overload above, this keeps the cent separator as it is, so parsing assumes it is
     /// '.'. A missing group gives null.
     /// </summary>
-    public static decimal? AsDecimal(string text, string pattern, int? group = null)
+    public static decimal? AsDecimal(this string text, string pattern, int? group = null)
     {
         string altSep = _centSeparator == "." ? "," : ".";
 
@@ -87,7 +87,7 @@ public static class TypeHelper
     /// Commas become dots before exact parsing, so "2020,01,02" can match a dotted format. A null
     /// format provider means the current culture is used.
     /// </summary>
-    public static DateTime? AsDate(string text, string format = "yyyy-MM_dd")
+    public static DateTime? AsDate(this string text, string format = "yyyy-MM_dd")
     {
         if (format == "lt_long")
         {

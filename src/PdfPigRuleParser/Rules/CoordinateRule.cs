@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace PdfPigRuleParser.Rules
 {
-    public sealed class CoordinateRule
+    public sealed partial class CoordinateRule
     {
         public double? Value { get; set; }
         public string Pattern { get; set; }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace PdfPigRuleParser.Rules
 {
-    public sealed class ItemRule
+    public sealed partial class ItemRule
     {
         public string Pattern { get; set; }
         public TextSelector Source { get; set; } = new TextSelector();

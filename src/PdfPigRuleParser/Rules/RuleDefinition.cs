@@ -25,7 +25,7 @@ namespace PdfPigRuleParser.Rules
         public FollowingDocumentRule FollowingDocument { get; set; }
     }
 
-    public sealed class FollowingDocumentRule
+    public sealed partial class FollowingDocumentRule
     {
         public double RowTolerance { get; set; } = 3.0;
         public bool RemoveDiacritics { get; set; }
@@ -43,7 +43,7 @@ namespace PdfPigRuleParser.Rules
         public bool CheckQuantities { get; set; } = true;
     }
 
-    public sealed class DetectionRule
+    public sealed partial class DetectionRule
     {
         public string Pattern { get; set; }
         public bool Exclude { get; set; }

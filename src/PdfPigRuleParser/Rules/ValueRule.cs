@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace PdfPigRuleParser.Rules
 {
-    public sealed class ValueRule
+    public sealed partial class ValueRule
     {
         public string Value { get; set; }
         public string Field { get; set; }

@@ -253,7 +253,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             // We'll extract tables as much and as many as possible in the whole document
             foreach (var page in context.PdfDocument.GetPages())
             {
-                var table = context.ExtractTablesPaged("ItemsTable", page.Number, extractionAlgorithm: algorithm)?.FirstOrDefault();
+                var table = context.ExtractTablesPaged("ItemsTable", page.Number, algorithm: algorithm)?.FirstOrDefault();
                 if (table == null || table.RowCount == 0)
                 {
                     document.ParseData.Add("Failed to find any rows in a page");
@@ -330,7 +330,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                     // The serial table spans the full width, from the bottom of "PALLET No:" to
                     // the bottom of "TOTAL" on each page.
                     context.AddPagedMapEntry(page.Number, "FirstPageTable", new UglyToad.PdfPig.Core.PdfRectangle(0, headerPosition[0].BoundingBox.BottomRight.Y, page.Width, footerPosition[0].BoundingBox.BottomRight.Y));
-                    var infoTable = context.ExtractTablesPaged("FirstPageTable", page.Number, new Tabula.ObjectExtractor(pdf))?.FirstOrDefault();
+                    var infoTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
                 }
             }
             catch(Exception)
@@ -345,11 +345,10 @@ namespace PdfPigDocumentParser.Converters.Evlavia
         {
             try
             {
-                var extactor = new Tabula.ObjectExtractor(pdf);
                 // The maps are built per page, so the table is extracted page by page
                 foreach (var page in pdf.GetPages())
                 {
-                    var table = context.ExtractTablesPaged("FirstPageTable", page.Number, extactor)?.FirstOrDefault();
+                    var table = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
                     if (table == null || table.RowCount == 0)
                     {
                         parsed.ParseData.Add("Failed to find any following document rows");

@@ -358,7 +358,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 
             foreach (var page in context.PdfDocument.GetPages())
             {
-                var itemsTable = context.ExtractTablesPaged("ItemsTable", page.Number, extractorAlgorithm: extractor)?
+                var itemsTable = context.ExtractTablesPaged("ItemsTable", page.Number, algorithm: extractor)?
                     .FirstOrDefault();
                 if (itemsTable == null || itemsTable.RowCount == 0)
                 {

@@ -305,7 +305,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 					// The serial table spans the full page width from the "PALLET No:" line down
 					// to the "TOTAL" line.
 					context.AddPagedMapEntry(page.Number, "FirstPageTable", new PdfRectangle(0, tableEnd[0].BoundingBox.BottomRight.Y, page.Width, itemsEnd[0].BoundingBox.BottomRight.Y));
-					var tt1Table = context.ExtractTablesPaged("FirstPageTable", page.Number, new ObjectExtractor(pdf))?.FirstOrDefault();
+					var tt1Table = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
 				}
             }
             catch (Exception)
@@ -319,11 +319,9 @@ namespace PdfPigDocumentParser.Converters.Evlavia
         {
             try
             {
-				// A single extractor is shared across all packing list pages.
-				var firstExtractor = new ObjectExtractor(pdf);
 				foreach (var page in pdf.GetPages())
 				{
-					var firstPageTable = context.ExtractTablesPaged("FirstPageTable", page.Number, firstExtractor)?.FirstOrDefault();
+					var firstPageTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
 					if (firstPageTable == null || firstPageTable.RowCount == 0)
 					{
 						parsed.ParseData.Add("Failed to find any following document rows");

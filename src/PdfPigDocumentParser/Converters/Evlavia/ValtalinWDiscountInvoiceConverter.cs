@@ -1,6 +1,5 @@
 using PdfPigDocumentParser.Converters;
 using PdfPigDocumentParser.Enums;
-using PdfPigDocumentParser.Extensions;
 using PdfPigDocumentParser.Models;
 using PdfPigDocumentParser.Models.Exceptions;
 using PdfPigDocumentParser.Utils;
@@ -12,7 +11,6 @@ using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;
 using UglyToad.PdfPig.Outline;
 using static UglyToad.PdfPig.Core.PdfSubpath;
-using static UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor.DefaultTextExtractor;
 
 namespace PdfPigDocumentParser.Converters.Evlavia
 {

@@ -1,4 +1,3 @@
-using PdfPigDocumentParser.Converters.Evlavia.ParsedDocuments;
 using PdfPigDocumentParser.Enums;
 using PdfPigDocumentParser.Models;
 using PdfPigDocumentParser.Models.Exceptions;
@@ -338,10 +337,10 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                     // The table runs from the "PALLET No:" line down to "TOTAL". A page missing
                     // either phrase throws, and the whole map build fails.
                     context.AddPagedMapEntry(page.Number, "FirstPageTable", new PdfRectangle(0, palletNo[0].BoundingBox.BottomRight.Y, page.Width, total[0].BoundingBox.BottomRight.Y));
-                    // When tables are extracted from the packing-list PDF, an extractor for that
+                    // When tables are extracted from the packing-list PDF, that
                     // document has to be passed. Otherwise the invoice PDF on the context would be
                     // read instead.
-                    context.ExtractTablesPaged("FirstPageTable", page.Number, new ObjectExtractor(pdf));
+                    context.ExtractTablesPaged("FirstPageTable", page.Number, pdf);
                 }
             }
             catch (Exception)
@@ -361,11 +360,10 @@ namespace PdfPigDocumentParser.Converters.Evlavia
         {
             try
             {
-                var extractor = new ObjectExtractor(pdf);
 
                 foreach (var page in pdf.GetPages())
                 {
-                    var firstPageTable = context.ExtractTablesPaged("FirstPageTable", page.Number, extractor)?.FirstOrDefault();
+                    var firstPageTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
 
                     if (firstPageTable == null || firstPageTable.RowCount == 0)
                     {

@@ -422,11 +422,10 @@ namespace PdfPigDocumentParser.Converters.Jarltech
         {
             try
             {
-                var extractor = new ObjectExtractor(pdf);
 
                 foreach (var page in pdf.GetPages())
                 {
-                    var serialsTable = context.ExtractTablesPaged("FirstPageTable", page.Number, extractor, null)?.FirstOrDefault();
+                    var serialsTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf, null)?.FirstOrDefault();
                     if (serialsTable == null || serialsTable.RowCount == 0)
                     {
                         parsed.ParseData.Add("Failed to find any following document rows");

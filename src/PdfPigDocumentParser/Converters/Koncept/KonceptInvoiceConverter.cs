@@ -1,4 +1,3 @@
-using iTextSharp.text.pdf.parser;
 using PdfPigDocumentParser.Enums;
 using PdfPigDocumentParser.Models;
 using PdfPigDocumentParser.Models.Exceptions;
@@ -578,9 +577,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                     // disclaimer, or the fixed fallback of 55.
                     context.AddPagedMapEntry(page.Number, "FirstPageTable", new PdfRectangle(x1: 0, y1: tableStart[0].BoundingBox.BottomRight.Y + 60, x2: page.Width, y2: tableBottomBorder));
 
-                    var extractor = new ObjectExtractor(pdf);
-
-                    var withMap = context.ExtractTablesPaged("FirstPageTable", page.Number, extractor)?.FirstOrDefault();
+                    var withMap = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
                 }
             }
             catch (Exception)
@@ -595,8 +592,6 @@ namespace PdfPigDocumentParser.Converters.Koncept
         {
             try
             {
-                var extractor = new ObjectExtractor(pdf);
-
                 // Collects every assigned serial, but the list is never read afterwards.
                 var allSerials = new List<string>(); // debug only
 
@@ -611,7 +606,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                 {
                     var pageNum = page.Number;
 
-                    var table = context.ExtractTablesPaged("FirstPageTable", page.Number, extractor)?.FirstOrDefault();
+                    var table = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
 
                     if (table == null || table.RowCount == 0)
                     {
@@ -666,7 +661,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                             // is looked up for this row.
                             if ((i + 1) == table.Rows.Count())
                             {
-                                isLastLine = IsNextPageIsSameItem(context, extractor, page.Number);
+                                isLastLine = IsNextPageIsSameItem(context, pdf, page.Number);
                                 nextPageSameItemCode = isLastLine;
                             }
 
@@ -733,11 +728,11 @@ namespace PdfPigDocumentParser.Converters.Koncept
         /// own code, when the page has no table, or on any error. If no row decides either way, it
         /// returns true.
         /// </summary>
-        private bool IsNextPageIsSameItem(PdfConverterContext context, ObjectExtractor extractor, int pageNumber)
+        private bool IsNextPageIsSameItem(PdfConverterContext context, PdfDocument pdf, int pageNumber)
         {
             try
             {
-                var table = context.ExtractTablesPaged("FirstPageTable", pageNumber + 1, extractor)?.FirstOrDefault();
+                var table = context.ExtractTablesPaged("FirstPageTable", pageNumber + 1, pdf)?.FirstOrDefault();
 
                 if (table == null || table.RowCount == 0)
                 {

@@ -483,10 +483,9 @@ namespace PdfPigDocumentParser.Converters.Newland
         {
             try
             {
-                ObjectExtractor extractor = new ObjectExtractor(pdf);
                 foreach (Page page in pdf.GetPages())
                 {
-                    Table documentsTable = context.ExtractTablesPaged("FirstPageTable", page.Number, extractor, null)?.FirstOrDefault();
+                    Table documentsTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf, null)?.FirstOrDefault();
                     if (documentsTable == null || documentsTable.RowCount == 0)
                     {
                         parsed.ParseData.Add("Failed to find any following document rows");

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PdfPigDocumentParser.Converters.Contracts;
 using PdfPigDocumentParser.Enums;
 using PdfPigDocumentParser.Models;
 using PdfPigDocumentParser.Models.Exceptions;

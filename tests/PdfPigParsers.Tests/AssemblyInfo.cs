@@ -1,0 +1,4 @@
+using Xunit;
+
+// TypeHelper.SetCentSeparator is process-wide state that converters set.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
