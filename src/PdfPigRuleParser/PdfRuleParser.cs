@@ -111,7 +111,7 @@ namespace PdfPigRuleParser
                 if (!allowAi) throw new FollowingRuleRequiredException("Extend this invoice JSON rule with a followingDocument section for the supplied following PDF.");
                 if (_generator == null) throw new InvalidOperationException("AI generation was requested but no generator is configured.");
                 var extensionRuleJson = RuleJson.Write(rule);
-                var generatedExtension = await _generation.GenerateWithCheckAsync(_generator, input, followingInput, notes, extensionRuleJson, cancellationToken, progress: progress, followingOnly: true).ConfigureAwait(false);
+                var generatedExtension = await _generation.GenerateWithCheckAsync(_generator, input, followingInput, notes, extensionRuleJson, cancellationToken, progress: progress, preserveInvoiceRule: true).ConfigureAwait(false);
                 var extendedParse = _generation.Preview(generatedExtension.ResponseJson, input, followingInput);
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -134,7 +134,7 @@ namespace PdfPigRuleParser
             // AI is never used when a named rule was not found.
             if (!string.IsNullOrWhiteSpace(requestedRule) || !allowAi) return new PdfRuleParseResult { Status = PdfRuleParseStatus.RuleNotFound };
             if (_generator == null) throw new InvalidOperationException("AI generation was requested but no generator is configured.");
-            var generated = await _generation.GenerateWithCheckAsync(_generator, input, followingInput, notes, cancellationToken: cancellationToken, progress: progress).ConfigureAwait(false);
+            var generated = await _generation.GenerateWithCheckAsync(_generator, input, followingInput, notes, null, cancellationToken: cancellationToken, progress: progress).ConfigureAwait(false);
             var generatedParse = _generation.Preview(generated.ResponseJson, input, followingInput);
             cancellationToken.ThrowIfCancellationRequested();
             snapshot = Volatile.Read(ref _snapshot);
@@ -157,7 +157,7 @@ namespace PdfPigRuleParser
             options = options ?? new PdfRuleParseOptions();
             var input = PdfInput.FromBytes(pdfBytes, options.FileName, options.Password);
             var followingInput = options.FollowingPdfBytes == null ? null : PdfInput.FromBytes(options.FollowingPdfBytes, options.FollowingFileName, options.FollowingPassword);
-            return _generation.PreparePrompt(input, followingInput, options.UserInstructions, existingRuleJson, includeFollowingDocument: false);
+            return _generation.PreparePrompt(input, followingInput, options.UserInstructions, existingRuleJson, preserveInvoiceRule: false);
         }
 
         /// <summary>
