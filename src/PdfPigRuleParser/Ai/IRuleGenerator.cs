@@ -14,4 +14,11 @@ namespace PdfPigRuleParser.Ai
         /// </summary>
         Task<string> GenerateAsync(string prompt, JObject schema, CancellationToken cancellationToken);
     }
+
+    /// <summary>
+    /// A generator that answers with the rule and the invoice's arithmetic check in one reply.
+    /// </summary>
+    public interface IArithmeticRuleGenerator : IRuleGenerator
+    {
+    }
 }

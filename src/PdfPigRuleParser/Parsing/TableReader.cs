@@ -64,7 +64,7 @@ namespace PdfPigRuleParser.Parsing
             // document, not PdfInput's words.
             using (PdfDocument document = PdfDocument.Open(source, new ParsingOptions { Password = _input.Password, ClipPaths = true }))
             {
-                PageArea area = new ObjectExtractor(document).Extract(number).GetArea(region);
+                PageArea area = ObjectExtractor.Extract(document, number).GetArea(region);
                 // Only the first table found in the region is used; an empty region gives zero
                 // rows rather than an error.
                 Table table = (definition.Algorithm == "spreadsheet" ? new SpreadsheetExtractionAlgorithm().Extract(area) : new BasicExtractionAlgorithm().Extract(area)).FirstOrDefault();
