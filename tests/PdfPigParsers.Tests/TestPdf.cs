@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 
@@ -15,6 +16,7 @@ namespace PdfPigParsers.Tests
         public const float Width = 595, Height = 842;
         private readonly List<List<Action<PdfContentByte, BaseFont>>> _pages = new() { new() };
         private readonly Dictionary<string, byte[]> _attachments = new();
+        private bool _garbled;
 
         public TestPdf Text(float x, float y, string text, float size = 9)
         {
@@ -23,7 +25,7 @@ namespace PdfPigParsers.Tests
                 cb.BeginText();
                 cb.SetFontAndSize(font, size);
                 cb.SetTextMatrix(x, y);
-                cb.ShowText(text);
+                cb.ShowText(_garbled ? Encoding.GetEncoding(1252).GetString(Encoding.GetEncoding(1257).GetBytes(text)) : text);
                 cb.EndText();
             });
             return this;
@@ -74,13 +76,24 @@ namespace PdfPigParsers.Tests
             return this;
         }
 
+        /// <summary>
+        /// Writes all text as Windows-1257 bytes under a Helvetica that declares WinAnsi, as some
+        /// invoices do: readers then see "à" for "ą", "ð" for "š" and so on.
+        /// </summary>
+        public TestPdf Garbled()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            _garbled = true;
+            return this;
+        }
+
         public byte[] Bytes()
         {
             using var stream = new MemoryStream();
             var document = new Document(new Rectangle(Width, Height));
             var writer = PdfWriter.GetInstance(document, stream);
             document.Open();
-            var font = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1257, false);
+            var font = BaseFont.CreateFont(BaseFont.HELVETICA, _garbled ? BaseFont.CP1252 : BaseFont.CP1257, false);
             foreach (var attachment in _attachments)
             {
                 writer.AddFileAttachment(attachment.Key, PdfFileSpecification.FileEmbedded(writer, attachment.Key, attachment.Key, attachment.Value));
