@@ -166,14 +166,14 @@ namespace PdfPigDocumentParser
             var att = new List<PdfPigDocumentParser.Models.PdfAtt>();
            using (var pdfReader = new iTextSharp.text.pdf.PdfReader(pdfBytes)) {
         var catalog = pdfReader.Catalog;
-        var names = catalog.GetAsDict(iTextSharp.text.pdf.PdfName.NAMES);
+        var names = catalog.GetAsDict(iTextSharp.text.pdf.PdfName.Names);
 
         if (names == null) {
             Console.WriteLine("No Names dictionary.");
             return att;
         }
 
-        var embeddedFiles = names.GetAsDict(iTextSharp.text.pdf.PdfName.EMBEDDEDFILES);
+        var embeddedFiles = names.GetAsDict(iTextSharp.text.pdf.PdfName.Embeddedfiles);
         if (embeddedFiles == null) {
             Console.WriteLine("No embedded files.");
             return att;
@@ -181,14 +181,14 @@ namespace PdfPigDocumentParser
 
         // Only a flat Names array is read; a tree that uses Kids gives null here and throws on
         // Size.
-        var namesArray = embeddedFiles.GetAsArray(iTextSharp.text.pdf.PdfName.NAMES);
+        var namesArray = embeddedFiles.GetAsArray(iTextSharp.text.pdf.PdfName.Names);
         for (int i = 0; i < namesArray.Size; i += 2) {
             var filename = namesArray.GetAsString(i).ToUnicodeString();
             var fileSpec = namesArray.GetAsDict(i + 1);
             var ef = fileSpec.GetAsDict(iTextSharp.text.pdf.PdfName.EF);
             // Each file spec must have an EF entry with an F stream, otherwise the cast or the Get
             // call throws.
-            var fileStream = (iTextSharp.text.pdf.PRStream)iTextSharp.text.pdf.PdfReader.GetPdfObject(
+            var fileStream = (iTextSharp.text.pdf.PrStream)iTextSharp.text.pdf.PdfReader.GetPdfObject(
                 ef.Get(iTextSharp.text.pdf.PdfName.F));
 
             var bytes = iTextSharp.text.pdf.PdfReader.GetStreamBytes(fileStream);
