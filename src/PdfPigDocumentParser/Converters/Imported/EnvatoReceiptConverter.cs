@@ -17,15 +17,17 @@ namespace PdfPigDocumentParser.Converters.Imported
       var issuerLines = text.LeftLines.TakeWhile(line => !line.StartsWith("Invoiced To")).ToList();
       var customerLines = Section(text.LeftLines, "^Invoiced To", "^Item");
       var issuerTitle = CompanyLine(issuerLines);
+      // The total includes GST, so the net total is the difference.
       var total = MatchDecimal(text.Text, @"(?:^|\n)Total\s+\D*([\d.,]+)", 1);
+      var gst = MatchDecimal(text.Text, @"(?:^|\n)GST\s+\D*([\d.,]+)", 1);
 
       // A receipt is paid when issued, so it has no due date.
       var document = CreateDocument(
         MatchValue(text.Text, @"Invoice No:\s*(\S+)", 1),
         MatchDate(text.Text, @"Invoice Date:\s*(\d{1,2} \w+ \d{4})", 1),
         currency: CurrencyValue(MatchValue(text.Text, @"(?:^|\n)Total\s+(.+)", 1)),
-        total: total - MatchDecimal(text.Text, @"(?:^|\n)GST\s+\D*([\d.,]+)", 1),
-        totalTax: MatchDecimal(text.Text, @"(?:^|\n)GST\s+\D*([\d.,]+)", 1),
+        total: total - gst,
+        totalTax: gst,
         totalWTax: total,
         issuer: Customer(
           issuerTitle,
