@@ -10,15 +10,15 @@ namespace PdfPigParsers.Tests.DocumentParser
         private static readonly string[] Buyer = ["UAB Pirkėjas", "Gedimino pr. 2, Vilnius"];
 
         /// <summary>
-        /// A one-page invoice in each text converter's layout: 100.00 net, 21.00 VAT, 121.00 in all,
-        /// issued on 2024-03-05 to UAB Pirkėjas.
+        /// A one-page invoice in each text converter's layout, issued on 2024-03-05 to UAB Pirkėjas:
+        /// 100.00 net, 21.00 VAT, 121.00 in all (Artlist prints only its amount, 1,200.00).
         /// </summary>
         public static TestPdf Layout(ParsedPdfDocumentType type) => type switch
         {
             ParsedPdfDocumentType.Artlist => new TestPdf()
                 .Lines(40, 800, "Artlist Ltd.", "11 Hamelacha St., Tel Aviv", "VAT Reg #: 514000000", "BILLED TO", Buyer[0], Buyer[1], "VAT Reg #: LT200000002")
-                .Lines(320, 800, "Invoice # 1001", "Invoice Date March 5, 2024", "Invoice Amount € 121.00")
-                .Lines(40, 700, "DESCRIPTION QTY PRICE VAT % AMOUNT", "Track license 1.00 € 21% 121.00 €"),
+                .Lines(320, 800, "Invoice # 1001", "Invoice Date March 5, 2024", "Invoice Amount € 1,200.00")
+                .Lines(40, 700, "DESCRIPTION QTY PRICE VAT % AMOUNT", "Track license 1.00 € 21% 1,200.00 €"),
             ParsedPdfDocumentType.TenisoPasaulis => new TestPdf()
                 .Lines(40, 800, "Nr. TP-1001", "Išrašymo data: 2024-03-05")
                 .Lines(40, 770, "Pardavėjas:", "UAB Teniso pasaulis", "Sporto g. 1, Vilnius", "Įmonės kodas: 300000001", "PVM mokėtojo kodas: LT300000001", "Apmokėti", "Aprašas Vnt. Kiekis")
@@ -64,17 +64,17 @@ namespace PdfPigParsers.Tests.DocumentParser
         };
 
         [Theory]
-        [InlineData(ParsedPdfDocumentType.Artlist, "1001", "Artlist Ltd.", 121, 121)]
-        [InlineData(ParsedPdfDocumentType.TenisoPasaulis, "TP-1001", "UAB Teniso pasaulis", 100, 100)]
-        [InlineData(ParsedPdfDocumentType.Jungtis, "JUN-1001", "UAB Jungtis", 100, 100)]
-        [InlineData(ParsedPdfDocumentType.VilniausSigma, "VS1001", "UAB Vilniaus Sigma", 100, 100)]
-        [InlineData(ParsedPdfDocumentType.Argus, "ARG-1001", "UAB Argus", 100, 100)]
-        [InlineData(ParsedPdfDocumentType.Grifs, "GR-1001", "UAB Grifs AG", 100, 100)]
-        [InlineData(ParsedPdfDocumentType.AceLogistics, "ACE-1001", "Ace Logistics Ltd", 100, 100)]
-        [InlineData(ParsedPdfDocumentType.Canva, "CANVA-1001", "Canva Pty Ltd", 100, 100)]
-        [InlineData(ParsedPdfDocumentType.Envato, "IVIP1001", "Envato Pty Ltd", 100, 100)]
-        [InlineData(ParsedPdfDocumentType.SvarosDesantas, "SD-1001", "UAB Švaros desantas", 100, 100)]
-        public void Parse_TextLayout_IsDetectedAsItsOwnTypeAndParsed(ParsedPdfDocumentType type, string number, string issuer, decimal total, decimal itemTotal)
+        [InlineData(ParsedPdfDocumentType.Artlist, "1001", "Artlist Ltd.", 1200, 1200)]
+        [InlineData(ParsedPdfDocumentType.TenisoPasaulis, "TP-1001", "UAB Teniso pasaulis", 100, 121)]
+        [InlineData(ParsedPdfDocumentType.Jungtis, "JUN-1001", "UAB Jungtis", 100, 121)]
+        [InlineData(ParsedPdfDocumentType.VilniausSigma, "VS1001", "UAB Vilniaus Sigma", 100, 121)]
+        [InlineData(ParsedPdfDocumentType.Argus, "ARG-1001", "UAB Argus", 100, 121)]
+        [InlineData(ParsedPdfDocumentType.Grifs, "GR-1001", "UAB Grifs AG", 100, 121)]
+        [InlineData(ParsedPdfDocumentType.AceLogistics, "ACE-1001", "Ace Logistics Ltd", 100, 121)]
+        [InlineData(ParsedPdfDocumentType.Canva, "CANVA-1001", "Canva Pty Ltd", 100, 121)]
+        [InlineData(ParsedPdfDocumentType.Envato, "IVIP1001", "Envato Pty Ltd", 100, 121)]
+        [InlineData(ParsedPdfDocumentType.SvarosDesantas, "SD-1001", "UAB Švaros desantas", 100, 121)]
+        public void Parse_TextLayout_IsDetectedAsItsOwnTypeAndParsed(ParsedPdfDocumentType type, string number, string issuer, decimal total, decimal totalWTax)
         {
             using var parser = new PdfDocumentParser(Layout(type).Bytes());
 
@@ -84,10 +84,10 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal(number, document.DocumentNumber);
             Assert.Equal(new DateTime(2024, 3, 5), document.DocumentDate);
             Assert.Equal(total, document.Total);
-            Assert.Equal(121m, document.TotalWTax);
+            Assert.Equal(totalWTax, document.TotalWTax);
             Assert.Equal(issuer, document.Issuer.Title);
             Assert.Equal(Buyer[0], document.Recipient.Title);
-            Assert.Equal(itemTotal, Assert.Single(document.Items).Total);
+            Assert.Equal(total, Assert.Single(document.Items).Total);
         }
     }
 }

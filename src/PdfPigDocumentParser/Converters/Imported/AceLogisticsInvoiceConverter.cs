@@ -46,7 +46,7 @@ namespace PdfPigDocumentParser.Converters.Imported
       {
         // Item line: description, quantity, rate and amount, as in "Freight Vilnius - Riga 1 500.00 500.00".
         var match = Regex.Match(line, @"^(\D.*?)\s+([\d.,]+)\s+([\d.,]+)\s+([\d.,]+)$");
-        if (!match.Success || line.StartsWith("VAT")) continue;
+        if (!match.Success) continue;
 
         document.Items.Add(
           Item(

@@ -58,6 +58,7 @@ namespace PdfPigDocumentParser.Converters.Imported
         );
       }
 
+      // The VAT rate is printed only on the item lines; the document takes the first one's.
       document.TaxPercent = document.Items.FirstOrDefault()?.VatPercent;
       return document;
     }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using PdfPigDocumentParser.Enums;
@@ -43,7 +44,7 @@ namespace PdfPigDocumentParser.Converters.Imported
       return document;
     }
 
-    private static ParsedCustomer PartyCustomer(System.Collections.Generic.List<string> lines)
+    private static ParsedCustomer PartyCustomer(List<string> lines)
     {
       var block = JoinLines(lines);
       return Customer(

@@ -155,10 +155,11 @@ namespace PdfPigDocumentParser.Converters.Imported
     }
 
     /// <summary>
-    /// The ISO code of the first currency the text names by sign or code, EUR first.
+    /// The ISO code of the currency the text names by sign or code, EUR first; null when none.
     /// </summary>
     protected static string CurrencyValue(string text)
     {
+      if (string.IsNullOrEmpty(text)) return null;
       if (text.Contains('€') || Regex.IsMatch(text, @"\bEUR\b")) return "EUR";
       if (text.Contains('$') || Regex.IsMatch(text, @"\bUSD\b")) return "USD";
       if (text.Contains('£') || Regex.IsMatch(text, @"\bGBP\b")) return "GBP";
