@@ -1,0 +1,87 @@
+using System;
+using System.Linq;
+using PdfPigDocumentParser.Converters;
+using PdfPigDocumentParser.Converters.Koncept;
+using PdfPigDocumentParser.Enums;
+using Xunit;
+
+namespace PdfPigParsers.Tests.DocumentParser
+{
+    public class KonceptInvoiceConverterTests
+    {
+        private static readonly float[] ItemXs = { 30, 45, 110, 290, 340, 390, 430, 500 };
+        private static readonly float[] TotalXs = { 30, 120, 190, 250, 300, 360, 430, 500 };
+
+        /// <summary>Two pages: items 1 and 2 on the first, item 3 and the totals on the second.</summary>
+        private static byte[] Invoice()
+        {
+            return new TestPdf()
+                .Lines(30, 800, "Sprzedawca (Seller):", "KONCEPT - L SPÓŁKA AKCYJNA", "ul. Prosta 1, 00-001 Warszawa", "Tel. +48 22 100 20 30", "BDO 000123456", "biuro@koncept.pl")
+                .Lines(350, 800, "Faktura/INVOICE", "FV/2024/0315", "Oryginał")
+                .Text(350, 764, "Data wystawienia:").Text(470, 764, "05.03.2024")
+                .Lines(30, 710, "Nabywca (Buyer):", "ACME Sp. z o.o.", "ul. Długa 5", "00-950 Warszawa", "NIP: 5250001111")
+                .Text(30, 630, "Lp.").Text(110, 630, "Nr Katalogowy, Nazwa")
+                .Text(30, 618, "(Pos.)").Text(110, 618, "P/N, Kod")
+                .Row(ItemXs, 600, "1", "8528", "Monitor Full", "2 szt.", "0", "23", "100,00", "200,00")
+                .Row(ItemXs, 588, "", "", "HD 24")
+                .Row(ItemXs, 576, "", "", "MON-24 / 5901234567890")
+                .Row(ItemXs, 560, "2", "8471", "Klawiatura", "3 szt.", "0", "23", "50,00", "150,00")
+                .Row(ItemXs, 548, "", "", "KB-01 / 5901234567891")
+                .Text(30, 60, "Strona (Page): 1/2")
+                .NewPage()
+                .Text(30, 800, "Lp.").Text(110, 800, "Nr Katalogowy, Nazwa")
+                .Text(30, 788, "(Pos.)").Text(110, 788, "P/N, Kod")
+                .Row(ItemXs, 770, "3", "8471", "Mysz", "1 szt.", "0", "23", "50,00", "50,00")
+                .Row(ItemXs, 758, "", "", "MS-02 / 5901234567892")
+                .Row(TotalXs, 700, "Forma płatności", "Przelew", "Bank", "", "Stawka", "Netto", "VAT", "Brutto")
+                .Row(TotalXs, 688, "Termin:", "", "", "Waluta")
+                .Row(TotalXs, 676, "19.03.2024", "", "", "PLN", "23", "400,00", "92,00", "492,00")
+                .Row(TotalXs, 664, "Razem (Total):", "", "", "", "", "400,00", "92,00", "492,00")
+                .Text(30, 60, "Strona (Page): 2/2")
+                .Bytes();
+        }
+
+        private static readonly float[] SerialXs = { 30, 200, 330, 430 };
+
+        private static byte[] SerialList()
+        {
+            return new TestPdf()
+                .Text(30, 815, "KONCEPT - L SPÓŁKA AKCYJNA").Text(30, 800, "Serial number list")
+                .Row(SerialXs, 700, "SN type", "EAN")
+                .Row(SerialXs, 685, "MON-24")
+                .Row(SerialXs, 673, "1", "5901234567890", "Serial number 1", "SN-M1")
+                .Row(SerialXs, 661, "2", "5901234567890", "Serial number 1", "SN-M2")
+                .Row(SerialXs, 649, "KB-01")
+                .Row(SerialXs, 637, "1", "5901234567891", "Serial number 1", "SN-K1")
+                .Row(SerialXs, 625, "XX-99")
+                .Row(SerialXs, 613, "1", "5900000000000", "Serial number 1", "SN-X1")
+                .Text(30, 60, "Page: 1/1")
+                .Bytes();
+        }
+
+        [Fact]
+        public void Dump()
+        {
+            var bytes = Invoice();
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(bytes);
+            var context = new PdfConverterContext(pdf, bytes, null, null, null, SerialList());
+            var converter = new KonceptInvoiceConverter();
+            Assert.True(converter.CanParse(context));
+            foreach (var page in context.PagedDocumentMap)
+            {
+                foreach (var key in page.PageMap.Keys)
+                {
+                    Console.WriteLine($"== page {page.PageNumber} {key} {page.PageMap[key]}");
+                    var table = context.ExtractTablesPaged(key, page.PageNumber)?.FirstOrDefault();
+                    if (table == null) continue;
+                    foreach (var row in table.Rows) Console.WriteLine(string.Join(" | ", row.Select(c => c.GetText())));
+                }
+            }
+            var doc = converter.Parse(context);
+            using var serialPdf = UglyToad.PdfPig.PdfDocument.Open(SerialList());
+            Console.WriteLine("== serials " + context.PagedDocumentMap[0].PageMap["FirstPageTable"]);
+            foreach (var row in context.ExtractTablesPaged("FirstPageTable", 1, serialPdf).First().Rows) Console.WriteLine(string.Join(" | ", row.Select(c => c.GetText())));
+            Console.WriteLine(Newtonsoft.Json.JsonConvert.SerializeObject(doc, Newtonsoft.Json.Formatting.Indented));
+        }
+    }
+}
