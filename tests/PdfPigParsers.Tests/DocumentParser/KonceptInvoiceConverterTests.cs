@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
-using PdfPigDocumentParser.Converters;
-using PdfPigDocumentParser.Converters.Koncept;
+using PdfPigDocumentParser;
 using PdfPigDocumentParser.Enums;
 using Xunit;
 
@@ -13,7 +13,7 @@ namespace PdfPigParsers.Tests.DocumentParser
         private static readonly float[] TotalXs = { 30, 120, 190, 250, 300, 360, 430, 500 };
 
         /// <summary>Two pages: items 1 and 2 on the first, item 3 and the totals on the second.</summary>
-        private static byte[] Invoice()
+        private static TestPdf Invoice()
         {
             return new TestPdf()
                 .Lines(30, 800, "Sprzedawca (Seller):", "KONCEPT - L SPÓŁKA AKCYJNA", "ul. Prosta 1, 00-001 Warszawa", "Tel. +48 22 100 20 30", "BDO 000123456", "biuro@koncept.pl")
@@ -37,13 +37,12 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Row(TotalXs, 688, "Termin:", "", "", "Waluta")
                 .Row(TotalXs, 676, "19.03.2024", "", "", "PLN", "23", "400,00", "92,00", "492,00")
                 .Row(TotalXs, 664, "Razem (Total):", "", "", "", "", "400,00", "92,00", "492,00")
-                .Text(30, 60, "Strona (Page): 2/2")
-                .Bytes();
+                .Text(30, 60, "Strona (Page): 2/2");
         }
 
         private static readonly float[] SerialXs = { 30, 200, 330, 430 };
 
-        private static byte[] SerialList()
+        private static TestPdf SerialList()
         {
             return new TestPdf()
                 .Text(30, 815, "KONCEPT - L SPÓŁKA AKCYJNA").Text(30, 800, "Serial number list")
@@ -55,33 +54,35 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Row(SerialXs, 637, "1", "5901234567891", "Serial number 1", "SN-K1")
                 .Row(SerialXs, 625, "XX-99")
                 .Row(SerialXs, 613, "1", "5900000000000", "Serial number 1", "SN-X1")
-                .Text(30, 60, "Page: 1/1")
-                .Bytes();
+                .Text(30, 60, "Page: 1/1");
         }
 
-        [Fact]
-        public void Dump()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Parse_ItemsOverTwoPages_TakeSerialsFromFollowingPdf(bool fromPaths)
         {
-            var bytes = Invoice();
-            using var pdf = UglyToad.PdfPig.PdfDocument.Open(bytes);
-            var context = new PdfConverterContext(pdf, bytes, null, null, null, SerialList());
-            var converter = new KonceptInvoiceConverter();
-            Assert.True(converter.CanParse(context));
-            foreach (var page in context.PagedDocumentMap)
-            {
-                foreach (var key in page.PageMap.Keys)
-                {
-                    Console.WriteLine($"== page {page.PageNumber} {key} {page.PageMap[key]}");
-                    var table = context.ExtractTablesPaged(key, page.PageNumber)?.FirstOrDefault();
-                    if (table == null) continue;
-                    foreach (var row in table.Rows) Console.WriteLine(string.Join(" | ", row.Select(c => c.GetText())));
-                }
-            }
-            var doc = converter.Parse(context);
-            using var serialPdf = UglyToad.PdfPig.PdfDocument.Open(SerialList());
-            Console.WriteLine("== serials " + context.PagedDocumentMap[0].PageMap["FirstPageTable"]);
-            foreach (var row in context.ExtractTablesPaged("FirstPageTable", 1, serialPdf).First().Rows) Console.WriteLine(string.Join(" | ", row.Select(c => c.GetText())));
-            Console.WriteLine(Newtonsoft.Json.JsonConvert.SerializeObject(doc, Newtonsoft.Json.Formatting.Indented));
+            using var parser = fromPaths
+                ? new PdfDocumentParser(Invoice().Save(), SerialList().Save(), null)
+                : new PdfDocumentParser(Invoice().Bytes(), SerialList().Bytes());
+
+            Assert.Equal(ParsedPdfDocumentType.KonceptInvoice, parser.GetConverterType());
+            var document = parser.Parse();
+
+            Assert.Equal("FV/2024/0315", document.DocumentNumber);
+            Assert.Equal(new DateTime(2024, 3, 5), document.DocumentDate);
+            Assert.Equal(new DateTime(2024, 3, 19), document.PayUntil);
+            Assert.Equal("PLN", document.Currency);
+            Assert.Equal((400m, 92m, 492m), (document.Total, document.TotalTax, document.TotalWTax));
+            Assert.Equal(("KONCEPT - L SPÓŁKA AKCYJNA", "biuro@koncept.pl"), (document.Issuer.Title, document.Issuer.Email));
+            Assert.Equal(("ACME Sp. z o.o.", "5250001111", "ul. Długa 5 00-950 Warszawa"), (document.Recipient.Title, document.Recipient.Code, document.Recipient.Address));
+            Assert.Equal(new[] { "MON-24", "KB-01", "MS-02" }, document.Items.Select(x => x.Code));
+            var monitor = document.Items[0];
+            Assert.Equal(("Monitor Full HD 24", "5901234567890", 2m, "szt.", 23m, 100m, 200m), (monitor.Title, monitor.Barcode, monitor.Quantity, monitor.Unit, monitor.VatPercent, monitor.UnitPrice, monitor.Total));
+            Assert.Equal((3, 1m, 50m), (document.Items[2].Index, document.Items[2].Quantity, document.Items[2].Total));
+            Assert.Equal(new[] { "SN-M1", "SN-M2" }, monitor.SerialNumbers);
+            Assert.Equal(new[] { "SN-K1" }, document.Items[1].SerialNumbers);
+            Assert.Equal(new[] { new KeyValuePair<string, string>("XX-99", "SN-X1") }, document.UnknownSerials);
         }
     }
 }

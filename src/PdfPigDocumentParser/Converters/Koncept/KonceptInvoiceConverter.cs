@@ -115,7 +115,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                 if (row != null)
                 {
                     parsedDocument.PayUntil = row.GetDateAt(0, "dd.MM.yyyy");
-                    parsedDocument.Currency = row.GetTextAt(3);
+                    parsedDocument.Currency = row.GetTextAt(3)?.Trim(); // without the space Tabula keeps before the next cell
                 }
                 // The totals row is located by its label rather than by position. Net, tax and
                 // gross amounts are read from columns 5, 6 and 7.
@@ -289,8 +289,9 @@ namespace PdfPigDocumentParser.Converters.Koncept
                     {
                         // An item starts only on a row whose first cell equals the next expected
                         // position number, counted across all pages. A skipped or misread number
-                        // stops any further items from being picked up.
-                        if ((index + 1).ToString() == row.GetTextAt(0))
+                        // stops any further items from being picked up. Tabula keeps the space
+                        // that separates a cell from the next one, so the cell text is trimmed.
+                        if ((index + 1).ToString() == row.GetTextAt(0)?.Trim())
                         {
                             isFirstRow = true;
 
@@ -304,8 +305,10 @@ namespace PdfPigDocumentParser.Converters.Koncept
                         {
                             item.Index = index + 1;
                             item.Title = row.GetTextAt(2);
-                            item.Quantity = row.GetDecimalAt(3);
-                            item.Unit = Regex.Match(row.GetTextAt(3), @"\D+").Value;
+                            // The cell holds the quantity with its unit ("2 szt."), so the number
+                            // is taken by regex and the unit is the trimmed non-digit run.
+                            item.Quantity = row.GetDecimalAt(3, true);
+                            item.Unit = Regex.Match(row.GetTextAt(3), @"\D+").Value.Trim();
                             item.VatPercent = row.GetDecimalAt(5);
                             item.UnitPrice = row.GetDecimalAt(6, false);
                             item.Total = row.GetDecimalAt(7, false);
@@ -315,7 +318,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                         // nextRow is null past the last row, and that also closes the item. A
                         // following row whose first cell is index + 2 means the next item starts
                         // there. Either way the current item is finished on this row.
-                        bool hasMultipleLines = nextRow == null || nextRow.GetTextAt(0) == (index + 2).ToString();
+                        bool hasMultipleLines = nextRow == null || nextRow.GetTextAt(0)?.Trim() == (index + 2).ToString();
 
                         if (hasMultipleLines && !isFirstRow)
                         {
@@ -631,7 +634,9 @@ namespace PdfPigDocumentParser.Converters.Koncept
                                 serialIdx = j + 1;
                         }
 
-                        var itemCode = row.GetTextAt(0);
+                        // Trimmed, as Tabula keeps the space before the next cell and the header
+                        // words are compared exactly below.
+                        var itemCode = row.GetTextAt(0)?.Trim();
 
                         // When the "Serial number" label has been merged into the first column,
                         // the serial sits one or two columns further right than in a normal row,
