@@ -259,8 +259,8 @@ namespace PdfPigDocumentParser.Converters.Rivile
                 {
                     Title = sellerInfoTable.Row(1)?.GetFirstText(),
                     Address = sellerInfoTable.Row(2)?.GetFirstText(),
-                    Code = sellerInfoTable.Rows.FirstOrDefault(x => x.ElementAtOrDefault(0)?.GetText()?.StartsWith("Įmonės kodas") == true)?.GetTextAt(0, @"(?:Įmonės kodas\s*?)(.+)", 1),
-                    VatCode = sellerInfoTable.Rows.FirstOrDefault(x => x.ElementAtOrDefault(0)?.GetText()?.StartsWith("PVM kodas") == true)?.GetTextAt(0, @"(?:PVM kodas\s*?)(.+)", 1),
+                    Code = sellerInfoTable.Rows.FirstOrDefault(x => x.ElementAtOrDefault(0)?.GetText()?.StartsWith("Įmonės kodas") == true)?.GetTextAt(0, @"(?:Įmonės kodas\s*)(.+)", 1),
+                    VatCode = sellerInfoTable.Rows.FirstOrDefault(x => x.ElementAtOrDefault(0)?.GetText()?.StartsWith("PVM kodas") == true)?.GetTextAt(0, @"(?:PVM kodas\s*)(.+)", 1),
                 };
 
                 return issuer;
@@ -293,8 +293,8 @@ namespace PdfPigDocumentParser.Converters.Rivile
                 {
                     Title = buyerInfoTable.Row(1)?.GetFirstText(),
                     Address = buyerInfoTable.Row(2)?.GetFirstText(),
-                    Code = buyerInfoTable.Rows.FirstOrDefault(x => x.ElementAtOrDefault(0)?.GetText()?.StartsWith("Įmonės kodas") == true)?.GetTextAt(0, @"(?:Įmonės kodas\s*?)(.+)", 1),
-                    VatCode = buyerInfoTable.Rows.FirstOrDefault(x => x.ElementAtOrDefault(0)?.GetText()?.StartsWith("PVM kodas") == true)?.GetTextAt(0, @"(?:PVM kodas\s*?)(.+)", 1),
+                    Code = buyerInfoTable.Rows.FirstOrDefault(x => x.ElementAtOrDefault(0)?.GetText()?.StartsWith("Įmonės kodas") == true)?.GetTextAt(0, @"(?:Įmonės kodas\s*)(.+)", 1),
+                    VatCode = buyerInfoTable.Rows.FirstOrDefault(x => x.ElementAtOrDefault(0)?.GetText()?.StartsWith("PVM kodas") == true)?.GetTextAt(0, @"(?:PVM kodas\s*)(.+)", 1),
                 };
 
                 //Parse additional data - the comments row
