@@ -29,6 +29,24 @@ namespace PdfPigParsers.Tests
             return this;
         }
 
+        /// <summary>
+        /// Writes text with Helvetica in another code page (e.g. BaseFont.CP1252), as PDFs whose
+        /// font says Western for Baltic text, so that "Iš" is read back as "Ið".
+        /// </summary>
+        public TestPdf Text(float x, float y, string text, float size, string encoding)
+        {
+            var font = BaseFont.CreateFont(BaseFont.HELVETICA, encoding, false);
+            _pages[^1].Add((cb, _) =>
+            {
+                cb.BeginText();
+                cb.SetFontAndSize(font, size);
+                cb.SetTextMatrix(x, y);
+                cb.ShowText(text);
+                cb.EndText();
+            });
+            return this;
+        }
+
         /// <summary>Writes each line below the last, starting at (x, y).</summary>
         public TestPdf Lines(float x, float y, params string[] lines)
         {
