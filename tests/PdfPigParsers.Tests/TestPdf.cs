@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 
@@ -22,6 +23,25 @@ namespace PdfPigParsers.Tests
             {
                 cb.BeginText();
                 cb.SetFontAndSize(font, size);
+                cb.SetTextMatrix(x, y);
+                cb.ShowText(text);
+                cb.EndText();
+            });
+            return this;
+        }
+
+        /// <summary>
+        /// Writes text in a font that PdfPig reads back character for character, control
+        /// characters too, as it reads the labels of some suppliers' subset fonts
+        /// (e.g. "0RNơMLPR\u0003VXPD\u001D" for "Mokėjimo suma:").
+        /// </summary>
+        public TestPdf Glyphs(float x, float y, string text)
+        {
+            var encoding = "# simple 20 " + string.Join(" ", text.Distinct().Select(c => ((int)c).ToString("x4")));
+            _pages[^1].Add((cb, font) =>
+            {
+                cb.BeginText();
+                cb.SetFontAndSize(BaseFont.CreateFont(BaseFont.HELVETICA, encoding, false), 9);
                 cb.SetTextMatrix(x, y);
                 cb.ShowText(text);
                 cb.EndText();
