@@ -16,6 +16,13 @@ namespace PdfPigParsers.Tests
         public const float Width = 595, Height = 842;
         private readonly List<List<Action<PdfContentByte, BaseFont>>> _pages = new() { new() };
         private readonly Dictionary<string, byte[]> _attachments = new();
+        private readonly Rectangle _size;
+
+        /// <summary>A4 pages; landscape turns them (842 wide, 595 high).</summary>
+        public TestPdf(bool landscape = false)
+        {
+            _size = landscape ? new Rectangle(Height, Width) : new Rectangle(Width, Height);
+        }
 
         public TestPdf Text(float x, float y, string text, float size = 9)
         {
@@ -97,7 +104,7 @@ namespace PdfPigParsers.Tests
         public byte[] Bytes()
         {
             using var stream = new MemoryStream();
-            var document = new Document(new Rectangle(Width, Height));
+            var document = new Document(_size);
             var writer = PdfWriter.GetInstance(document, stream);
             document.Open();
             var font = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1257, false);

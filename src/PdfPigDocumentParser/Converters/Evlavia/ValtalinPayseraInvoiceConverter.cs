@@ -253,9 +253,8 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 var tableIssuedBy = tablesIssuedBy?.FirstOrDefault();
                 if (tableIssuedBy?.RowCount > 0)
                 {
-                    // Row 1, column 1 is read, so a table with only one row throws here and is
-                    // reported as an internal error.
-                    document.IssuedBy = tableIssuedBy.Row(1).GetTextAt(1);
+                    // The area is one line high: row 0, column 1 holds the name after the label.
+                    document.IssuedBy = tableIssuedBy.Row(0).GetTextAt(1);
                 }
                 #endregion
 

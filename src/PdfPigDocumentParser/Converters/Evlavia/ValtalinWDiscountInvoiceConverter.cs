@@ -274,10 +274,8 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 
                 if (issuedByTable?.RowCount > 0)
                 {
-                    // Issued-by name is taken from row 1, column 1, though the guard only ensures
-                    // one row exists; a single-row table throws here and is wrapped as an internal
-                    // error.
-                    document.IssuedBy = issuedByTable.Row(1).GetTextAt(1);
+                    // The area is one line high: row 0, column 1 holds the name after the label.
+                    document.IssuedBy = issuedByTable.Row(0).GetTextAt(1);
                 }
 
                 return document;
