@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -17,6 +18,13 @@ namespace PdfPigParsers.Tests
         private readonly List<List<Action<PdfContentByte, BaseFont>>> _pages = new() { new() };
         private readonly Dictionary<string, byte[]> _attachments = new();
         private bool _garbled;
+        private readonly Rectangle _size;
+
+        /// <summary>A4 pages; landscape turns them (842 wide, 595 high).</summary>
+        public TestPdf(bool landscape = false)
+        {
+            _size = landscape ? new Rectangle(Height, Width) : new Rectangle(Width, Height);
+        }
 
         public TestPdf Text(float x, float y, string text, float size = 9)
         {
@@ -42,6 +50,25 @@ namespace PdfPigParsers.Tests
             {
                 cb.BeginText();
                 cb.SetFontAndSize(font, size);
+                cb.SetTextMatrix(x, y);
+                cb.ShowText(text);
+                cb.EndText();
+            });
+            return this;
+        }
+
+        /// <summary>
+        /// Writes text in a font that PdfPig reads back character for character, control
+        /// characters too, as it reads the labels of some suppliers' subset fonts
+        /// (e.g. "0RNơMLPR\u0003VXPD\u001D" for "Mokėjimo suma:").
+        /// </summary>
+        public TestPdf Glyphs(float x, float y, string text)
+        {
+            var encoding = "# simple 20 " + string.Join(" ", text.Distinct().Select(c => ((int)c).ToString("x4")));
+            _pages[^1].Add((cb, font) =>
+            {
+                cb.BeginText();
+                cb.SetFontAndSize(BaseFont.CreateFont(BaseFont.HELVETICA, encoding, false), 9);
                 cb.SetTextMatrix(x, y);
                 cb.ShowText(text);
                 cb.EndText();
@@ -108,7 +135,7 @@ namespace PdfPigParsers.Tests
         public byte[] Bytes()
         {
             using var stream = new MemoryStream();
-            var document = new Document(new Rectangle(Width, Height));
+            var document = new Document(_size);
             var writer = PdfWriter.GetInstance(document, stream);
             document.Open();
             var font = BaseFont.CreateFont(BaseFont.HELVETICA, _garbled ? BaseFont.CP1252 : BaseFont.CP1257, false);
