@@ -365,7 +365,7 @@ namespace PdfPigDocumentParser.Converters.Also
                         
                         // Barcode and reverse-charge markers may appear on any continuation row of
                         // the same item.
-                        var barcode = row.GetTextAt(2, @"(?:EAN kodas.\s*?)(.+)", 1);
+                        var barcode = row.GetTextAt(2, @"(?:EAN kodas.\s*?)(.+)", 1)?.Trim();
                         if(!string.IsNullOrEmpty(barcode))
                         {
                             item.Barcode = barcode;
