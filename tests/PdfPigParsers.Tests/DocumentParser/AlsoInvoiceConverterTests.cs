@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
-using PdfPigDocumentParser.Converters;
-using PdfPigDocumentParser.Converters.Also;
+using PdfPigDocumentParser;
 using PdfPigDocumentParser.Enums;
 using Xunit;
 
@@ -32,13 +31,10 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Row(new float[] { 300, 360, 420, 525 }, 526, "VISO SUMA PVM", "", "EUR", "314,60")
                 .Bytes();
 
-            using var pdf = UglyToad.PdfPig.PdfDocument.Open(bytes);
-            var context = new PdfConverterContext(pdf, bytes);
-            var converter = new AlsoInvoiceConverter();
-            Assert.True(converter.CanParse(context));
-            var document = converter.Parse(context);
+            using var parser = new PdfDocumentParser(bytes);
+            Assert.Equal(ParsedPdfDocumentType.Also, parser.GetConverterType());
+            var document = parser.Parse();
 
-            Assert.Equal(ParsedPdfDocumentType.Also, document.Type);
             Assert.Equal("900123", document.DocumentNumber);
             Assert.Equal(new DateTime(2024, 2, 1), document.DocumentDate);
             Assert.Equal(new DateTime(2024, 2, 15), document.PayUntil);
