@@ -273,13 +273,14 @@ namespace PdfPigDocumentParser.Converters.Ralvibex {
                         pdfDocumentItem.AdditionalData.Add(firstText);
 
                     if (isSerial && firstText != null) {
-                        // The match covers everything after the "Serijos numeriai" label, and it
-                        // is split on single spaces into the list of serials.
+                        // The match covers everything after the "Serijos numeriai" label; it is
+                        // trimmed of the space after the label and split on single spaces into the
+                        // list of serials.
                         Regex SNFormat = new Regex(@"(?<=Serijos numeriai)(\s?\w+)+");
                         var serials = SNFormat.Match(firstText).Value;
 
                         if (serials != null)
-                            pdfDocumentItem.SerialNumbers = serials.Split(' ').ToList();
+                            pdfDocumentItem.SerialNumbers = serials.Trim().Split(' ').ToList();
                     }
 
 
