@@ -259,11 +259,12 @@ namespace PdfPigDocumentParser.Converters.Jarltech
                     }
 
                     // Shipping and insurance lines end the item list even though they carry a
-                    // total, so the open item is flushed first.
+                    // total, so the open item is flushed first and no item is started from them.
                     if (firstText?.StartsWith("Percentage of the shipping") == true || firstText?.StartsWith("Freight insurance") == true)
                     {
                         AddDocumentRow(document, documentRow);
                         documentRow = null;
+                        hadFooter = true;
                     }
                 }
 
