@@ -458,7 +458,7 @@ namespace PdfPigDocumentParser.Converters.Newland
                     }
                     else
                     {
-                        var footerWorkaround = MapHelper.FindPhrase(words, "general conditions", true)?.FirstOrDefault();
+                        var footerWorkaround = MapHelper.FindPhrase(words, "general conditions", false)?.FirstOrDefault();
                         if (footerWorkaround != null)
                         {
                             // approx.
