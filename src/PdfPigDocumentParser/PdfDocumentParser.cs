@@ -274,14 +274,9 @@ namespace PdfPigDocumentParser
         /// </summary>
         public PdfPigDocumentParser.Models.ParsedPdfDocument Parse(PdfPigDocumentParser.Enums.ParsedPdfDocumentType? specificType = null)
         {
-            if (specificType == null || specificType == PdfPigDocumentParser.Enums.ParsedPdfDocumentType.NotDetected)
-            {
-                specificType = GetConverterType();
-            }
-            
             // For a known type, the first converter of that type that accepts the context parses;
             // exceptions propagate and null comes back when none accepts.
-            if (specificType != PdfPigDocumentParser.Enums.ParsedPdfDocumentType.NotDetected)
+            if (specificType != null && specificType != PdfPigDocumentParser.Enums.ParsedPdfDocumentType.NotDetected)
             {
                 PdfPigDocumentParser.Models.ParsedPdfDocument doc = null;
                 foreach (var converter in _converters.Where(x => x.AcceptedType == specificType))
@@ -297,8 +292,8 @@ namespace PdfPigDocumentParser
             }
             else
             {
-                // Auto mode reaches here only when detection found nothing, and it rechecks
-                // CanParse; converter exceptions are swallowed so the next candidate gets a turn.
+                // Auto mode: converter exceptions are swallowed so the next candidate that
+                // accepts the context gets a turn.
                 foreach (var converter in _converters.Where(x => x.CanParse(ConverterContext)))
                 {
                     try

@@ -1,5 +1,4 @@
 using PdfPigDocumentParser;
-using PdfPigDocumentParser.Converters.Evlavia;
 using PdfPigDocumentParser.Enums;
 using Xunit;
 
@@ -14,10 +13,9 @@ namespace PdfPigParsers.Tests.DocumentParser
             using var parser = new PdfDocumentParser(ValtalinPayseraInvoiceConverterTests.Invoice(550));
             Assert.Equal(ParsedPdfDocumentType.ValtalinSaleDocument, parser.GetConverterType());
 
-            // The Paysera converter accepts the same PDFs and comes first, so this one is called on the context.
-            var converter = new ValtalinWDiscountInvoiceConverter();
-            Assert.True(converter.CanParse(parser.ConverterContext));
-            ValtalinPayseraInvoiceConverterTests.AssertInvoice(converter.Parse(parser.ConverterContext));
+            // The Paysera converter accepts the same PDFs and comes first; it fails on this
+            // layout, so automatic parsing hands the PDF on to this converter.
+            ValtalinPayseraInvoiceConverterTests.AssertInvoice(parser.Parse());
         }
     }
 }
