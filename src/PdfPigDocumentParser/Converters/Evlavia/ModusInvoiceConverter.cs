@@ -257,8 +257,8 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                         {
                             item.Index = (int)row.GetDecimalAt(0, true).Value;
                             // The second cell holds the code on its first line and the unit on the
-                            // next.
-                            var parts = row.GetTextAt(1).Split(Environment.NewLine.ToCharArray());
+                            // next. Tabula separates a cell's lines with '\r' on every platform.
+                            var parts = row.GetTextAt(1).Split("\r\n".ToCharArray());
                             item.Code = parts[0];
                             item.Unit = parts[1];
                             item.Quantity = row.GetDecimalAt(3);
