@@ -93,12 +93,13 @@ namespace PdfPigDocumentParser
 
         /// <summary>
         /// An index out of range yields null. With a pattern, a non-matching text gives an empty
-        /// string. A group number beyond the match's groups gives null.
+        /// string. A group number beyond the match's groups gives null. The text is trimmed, as
+        /// Tabula keeps the space that parts a cell from the next one.
         /// </summary>
         public static string GetTextAt(this IReadOnlyList<Cell> row, int index, string pattern = null, int? group = null)
         {
             if (row == null || !row.Any()) return null;
-            var text = row.ElementAtOrDefault(index)?.GetText();
+            var text = row.ElementAtOrDefault(index)?.GetText()?.Trim();
             if (pattern == null || string.IsNullOrEmpty(text)) return text;
             var match = Regex.Match(text, pattern);
             return !group.HasValue ? match.Value : group < match.Groups.Count ? match.Groups[group.Value].Value : null;

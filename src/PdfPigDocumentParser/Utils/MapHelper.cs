@@ -194,7 +194,7 @@ internal static class MapHelper
             return null;
         }
 
-        return columnTextElements.ElementAtOrDefault(buffer)?.GetText();
+        return columnTextElements.ElementAtOrDefault(buffer)?.GetText()?.Trim();
     }
 }
 }

@@ -40,7 +40,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal(("UAB Pirkėjas", "Laisvės al. 2, Kaunas", "300001", "LT300001"), (document.Recipient.Title, document.Recipient.Address, document.Recipient.Code, document.Recipient.VatCode));
             // The layout has one service line: its code and unit price, with the document totals.
             var item = Assert.Single(document.Items);
-            Assert.Equal("KIL-01", item.Code.Trim());
+            Assert.Equal("KIL-01", item.Code);
             Assert.Equal((4m, 12.5m, 50m, 10.5m, 60.5m), (item.Quantity, item.UnitPrice, item.Total, item.TotalTax, item.TotalWTax));
         }
     }

@@ -30,8 +30,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal(ParsedPdfDocumentType.Modus, parser.GetConverterType());
             var doc = parser.Parse();
 
-            // Tabula keeps the space that ends a text chunk followed by another on its line.
-            Assert.Equal(("MD _0042", new DateTime(2024, 3, 5), 3021.00m, 3021.00m), (doc.DocumentNumber, doc.DocumentDate, doc.Total, doc.TotalWTax));
+            Assert.Equal(("MD_0042", new DateTime(2024, 3, 5), 3021.00m, 3021.00m), (doc.DocumentNumber, doc.DocumentDate, doc.Total, doc.TotalWTax));
             Assert.Equal(("UAB Modus", "LT222222222", "Kauno g. 2, Kaunas"), (doc.Issuer.Title, doc.Issuer.VatCode, doc.Issuer.Address));
             Assert.Equal(("UAB Pirkėjas", "LT123456789", "Gedimino pr. 1, Vilnius"), (doc.Recipient.Title, doc.Recipient.VatCode, doc.Recipient.Address));
             Assert.Equal("Jonas Jonaitis", doc.IssuedBy);

@@ -34,7 +34,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal((70m, 14.7m, 84.7m), (document.Total, document.TotalTax, document.TotalWTax));
             Assert.Equal(("UAB Neste Lietuva", "110000000", "LT110000000"), (document.Issuer.Title, document.Issuer.Code, document.Issuer.VatCode));
             Assert.Equal("300001", document.Recipient.Code);
-            Assert.Equal(new[] { "Dyzelinas", "AdBlue" }, document.Items.Select(x => x.Title.Trim()));
+            Assert.Equal(new[] { "Dyzelinas", "AdBlue" }, document.Items.Select(x => x.Title));
             var item = document.Items[1];
             Assert.Equal((10m, 10m, 2.1m, 12.1m, 21m), (item.Quantity, item.Total, item.TotalTax, item.TotalWTax, item.VatPercent));
         }

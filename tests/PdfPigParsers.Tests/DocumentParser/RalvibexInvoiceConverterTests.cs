@@ -47,12 +47,12 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal(21m, document.AdditionalExpensesTaxPercent);
             Assert.Equal(new decimal?[] { 75.00m, 15.75m, 90.75m }, new[] { document.Total, document.TotalTax, document.TotalWTax });
             Assert.Equal(new[] { "UAB Ralvibex", "300000001", "LT100000001", "Vilniaus g. 1, Kaunas", "+370 600 00001" },
-                new[] { document.Issuer.Title, document.Issuer.Code, document.Issuer.VatCode, document.Issuer.Address, document.Issuer.Phone }.Select(x => x?.Trim()));
+                new[] { document.Issuer.Title, document.Issuer.Code, document.Issuer.VatCode, document.Issuer.Address, document.Issuer.Phone });
             Assert.Equal(new[] { "UAB Pirkėjas", "300000002", "LT100000002", "Gedimino pr. 2, Vilnius", "+370 600 00002" },
-                new[] { document.Recipient.Title, document.Recipient.Code, document.Recipient.VatCode, document.Recipient.Address, document.Recipient.Phone }.Select(x => x?.Trim()));
-            Assert.Equal(new[] { "RX-1", "RX-2" }, document.Items.Select(x => x.Code.Trim()));
-            Assert.Equal(new[] { "4770000000011", "4770000000028" }, document.Items.Select(x => x.Barcode.Trim()));
-            Assert.Equal(new[] { "Kabelis USB 2 m. ilgio", "Maršrutizatorius" }, document.Items.Select(x => x.Title.Replace("  ", " ").Trim()));
+                new[] { document.Recipient.Title, document.Recipient.Code, document.Recipient.VatCode, document.Recipient.Address, document.Recipient.Phone });
+            Assert.Equal(new[] { "RX-1", "RX-2" }, document.Items.Select(x => x.Code));
+            Assert.Equal(new[] { "4770000000011", "4770000000028" }, document.Items.Select(x => x.Barcode));
+            Assert.Equal(new[] { "Kabelis USB 2 m. ilgio", "Maršrutizatorius" }, document.Items.Select(x => x.Title));
             Assert.Equal(new decimal?[] { 2, 1 }, document.Items.Select(x => x.Quantity));
             Assert.Equal(new decimal?[] { 5, 60 }, document.Items.Select(x => x.UnitPrice));
             Assert.Equal(new decimal?[] { 10, 60 }, document.Items.Select(x => x.Total));

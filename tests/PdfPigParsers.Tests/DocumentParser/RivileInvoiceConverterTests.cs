@@ -37,7 +37,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal(("UAB Pirkėjas", "Laisvės al. 2, Kaunas", "222222222", "LT222222222"), (document.Recipient.Title, document.Recipient.Address, document.Recipient.Code, document.Recipient.VatCode));
             Assert.Equal(2, document.Items.Count);
             var item = document.Items[1];
-            Assert.Equal((2, "B-2", "Prekė du", "kg"), (item.Index, item.Code.Trim(), item.Title.Trim(), item.Unit.Trim()));
+            Assert.Equal((2, "B-2", "Prekė du", "kg"), (item.Index, item.Code, item.Title, item.Unit));
             Assert.Equal((1m, 30m, 21m, 6.3m, 30m), (item.Quantity, item.UnitPrice, item.VatPercent, item.TotalTax, item.Total));
         }
     }

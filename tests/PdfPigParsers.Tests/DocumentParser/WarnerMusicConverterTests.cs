@@ -35,7 +35,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal("1234567-8|FI12345678", doc.Issuer.Code + "|" + doc.Issuer.VatCode);
             Assert.Equal("Evlavia UAB|Gedimino pr. 10|LT100000003", string.Join("|", doc.Recipient.Title, doc.Recipient.Address, doc.Recipient.VatCode));
             Assert.Equal(new[] { "1 0190295 Album A 2 10.00", "2 0190296 Album B 3 15.00" },
-                doc.Items.Select(i => Invariant($"{i.Index} {i.Code.Trim()} {i.Title.Trim()} {i.Quantity} {i.UnitPrice}")));
+                doc.Items.Select(i => Invariant($"{i.Index} {i.Code} {i.Title} {i.Quantity} {i.UnitPrice}")));
         }
     }
 }

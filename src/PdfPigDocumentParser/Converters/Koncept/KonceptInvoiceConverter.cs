@@ -115,7 +115,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                 if (row != null)
                 {
                     parsedDocument.PayUntil = row.GetDateAt(0, "dd.MM.yyyy");
-                    parsedDocument.Currency = row.GetTextAt(3)?.Trim(); // without the space Tabula keeps before the next cell
+                    parsedDocument.Currency = row.GetTextAt(3);
                 }
                 // The totals row is located by its label rather than by position. Net, tax and
                 // gross amounts are read from columns 5, 6 and 7.
@@ -289,9 +289,8 @@ namespace PdfPigDocumentParser.Converters.Koncept
                     {
                         // An item starts only on a row whose first cell equals the next expected
                         // position number, counted across all pages. A skipped or misread number
-                        // stops any further items from being picked up. Tabula keeps the space
-                        // that separates a cell from the next one, so the cell text is trimmed.
-                        if ((index + 1).ToString() == row.GetTextAt(0)?.Trim())
+                        // stops any further items from being picked up.
+                        if ((index + 1).ToString() == row.GetTextAt(0))
                         {
                             isFirstRow = true;
 
@@ -318,7 +317,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                         // nextRow is null past the last row, and that also closes the item. A
                         // following row whose first cell is index + 2 means the next item starts
                         // there. Either way the current item is finished on this row.
-                        bool hasMultipleLines = nextRow == null || nextRow.GetTextAt(0)?.Trim() == (index + 2).ToString();
+                        bool hasMultipleLines = nextRow == null || nextRow.GetTextAt(0) == (index + 2).ToString();
 
                         if (hasMultipleLines && !isFirstRow)
                         {
@@ -634,9 +633,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                                 serialIdx = j + 1;
                         }
 
-                        // Trimmed, as Tabula keeps the space before the next cell and the header
-                        // words are compared exactly below.
-                        var itemCode = row.GetTextAt(0)?.Trim();
+                        var itemCode = row.GetTextAt(0);
 
                         // When the "Serial number" label has been merged into the first column,
                         // the serial sits one or two columns further right than in a normal row,
