@@ -30,18 +30,18 @@ namespace PdfPigDocumentParser
         public PdfConverterContext ConverterContext { get; private set; }
 
         /// <summary>
-        /// Attachments are read from the image-stripped bytes, while the file-path constructors
-        /// read them from the untouched file.
+        /// Attachments are read from the untouched bytes, as the file-path constructors read them
+        /// from the untouched file: stripping the images drops them.
         /// </summary>
         public PdfDocumentParser(byte[] pdfBytes, string password = null) : this()
         {
-            // Images are stripped before anything else opens the bytes, and these stripped bytes
-            // are what the context keeps.
-            pdfBytes = RemoveUnusedObjectsFromFile(pdfBytes);
             // Only an attachment named exactly "report-data.xml" is used, compared
             // case-sensitively; when several share that name the first one wins.
             var att = GetAttachments(pdfBytes).FirstOrDefault(x => x.Name == "report-data.xml");
             DataSet ds = att != null ? AttachedDataReader.ReadXmlBytesIgnoringSchema(att.Data) : null;
+            // Images are stripped before the bytes are opened, and these stripped bytes are what
+            // the context keeps.
+            pdfBytes = RemoveUnusedObjectsFromFile(pdfBytes);
             // ClipPaths stays enabled and the password is passed on every open, including the
             // reopen after an image error.
             var document = PdfDocument.Open(pdfBytes, new ParsingOptions()
@@ -70,9 +70,9 @@ namespace PdfPigDocumentParser
 
         public PdfDocumentParser(byte[] pdfBytes, byte[] followingPdfBytes, string password = null) : this()
         {
-            pdfBytes = RemoveUnusedObjectsFromFile(pdfBytes);
             var att = GetAttachments(pdfBytes).FirstOrDefault(x => x.Name == "report-data.xml");
             DataSet ds = att != null ? AttachedDataReader.ReadXmlBytesIgnoringSchema(att.Data) : null;
+            pdfBytes = RemoveUnusedObjectsFromFile(pdfBytes);
             var document = PdfDocument.Open(pdfBytes, new ParsingOptions()
             {
                 ClipPaths = true,

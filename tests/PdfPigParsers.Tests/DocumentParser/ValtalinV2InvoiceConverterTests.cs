@@ -18,11 +18,13 @@ namespace PdfPigParsers.Tests.DocumentParser
   <DocumentItems><title>Arbata</title><code>A-2</code><unit>vnt</unit><quantity>2</quantity><sellprice>5.00</sellprice><sellsum>10.00</sellsum><IsReverVat>true</IsReverVat><sellsumtax>0</sellsumtax><sellsumwtax>10.00</sellsumwtax><sellpricetax>0</sellpricetax></DocumentItems>
 </Report>";
 
-        [Fact]
-        public void ParsesEmbeddedReportDataThroughThePathConstructor()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ParsesEmbeddedReportData(bool fromPath)
         {
-            var path = new TestPdf().Text(40, 800, "PVM sąskaita faktūra VAL2-0007").Attach("report-data.xml", Encoding.UTF8.GetBytes(ReportData)).Save();
-            using var parser = new PdfDocumentParser(path);
+            var pdf = new TestPdf().Text(40, 800, "PVM sąskaita faktūra VAL2-0007").Attach("report-data.xml", Encoding.UTF8.GetBytes(ReportData));
+            using var parser = fromPath ? new PdfDocumentParser(pdf.Save()) : new PdfDocumentParser(pdf.Bytes());
 
             Assert.Equal(ParsedPdfDocumentType.ValtalinDocumentV2, parser.GetConverterType());
             var doc = parser.Parse();
