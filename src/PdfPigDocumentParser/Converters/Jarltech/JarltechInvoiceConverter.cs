@@ -308,9 +308,8 @@ namespace PdfPigDocumentParser.Converters.Jarltech
                     if (firstText?.StartsWith("Freight insurance") == true)
                     {
                         hadFooter = true;
-                        // The null-coalescing applies to the whole sum, so a missing insurance
-                        // amount sets the total to 0 instead of keeping the shipping amount.
-                        document.AdditionalExpenses = (document.AdditionalExpenses ?? 0) + row.GetRowValueFromHeaderMap(itemsMap, 4).AsDecimal(false) ?? 0;
+                        // A missing insurance amount counts as 0, so the shipping amount is kept.
+                        document.AdditionalExpenses = (document.AdditionalExpenses ?? 0) + (row.GetRowValueFromHeaderMap(itemsMap, 4).AsDecimal(false) ?? 0);
                     }
                 }
             }
