@@ -47,8 +47,8 @@ namespace PdfPigRuleParser.Parsing
         /// A font that declares WinAnsi but gets Windows-1257 bytes shows these letters in place
         /// of the Lithuanian ones at the same positions below.
         /// </summary>
-        private const string Garbled = "àèëáðøûþÐÞ";
-        private const string Lithuanian = "ąčėįšųūžŠŽ";
+        private const string Garbled = "àèëáðøûþÐÞæÀÈÆËÁØÛ";
+        private const string Lithuanian = "ąčėįšųūžŠŽęĄČĘĖĮŲŪ";
 
         private string _fileName;
         private Dictionary<string, byte[]> _attachments;

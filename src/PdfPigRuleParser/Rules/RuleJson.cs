@@ -77,7 +77,7 @@ namespace PdfPigRuleParser.Rules
         {
             if (rule == null || rule.SchemaVersion != 1) Fail("Palaikoma tik schemaVersion=1.");
             // Example: "acme-invoice_2" passes; ids are 1 to 80 characters with no capitals.
-            if (rule.Id == null || !Regex("^[a-z0-9][a-z0-9_-]{0,79}$").IsMatch(rule.Id)) Fail("Netinkamas taisyklės id.");
+            if (rule.Id == null || !Regex("(?-i)^[a-z0-9][a-z0-9_-]{0,79}$").IsMatch(rule.Id)) Fail("Netinkamas taisyklės id.");
             if (string.IsNullOrWhiteSpace(rule.Name)) Fail("Trūksta taisyklės pavadinimo.");
             if (double.IsNaN(rule.RowTolerance) || double.IsInfinity(rule.RowTolerance) || rule.RowTolerance <= 0 || rule.RowTolerance > 20) Fail("rowTolerance turi būti tarp 0 ir 20 PDF taškų.");
             // At least one non-exclude condition is required, because exclude conditions alone

@@ -18,7 +18,7 @@ namespace PdfPigParsers.Tests.RuleParser
     'DocumentNumber': { 'pattern': 'Serija (\\w+) Nr\\. (\\d+)', 'replacement': '$1-$2' },
     'DocumentDate': { 'pattern': 'Data (\\S+)' },
     'Issuer.Title': { 'source': { 'anchorPattern': 'Pardavėjas', 'offset': 1, 'xTo': 0.45 } },
-    'Recipient.Title': { 'source': { 'xFrom': 0.45, 'groupByColumn': true, 'startPattern': 'Pirkėjas', 'endPattern': 'Kodas' } },
+    'Recipient.Title': { 'source': { 'xFrom': 0.45, 'groupByColumn': true, 'startPattern': 'Pirkėjas', 'endPattern': 'Įmonės kodas' } },
     'Total': { 'op': 'sumItems', 'field': 'Total' },
     'TotalTax': { 'pattern': '^PVM (\\d\\S*)', 'decimalSeparator': ',' },
     'TotalWTax': { 'pattern': 'Suma su PVM (\\S+)', 'decimalSeparator': ',' } },
@@ -51,8 +51,8 @@ namespace PdfPigParsers.Tests.RuleParser
             return new TestPdf()
                 .Lines(40, 800, "UAB Šviesa", "PVM sąskaita faktūra", "Serija AB Nr. 123", "Data 2024-05-06")
                 .Text(40, 700, "Pardavėjas:").Text(300, 700, "Pirkėjas:")
-                .Text(40, 688, "UAB Šviesa").Text(300, 688, "UAB Žalia")
-                .Text(40, 676, "Kodas 111").Text(300, 676, "Kodas 222")
+                .Text(40, 688, "UAB Šviesa").Text(300, 688, "UAB Ęžeras")
+                .Text(40, 676, "Įmonės kodas 111").Text(300, 676, "Įmonės kodas 222")
                 .Lines(40, 600, "Prekės", "1 K-1 Kėdė 2 vnt. 10,00 2,10 12,10", "2 K-2 Stalas 1 vnt. 20,50 4,30 24,80",
                     "Iš viso", "Suma be PVM 30,50", "PVM 6,41", "Suma su PVM 36,91");
         }
@@ -73,7 +73,7 @@ namespace PdfPigParsers.Tests.RuleParser
             Assert.Equal("AB-123", (string)document["DocumentNumber"]);
             Assert.Equal("2024-05-06", (string)document["DocumentDate"]);
             Assert.Equal("UAB Šviesa", (string)document["Issuer"]["Title"]);
-            Assert.Equal("UAB Žalia", (string)document["Recipient"]["Title"]);
+            Assert.Equal("UAB Ęžeras", (string)document["Recipient"]["Title"]);
             Assert.Equal(30.50m, (decimal)document["Total"]);
             var items = (JArray)document["Items"];
             Assert.Equal(new[] { "Kėdė", "Stalas" }, items.Select(i => (string)i["Title"]));
@@ -187,7 +187,7 @@ namespace PdfPigParsers.Tests.RuleParser
             var result = await Parse(rule, InvoicePdf().Garbled().Bytes());
 
             Assert.Equal(repair ? PdfRuleParseStatus.Parsed : PdfRuleParseStatus.RuleNotFound, result.Status);
-            if (repair) Assert.Equal("UAB Žalia", (string)result.Document["Recipient"]["Title"]);
+            if (repair) Assert.Equal("UAB Ęžeras", (string)result.Document["Recipient"]["Title"]);
         }
     }
 }

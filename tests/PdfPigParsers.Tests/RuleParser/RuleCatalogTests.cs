@@ -46,6 +46,8 @@ namespace PdfPigParsers.Tests.RuleParser
             Assert.Equal("Acme v2", Assert.Single(catalog.Rules).Name);
             Assert.True(File.Exists(path + ".backup"));
             Assert.Throws<InvalidDataException>(() => catalog.SaveApproved(Acme.Rule.Replace("ACME UAB\" }", "NOT ACME\" }"), sample, true));
+            Assert.Throws<InvalidDataException>(() => catalog.SaveApproved(Acme.Rule.Replace("\"acme\"", "\"ACME\", \"priority\": 5"), sample, true));
+            Assert.Equal("acme", Assert.Single(catalog.Rules).Id);
         }
 
         [Fact]

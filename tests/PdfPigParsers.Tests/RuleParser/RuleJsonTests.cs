@@ -25,7 +25,7 @@ namespace PdfPigParsers.Tests.RuleParser
         }
 
         [Theory]
-        [InlineData("\"id\": \"acme\"", "\"id\": \"Acme!\"", "Netinkamas taisyklės id.")]
+        [InlineData("\"id\": \"acme\"", "\"id\": \"SVT-INVOICE\"", "Netinkamas taisyklės id.")]
         [InlineData("\"ACME UAB\"", "\".*\"", "Atpažinimo sąlyga negali atitikti tuščio teksto.")]
         [InlineData("[ \"DocumentNumber\", \"TotalWTax\" ]", "[ \"DocumentNumber\" ]", "validation.required privalo turėti DocumentNumber ir TotalWTax.")]
         [InlineData("\"op\": \"itemText\"", "\"op\": \"nope\"", "Nežinoma operacija: nope")]
