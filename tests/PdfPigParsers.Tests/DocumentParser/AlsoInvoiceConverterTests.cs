@@ -46,7 +46,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal("LT111111111", document.Issuer.VatCode);
             Assert.Equal("Ukmerges g. 1, Vilnius", document.Issuer.Address);
             Assert.Equal("UAB Pirkejas", document.Recipient.Title);
-            Assert.Equal("Gedimino pr. 2 Vilnius", document.Recipient.Address.Trim());
+            Assert.Equal("Gedimino pr. 2 Vilnius", document.Recipient.Address);
             Assert.Equal(new[] { "ABC-1001", "XYZ-2002" }, document.Items.Select(x => x.Code));
             Assert.Equal(new[] { "Skeneris X1", "Spausdintuvas Y2" }, document.Items.Select(x => x.Title));
             Assert.Equal(new decimal?[] { 2, 1 }, document.Items.Select(x => x.Quantity));

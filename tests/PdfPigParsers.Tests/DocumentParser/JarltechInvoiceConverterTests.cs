@@ -45,9 +45,9 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal(new decimal?[] { 320.00m, 21m, 67.20m, 387.20m, 20.00m },
                 new[] { document.Total, document.TaxPercent, document.TotalTax, document.TotalWTax, document.AdditionalExpenses });
             Assert.Equal("EUR", document.Currency.Trim());
-            Assert.Equal("Jarltech Europe GmbH", document.Issuer.Title.Trim());
+            Assert.Equal("Jarltech Europe GmbH", document.Issuer.Title);
             Assert.Equal("UAB Pirkejas", document.Recipient.Title);
-            Assert.Equal("Gedimino pr. 2 LT-01103 Vilnius", document.Recipient.Address.Trim());
+            Assert.Equal("Gedimino pr. 2 LT-01103 Vilnius", document.Recipient.Address);
             Assert.Equal(new[] { "JT-100", "JT-200" }, document.Items.Select(x => x.Code.Trim()));
             Assert.Equal(new[] { "Barcode scanner X1", "Receipt printer Y2" }, document.Items.Select(x => x.Title.Trim()));
             Assert.Equal(new[] { "4012345678901", "4012345678902" }, document.Items.Select(x => x.Barcode));

@@ -42,9 +42,10 @@ namespace PdfPigParsers.Tests.DocumentParser
 
         private static readonly float[] SerialXs = { 30, 200, 330, 430 };
 
-        private static TestPdf SerialList()
+        /// <summary>Without the "Page:" footer the table reaches down to a fixed bottom.</summary>
+        private static TestPdf SerialList(bool footer)
         {
-            return new TestPdf()
+            var list = new TestPdf()
                 .Text(30, 815, "KONCEPT - L SPÓŁKA AKCYJNA").Text(30, 800, "Serial number list")
                 .Row(SerialXs, 700, "SN type", "EAN")
                 .Row(SerialXs, 685, "MON-24")
@@ -53,8 +54,8 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Row(SerialXs, 649, "KB-01")
                 .Row(SerialXs, 637, "1", "5901234567891", "Serial number 1", "SN-K1")
                 .Row(SerialXs, 625, "XX-99")
-                .Row(SerialXs, 613, "1", "5900000000000", "Serial number 1", "SN-X1")
-                .Text(30, 60, "Page: 1/1");
+                .Row(SerialXs, 613, "1", "5900000000000", "Serial number 1", "SN-X1");
+            return footer ? list.Text(30, 60, "Page: 1/1") : list;
         }
 
         [Theory]
@@ -63,8 +64,8 @@ namespace PdfPigParsers.Tests.DocumentParser
         public void Parse_ItemsOverTwoPages_TakeSerialsFromFollowingPdf(bool fromPaths)
         {
             using var parser = fromPaths
-                ? new PdfDocumentParser(Invoice().Save(), SerialList().Save(), null)
-                : new PdfDocumentParser(Invoice().Bytes(), SerialList().Bytes());
+                ? new PdfDocumentParser(Invoice().Save(), SerialList(true).Save(), null)
+                : new PdfDocumentParser(Invoice().Bytes(), SerialList(false).Bytes());
 
             Assert.Equal(ParsedPdfDocumentType.KonceptInvoice, parser.GetConverterType());
             var document = parser.Parse();

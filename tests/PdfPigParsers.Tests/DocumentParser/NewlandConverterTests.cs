@@ -47,13 +47,13 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal(new decimal?[] { 315.00m, 15.00m, 0m, 0.00m, 315.00m },
                 new[] { document.Total, document.AdditionalExpenses, document.TaxPercent, document.TotalTax, document.TotalWTax });
             Assert.Equal("Newland Europe BV", document.Issuer.Title);
-            Assert.Equal("Rijnzathe 6 3454 PV De Meern", document.Issuer.Address.Trim());
+            Assert.Equal("Rijnzathe 6 3454 PV De Meern", document.Issuer.Address);
             Assert.Equal("+31 30 0000000", document.Issuer.Phone);
             Assert.Equal("info@newland.example", document.Issuer.Email);
             Assert.Equal("UAB Pirkejas", document.Recipient.Title);
             Assert.Equal(new[] { "Attn: Jonas Jonaitis" }, document.Recipient.AdditionalData);
-            Assert.Equal("Gedimino pr. 2 LT-01103 Vilnius", document.Recipient.Address.Trim());
-            Assert.Equal("LT100000002", document.Recipient.VatCode.Trim());
+            Assert.Equal("Gedimino pr. 2 LT-01103 Vilnius", document.Recipient.Address);
+            Assert.Equal("LT100000002", document.Recipient.VatCode);
             Assert.Equal(new[] { "NL-100", "NL-200" }, document.Items.Select(x => x.Code.Trim()));
             Assert.Equal(new[] { "Barcode scanner HR1 with USB cable", "Mobile computer MT90" }, document.Items.Select(x => x.Title.Replace("  ", " ").Trim()));
             Assert.Equal(new decimal?[] { 2, 1 }, document.Items.Select(x => x.Quantity));

@@ -12,10 +12,10 @@ namespace PdfPigParsers.Tests.DocumentParser
         public void Parse_SummaryLines_GiveNonVatAndVatItems()
         {
             var bytes = new TestPdf()
-                .Text(30, 800, "ACME UAB")
                 .Text(30, 780, "Tele2 UAB").Text(200, 780, "Sporto g. 7A, Vilnius")
                 .Text(30, 768, "Įmonės kodas").Text(200, 768, "111471645")
                 .Text(30, 756, "PVM mok. kodas").Text(200, 756, "LT114716417")
+                .Text(30, 735, "ACME UAB")
                 .Text(200, 720, "PVM SĄSKAITA FAKTŪRA")
                 .Text(200, 705, "Serija TEL Nr. 1234567")
                 .Text(200, 692, "Sąskaitos data 2024-03-01")

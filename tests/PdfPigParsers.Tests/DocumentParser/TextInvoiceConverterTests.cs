@@ -35,7 +35,7 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Lines(320, 740, "Pirkėjas", Buyer[0], Buyer[1], "Įm. k. 120000002", "PVM k. LT200000002", "Kaina Suma")
                 .Lines(40, 668, "1 Apskaitos programa 2 vnt. 50,00 100,00", "Suma 100,00", "PVM (21%) 21,00", "Iš viso mokėti 121,00 EUR"),
             ParsedPdfDocumentType.Argus => new TestPdf()
-                .Lines(40, 800, "UAB Argus", "Vilniaus g. 10, Kaunas", "Įmonės kodas 130000003", "PVM mokėtojo kodas LT300000003", "PVM SĄSKAITA FAKTŪRA", "Nr. ARG-1001", "Data 2024-03-05",
+                .Lines(40, 800, "UAB Argus", "Vilniaus g. 10, Kaunas", "Įmonės kodas 130000003", "PVM mokėtojo kodas LT300000003", "A. s. LT12 7300 0101 2345 6789", "PVM SĄSKAITA FAKTŪRA", "Nr. ARG-1001", "Data 2024-03-05",
                     "Apmokėti iki 2024-03-19", "Pirkėjas: " + Buyer[0], "Adresas: " + Buyer[1], "Pirkėjo kodas: 120000002", "Pirkėjo PVM kodas: LT200000002", "Prekė Kiekis Kaina PVM % Suma",
                     "Apsaugos paslauga 1 100,00 21 100,00", "Viso be PVM 100,00", "PVM suma 21,00", "Viso su PVM 121,00 EUR"),
             ParsedPdfDocumentType.Grifs => new TestPdf()
@@ -44,7 +44,7 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Lines(320, 740, "Užsakovas", Buyer[0], Buyer[1], "Įmonės kodas 120000002", "PVM kodas LT200000002", "Kiekis Kaina Suma")
                 .Lines(40, 668, "Objekto apsauga mėn. 1 100,00 100,00", "Suma be PVM 100,00", "PVM 21 % 21,00", "Mokėtina suma 121,00 EUR"),
             ParsedPdfDocumentType.AceLogistics => new TestPdf()
-                .Lines(40, 800, "Ace Logistics Ltd", "Unit 4, Dock Road, Liverpool", "Reg. No: 09000001", "VAT No: GB123456789", "Bill To", Buyer[0], Buyer[1], "VAT No: LT200000002")
+                .Lines(40, 800, "Ace Logistics Ltd", "Unit 4, Dock Road, Liverpool", "Reg. No: 09000001", "VAT No: GB123456789", "Tel: +44 151 000 0000", "Bill To", Buyer[0], Buyer[1], "VAT No: LT200000002")
                 .Lines(320, 800, "INVOICE", "Invoice No: ACE-1001", "Invoice Date: 05.03.2024", "Due Date: 19.03.2024")
                 .Lines(40, 700, "Description Qty Rate Amount", "Freight Vilnius - Liverpool 1 100.00 100.00", "Subtotal 100.00", "VAT 21% 21.00", "Total Due EUR 121.00"),
             ParsedPdfDocumentType.Canva => new TestPdf()

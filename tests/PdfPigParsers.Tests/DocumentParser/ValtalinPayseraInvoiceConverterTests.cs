@@ -20,7 +20,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             return new TestPdf()
                 .Lines(40, 785, "UAB Valtalin", "Gedimino pr. 1, Vilnius", "Telefonas, faksas: 852000000")
                 .Glyphs(40, 749, "ƲPRQơV NRGDV").Text(110, 749, "300000001")
-                .Glyphs(40, 737, "390 PRNơWRMR NRGDV").Text(140, 737, "LT100000001")
+                .Glyphs(40, 737, "390 PRNơWRMR NRGDV").Text(160, 737, "LT100000001")
                 .Lines(40, 725, "Bankas: Swedbank", "Banko kodas: 73000")
                 .Lines(330, 782, "Dok. Nr: VAL-0001", "Data: 2024-01-15")
                 .Glyphs(40, 660, "3LUNơMDV").Text(90, 660, "UAB Pirkėjas")
@@ -43,9 +43,8 @@ namespace PdfPigParsers.Tests.DocumentParser
         {
             Assert.Equal("VAL-0001 2024-01-15 2024-02-14 Jonas Jonaitis", $"{doc.DocumentNumber} {doc.DocumentDate:yyyy-MM-dd} {doc.PayUntil:yyyy-MM-dd} {doc.IssuedBy}");
             Assert.Equal("35.00 21 42.35", Invariant($"{doc.Total} {doc.TaxPercent} {doc.TotalWTax}"));
-            // The labels stripped from these values leave the space that followed them.
-            Assert.Equal("UAB Valtalin|300000001|LT100000001", string.Join("|", doc.Issuer.Title, doc.Issuer.Code.Trim(), doc.Issuer.VatCode));
-            Assert.Equal("UAB Pirkėjas|300000002|LT100000002|Laisvės al. 5, Kaunas", string.Join("|", doc.Recipient.Title.Trim(), doc.Recipient.Code, doc.Recipient.VatCode, doc.Recipient.Address.Trim()));
+            Assert.Equal("UAB Valtalin|300000001|LT100000001", string.Join("|", doc.Issuer.Title, doc.Issuer.Code, doc.Issuer.VatCode));
+            Assert.Equal("UAB Pirkėjas|300000002|LT100000002|Laisvės al. 5, Kaunas", string.Join("|", doc.Recipient.Title, doc.Recipient.Code, doc.Recipient.VatCode, doc.Recipient.Address));
             Assert.Equal(new[] { "1 Kava K-1 vnt 2 10.00 20.00", "2 Arbata A-2 vnt 3 5.00 15.00" },
                 doc.Items.Select(i => Invariant($"{i.Index} {i.Title} {i.Code} {i.Unit} {i.Quantity} {i.UnitPrice} {i.Total}")));
         }

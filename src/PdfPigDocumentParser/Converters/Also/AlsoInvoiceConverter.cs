@@ -285,7 +285,7 @@ namespace PdfPigDocumentParser.Converters.Also
 
                     rowIndexOfHeader++;
                 }
-                recipient.Address = address;
+                recipient.Address = address.Trim();
                 return recipient;
             }
             catch (PdfConvertException)

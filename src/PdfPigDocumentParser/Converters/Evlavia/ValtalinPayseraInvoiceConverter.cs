@@ -285,8 +285,8 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 var customer = new ParsedCustomer
                 {
                     Title = table.Row(0).GetFirstText(),
-                    Code = table.Row(3).GetFirstText()?.Replace("ƲPRQơV NRGDV", ""),
-                    VatCode = table.Row(4).GetFirstText()?.Replace("390 PRNơWRMR NRGDV", "")
+                    Code = table.Row(3).GetFirstText()?.Replace("ƲPRQơV NRGDV", "")?.Trim(),
+                    VatCode = table.Row(4).GetFirstText()?.Replace("390 PRNơWRMR NRGDV", "")?.Trim()
                 };
 
                 return customer;
@@ -309,10 +309,10 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 
                 var customer = new ParsedCustomer
                 {
-                    Title = table.Row(0).GetFirstText()?.Replace("3LUNơMDV", ""),
+                    Title = table.Row(0).GetFirstText()?.Replace("3LUNơMDV", "")?.Trim(),
                     Code = table.Row(1).GetFirstText()?.Replace("ƲPRQơV NRGDV", "")?.Trim(),
                     VatCode = table.Row(2).GetFirstText()?.Replace("ƲPRQơV 390 NRGDV", "")?.Trim(),
-                    Address = table.Row(3).GetFirstText()?.Replace("Adresas:", "")
+                    Address = table.Row(3).GetFirstText()?.Replace("Adresas:", "")?.Trim()
                 };
                 return customer;
             }

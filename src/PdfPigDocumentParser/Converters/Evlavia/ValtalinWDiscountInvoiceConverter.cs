@@ -306,8 +306,8 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 return new ParsedCustomer()
                 {
                     Title = issuerArea.Row(0).GetFirstText(),
-                    Code = issuerArea.Row(3).GetFirstText()?.Replace("ƲPRQơV NRGDV", ""),
-                    VatCode = issuerArea.Row(4).GetFirstText()?.Replace("390 PRNơWRMR NRGDV", "")
+                    Code = issuerArea.Row(3).GetFirstText()?.Replace("ƲPRQơV NRGDV", "")?.Trim(),
+                    VatCode = issuerArea.Row(4).GetFirstText()?.Replace("390 PRNơWRMR NRGDV", "")?.Trim()
                 };
             }
             catch (PdfConvertException)
@@ -331,10 +331,10 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 
                 return new ParsedCustomer()
                 {
-                    Title = recipientArea.Row(0).GetFirstText()?.Replace("3LUNơMDV", ""),
+                    Title = recipientArea.Row(0).GetFirstText()?.Replace("3LUNơMDV", "")?.Trim(),
                     Code = recipientArea.Row(1).GetFirstText()?.Replace("ƲPRQơV NRGDV", "")?.Trim(),
                     VatCode = recipientArea.Row(2).GetFirstText()?.Replace("ƲPRQơV 390 NRGDV", "")?.Trim(),
-                    Address = recipientArea.Row(3).GetFirstText()?.Replace("Adresas:", "")
+                    Address = recipientArea.Row(3).GetFirstText()?.Replace("Adresas:", "")?.Trim()
                 };
             }
             catch (PdfConvertException)

@@ -42,7 +42,7 @@ namespace PdfPigDocumentParser.Converters.Imported
         )
       );
 
-      foreach (var line in text.Lines)
+      foreach (var line in Section(text.Lines, "^Description", "^Subtotal"))
       {
         // Item line: description, quantity, rate and amount, as in "Freight Vilnius - Riga 1 500.00 500.00".
         var match = Regex.Match(line, @"^(\D.*?)\s+([\d.,]+)\s+([\d.,]+)\s+([\d.,]+)$");

@@ -39,7 +39,7 @@ namespace PdfPigDocumentParser.Converters.Imported
         )
       );
 
-      foreach (var line in text.Lines)
+      foreach (var line in Section(text.Lines, "^Prekė", "^Viso be PVM"))
       {
         // Item line: title, quantity, price, VAT percent and net amount, as in
         // "Apsaugos paslauga 1 200,00 21 200,00".

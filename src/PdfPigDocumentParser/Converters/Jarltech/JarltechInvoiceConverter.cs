@@ -179,7 +179,7 @@ namespace PdfPigDocumentParser.Converters.Jarltech
                     throw new PdfConvertException(PdfParseError.DocumentDoesntMatchTheType, "The recipient info area doesnt have sufficient information for this converter", null);
 
                 // Row 0 holds the issuer line, used by ParseIssuer, and row 1 the recipient name;
-                // all later rows are joined into the address, each followed by a space.
+                // all later rows are joined into the address with spaces.
                 customer.Title = recipientTables.Row(1).GetFirstText();
 
                 for (var i = 2; i < recipientTables.RowCount; i++)
@@ -188,6 +188,7 @@ namespace PdfPigDocumentParser.Converters.Jarltech
                     if (!string.IsNullOrEmpty(text))
                         customer.Address += text + " ";
                 }
+                customer.Address = customer.Address?.Trim();
 
                 return customer;
             }
@@ -212,7 +213,7 @@ namespace PdfPigDocumentParser.Converters.Jarltech
                     throw new PdfConvertException(PdfParseError.DocumentDoesntMatchTheType, "The recipient info area doesnt have sufficient information for this converter", null);
 
                 // Only the text before the first hyphen is kept as the issuer name.
-                issuer.Title = recipientTables.Row(0)?.GetFirstText()?.Split('-')[0];
+                issuer.Title = recipientTables.Row(0)?.GetFirstText()?.Split('-')[0]?.Trim();
 
                 return issuer;
             }

@@ -567,7 +567,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                         // "general" and "conditions" are not in the keyword list, so this lookup
                         // can only succeed if FindPhrase matches beyond the collected words.
                         // Otherwise the fallback border stays at 55.
-                        var disclaimer = MapHelper.FindPhrase(wordsOfInterests, "general conditions", true)?.FirstOrDefault();
+                        var disclaimer = MapHelper.FindPhrase(wordsOfInterests, "general conditions", false)?.FirstOrDefault();
                         if (disclaimer != null)
                         {
                             tableBottomBorder = disclaimer.BoundingBox.TopLeft.Y;

@@ -209,8 +209,7 @@ namespace PdfPigDocumentParser.Converters.Newland
 
                 customer.Address = "";
 
-                // Address lines are collected until the first contact line. Every line is followed
-                // by a space, so the address ends with a trailing space.
+                // Address lines are collected until the first contact line, joined by spaces.
                 for (int i = 1; i < issuerInfo.Rows.Count; i++)
                 {
                     var currRow = issuerInfo.Row(i).GetFirstText();
@@ -222,6 +221,7 @@ namespace PdfPigDocumentParser.Converters.Newland
 
                     customer.Address += currRow + " ";
                 }
+                customer.Address = customer.Address.Trim();
 
                 // "Tel: " and "E-mail: " are removed with the trailing space included. A label
                 // with no space after the colon stays in the value.
@@ -277,14 +277,13 @@ namespace PdfPigDocumentParser.Converters.Newland
 
                     customer.Address += currRow + " ";
                 }
+                customer.Address = customer.Address.Trim();
 
                 // currRow holds the last row read. It begins with the VAT label only when the loop
                 // stopped there, so a block without a VAT line leaves VatCode unset.
                 if (currRow.StartsWith("VAT no.:"))
                 {
-                    // Only the label is removed, so any space after the colon stays at the start
-                    // of VatCode.
-                    customer.VatCode = currRow.Replace("VAT no.:", "");
+                    customer.VatCode = currRow.Replace("VAT no.:", "").Trim();
                 }
 
                 return customer;

@@ -211,7 +211,7 @@ namespace PdfPigDocumentParser.Converters.Tele2V2
                 ? null
                 : rows
                     .Where(row => row.Y > invoice_header.Y && row.Words.Any(word => WordCenter(word) < page.Width * left_limit))
-                    .OrderByDescending(row => row.Y)
+                    .OrderBy(row => row.Y)
                     .FirstOrDefault();
 
             var code_rows = rows
