@@ -60,7 +60,7 @@ namespace PdfPigRuleParser.Parsing
                 var failures = rule.Detection.Select((condition, index) =>
                 {
                     string selectedText = input.Text(condition.Source, rule.RowTolerance, rule.RemoveDiacritics);
-                    bool actual = RuleJson.Regex(condition.Pattern).IsMatch(selectedText);
+                    bool actual = condition.Attachment != null ? input.Attachment(condition.Attachment) != null : RuleJson.Regex(condition.Pattern).IsMatch(selectedText);
                     // This condition behaved as required, so it is left out of the failure report.
                     if (actual != condition.Exclude) return null;
                     return "Condition " + (index + 1) + ": pattern=" + JsonConvert.SerializeObject(condition.Pattern)
