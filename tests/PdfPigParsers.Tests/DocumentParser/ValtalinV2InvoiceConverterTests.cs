@@ -10,7 +10,7 @@ namespace PdfPigParsers.Tests.DocumentParser
     public class ValtalinV2InvoiceConverterTests
     {
         private const string ReportData = @"<Report>
-  <Document><code>VAL2-0007</code><docdate>2024-03-01T00:00:00+02:00</docdate><payuntil>2024-03-31</payuntil><sellsum>30.00</sellsum><sellsumtax>36.30</sellsumtax></Document>
+  <Document><code>VAL2-0007</code><docdate>2024-03-01T00:00:00+02:00</docdate><payuntil>2024-03-31</payuntil><sellsum>30.00</sellsum><sellsumtax>4.20</sellsumtax><sellsumwtax>34.20</sellsumwtax></Document>
   <User><title>Jonas Jonaitis</title></User>
   <Owner><Title>UAB Valtalin</Title><CompanyCode>300000001</CompanyCode><TaxId>LT100000001</TaxId><Address>Vilnius</Address></Owner>
   <Data><CustomerTitle>UAB Pirkėjas</CustomerTitle><CustomerCode>300000002</CustomerCode><CustomerTaxId>LT100000002</CustomerTaxId><CustomerAddress>Kaunas</CustomerAddress></Data>
@@ -28,7 +28,7 @@ namespace PdfPigParsers.Tests.DocumentParser
 
             Assert.Equal(ParsedPdfDocumentType.ValtalinDocumentV2, parser.GetConverterType());
             var doc = parser.Parse();
-            Assert.Equal("VAL2-0007 2024-03-01 2024-03-31 Jonas Jonaitis 30.00 36.30", Invariant($"{doc.DocumentNumber} {doc.DocumentDate:yyyy-MM-dd} {doc.PayUntil:yyyy-MM-dd} {doc.IssuedBy} {doc.Total} {doc.TotalWTax}"));
+            Assert.Equal("VAL2-0007 2024-03-01 2024-03-31 Jonas Jonaitis 30.00 34.20", Invariant($"{doc.DocumentNumber} {doc.DocumentDate:yyyy-MM-dd} {doc.PayUntil:yyyy-MM-dd} {doc.IssuedBy} {doc.Total} {doc.TotalWTax}"));
             Assert.Equal("UAB Valtalin|300000001|LT100000001|Vilnius", string.Join("|", doc.Issuer.Title, doc.Issuer.Code, doc.Issuer.VatCode, doc.Issuer.Address));
             Assert.Equal("UAB Pirkėjas|300000002|LT100000002|Kaunas", string.Join("|", doc.Recipient.Title, doc.Recipient.Code, doc.Recipient.VatCode, doc.Recipient.Address));
             Assert.Equal(new[] { "1 Kava K-1 vnt 2 10.00 20.00 4.20 24.20 21 False", "2 Arbata A-2 vnt 2 5.00 10.00 0 10.00 0 True" },

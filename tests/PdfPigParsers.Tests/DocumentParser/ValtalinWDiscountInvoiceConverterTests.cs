@@ -6,11 +6,13 @@ namespace PdfPigParsers.Tests.DocumentParser
 {
     public class ValtalinWDiscountInvoiceConverterTests
     {
-        [Fact]
-        public void ParsesSaleDocumentSkippingTheHeaderRowInItsItemsArea()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ParsesSaleDocumentSkippingTheHeaderRowInItsItemsArea(bool itemsOnSecondPage)
         {
             // The header row lies lower than the Paysera converter's items area begins.
-            using var parser = new PdfDocumentParser(ValtalinPayseraInvoiceConverterTests.Invoice(550));
+            using var parser = new PdfDocumentParser(ValtalinPayseraInvoiceConverterTests.Invoice(550, itemsOnSecondPage));
             Assert.Equal(ParsedPdfDocumentType.ValtalinSaleDocument, parser.GetConverterType());
 
             // The Paysera converter accepts the same PDFs and comes first; it fails on this

@@ -319,9 +319,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             catch (PdfConvertException) { throw; }
             catch (Exception ex)
             {
-                // Recipient failures are reported with the same FailedToParseTheIssuer error code
-                // that the issuer uses.
-                throw new PdfConvertException(PdfParseError.FailedToParseTheIssuer, ex.Message, ex);
+                throw new PdfConvertException(PdfParseError.FailedToParseTheRecipient, ex.Message, ex);
             }
         }
 
@@ -340,9 +338,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 if (table == null || table.RowCount == 0)
                 {
                     document.ParseData.Add("Failed to find any rows in a page");
-                    // The first page without an item table stops the whole loop. Items from later
-                    // pages are not read, and the note is added once.
-                    return;
+                    continue;
                 }
 
                 for (var i = 0; i < table.Rows.Count; i++)

@@ -67,7 +67,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 document.DocumentDate = GetDateTime(docInfoRow, "docdate");
                 document.PayUntil = GetDateTime(docInfoRow, "payuntil");
                 document.Total = GetDecimal(docInfoRow, "sellsum");
-                document.TotalWTax = GetDecimal(docInfoRow, "sellsumtax");
+                document.TotalWTax = GetDecimal(docInfoRow, "sellsumwtax");
                 document.IssuedBy = issuerInfoRow.Field<string>("title");
 
                 return document;
@@ -131,7 +131,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             }
             catch (Exception ex)
             {
-                throw new PdfConvertException(PdfParseError.FailedToParseTheIssuer, ex.Message, ex);
+                throw new PdfConvertException(PdfParseError.FailedToParseTheRecipient, ex.Message, ex);
             }
         }
 

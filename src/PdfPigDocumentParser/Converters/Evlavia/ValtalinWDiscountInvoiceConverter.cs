@@ -343,13 +343,13 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             }
             catch (Exception ex)
             {
-                throw new PdfConvertException(PdfParseError.FailedToParseTheIssuer, ex.Message, ex);
+                throw new PdfConvertException(PdfParseError.FailedToParseTheRecipient, ex.Message, ex);
             }
         }
 
         /// <summary>
         /// Items are read page by page with Tabula's spreadsheet (ruling-line) extractor; a page
-        /// without rows stops the loop, keeping items already added and noting it in ParseData.
+        /// without rows is noted in ParseData and skipped.
         /// </summary>
         private void ParseItems(ParsedPdfDocument document, PdfConverterContext context)
         {
@@ -362,7 +362,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 if (table == null || table.RowCount == 0)
                 {
                     document.ParseData.Add("Failed to find any rows in a page");
-                    return;
+                    continue;
                 }
 
                 for (int i = 0; i < table.Rows.Count; i++)
