@@ -17,7 +17,7 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Lines(40, 768, "UAB Neste Lietuva", "Laisvės pr. 3, Vilnius", "Banko rekvizitai LT01", "Įmonės kodas 110000000", "PVM mokėtojo kodas LT110000000")
                 .Lines(300, 768, "UAB Pirkėjas", "Laisvės al. 2", "Kaunas", "Kortelė 7001", "Įmonės kodas: 300001")
                 .Lines(300, 643, "PVM SĄSKAITA FAKTŪRA", "Serija NES Nr. 777", "Data: 2024.01.31")
-                .Text(300, 600, "Apmokėti iki:").Text(370, 600, "2024.02.29")
+                .Text(300, 250, "Apmokėti iki:").Text(370, 250, "2024.02.29")
                 .Row(c, 548, "Prekė", "Kiekis", "Mat.", "Kaina", "Nuolaida", "Suma", "PVM", "Su PVM")
                 .Row(c, 536, "PIRKIMAI LIETUVOJE")
                 .Row(c, 524, "Dyzelinas", "40.00", "l", "1.50", "0.00", "60.00", "12.60", "72.60")

@@ -16,7 +16,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             var bytes = new TestPdf()
                 .Lines(320, 760, "Serija TEL nr.", "Išrašymo data").Lines(450, 760, "0012345", "2024-01-31", "1234567", "300001", "LT300001")
                 .Text(320, 736, "Paslaugø gavëjo nr.", 9, BaseFont.CP1252).Lines(320, 724, "Įmonės kodas", "PVM mokėtojo kodas")
-                .Text(40, 600, "Ið viso mokëti iki 2024-02-28", 9, BaseFont.CP1252)
+                .Text(320, 300, "Ið viso mokëti iki 2024-02-28", 9, BaseFont.CP1252)
                 .Text(40, 500, "Ið viso be PVM", 9, BaseFont.CP1252).Lines(300, 500, "50,00", "10,50", "60,50")
                 .Text(40, 488, "PVM 21 %").Text(40, 476, "Ið viso su PVM", 9, BaseFont.CP1252)
                 .Text(40, 60, "Telia Lietuva, AB, Lvovo g. 25, Vilnius", 6)

@@ -324,9 +324,9 @@ namespace PdfPigDocumentParser.Converters.Rivile
                 UnitPrice = unitPrice,
             };
             // Quantity is derived as line total divided by unit price, rounded to a whole number:
-            // 50,00 / 12,50 gives 4. If either value is null the division yields null and
-            // GetValueOrDefault makes the quantity 0.
-            item.Quantity = decimal.Round((item.Total / item.UnitPrice).GetValueOrDefault(), 0);
+            // 50,00 / 12,50 gives 4. If either value is null, or the unit price is zero, the
+            // division yields null and GetValueOrDefault makes the quantity 0.
+            item.Quantity = decimal.Round((item.UnitPrice == 0 ? null : item.Total / item.UnitPrice).GetValueOrDefault(), 0);
             item.TotalWTax = totalWTax;
 
             document.Items.Add(item);

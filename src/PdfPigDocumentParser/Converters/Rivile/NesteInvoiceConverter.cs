@@ -112,12 +112,10 @@ namespace PdfPigDocumentParser.Converters.Rivile
                         invoiceNumber[0].BoundingBox.TopRight.X + 150,
                         invoiceNumber[0].BoundingBox.TopRight.Y - 30));
 
-                    // The right edge is computed from TopRight.Y rather than an X coordinate, so
-                    // the region's width depends on the phrase's vertical position on the page.
                     context.AddPagedMapEntry(page.Number, "PayUntil", new PdfRectangle(
                         payUntil[0].BoundingBox.BottomLeft.X,
                         payUntil[0].BoundingBox.BottomLeft.Y - 10,
-                        payUntil[0].BoundingBox.TopRight.Y + 80,
+                        payUntil[0].BoundingBox.TopRight.X + 80,
                         payUntil[0].BoundingBox.TopRight.Y + 10));
 
                     context.AddPagedMapEntry(page.Number, "InvoiceTotals", new PdfRectangle(

@@ -138,11 +138,10 @@ namespace PdfPigDocumentParser.Converters.Rivile
                     //First Page Table position
                     var itemTableHeaderPhrase = MapHelper.FindPhrase(words, "Kodas Pavadinimas", comparisonIgnoringWhitespaces: true);
                     var itemTableFooterPhrase = MapHelper.FindPhrase(words, "Suma žodžiais:", comparisonIgnoringWhitespaces: true);
-                    // The table starts 5 units below the top of the header words (bottom minus
-                    // height minus 5, in PDF coordinates where Y grows upward) and ends at the top
-                    // of "Suma žodžiais:", so the header row itself is excluded and is read
+                    // The table starts at the bottom of the header words and ends at the top of
+                    // "Suma žodžiais:", so the header row itself is excluded and is read
                     // separately through TableHeader.
-                    map.Add("FirstPageTable", new PdfRectangle(0, itemTableHeaderPhrase[0].BoundingBox.BottomRight.Y - itemTableHeaderPhrase[0].BoundingBox.Height - 5, page.Width, itemTableFooterPhrase[0].BoundingBox.TopRight.Y));
+                    map.Add("FirstPageTable", new PdfRectangle(0, itemTableHeaderPhrase[0].BoundingBox.BottomRight.Y - 5, page.Width, itemTableFooterPhrase[0].BoundingBox.TopRight.Y));
 
                     //Table header
                     map.Add("TableHeader", new PdfRectangle(0, itemTableHeaderPhrase[0].BoundingBox.TopLeft.Y, page.Width, itemTableHeaderPhrase[0].BoundingBox.BottomRight.Y));

@@ -149,7 +149,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
 
                     context.AddPagedMapEntry(page.Number, "PayUntil", new PdfRectangle(payUntilPhrase[0].BoundingBox.BottomLeft.X-20,
                                                                   payUntilPhrase[0].BoundingBox.BottomLeft.Y,
-                                                                  payUntilPhrase[0].BoundingBox.TopRight.Y+150, // Random width
+                                                                  payUntilPhrase[0].BoundingBox.TopRight.X+150, // Random width
                                                                   payUntilPhrase[0].BoundingBox.TopRight.Y-20));
 
                     var payUntilTables = context.ExtractFirstTableByKey("PayUntil");

@@ -114,7 +114,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
                     var paymentPhrase = MapHelper.FindPhrase(targetWords, "Ið viso mokëti iki");
                     newMap.Add("PayUntil", new PdfRectangle(paymentPhrase[0].BoundingBox.BottomLeft.X,
                                                 paymentPhrase[0].BoundingBox.BottomLeft.Y - 10,
-                                                paymentPhrase[0].BoundingBox.TopRight.Y + 80, 
+                                                paymentPhrase.Last().BoundingBox.TopRight.X + 80, 
                                                 paymentPhrase[0].BoundingBox.TopRight.Y + 10));
                     if (context.DocumentMap != null)
                     {
@@ -241,7 +241,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
                     Code = sellerTable
                         .Row(1)
                         .GetTextAt(0, "(?:Ámonës kodas\\s*?)(.+)", 1)
-                        .Split(',')
+                        ?.Split(',')
                         .FirstOrDefault()?.Trim(),
                     VatCode = sellerTable.Row(1).GetTextAt(0, "(?:PVM mokëtojo kodas\\s*?)(.+)", 1)?.Trim()
                 };
