@@ -39,7 +39,7 @@ internal static class MapHelper
                 {
                     buffer.Add(word);
                     if (word.Text == phraseWords.Last()) {
-                        matchingWords.Add(word);
+                        matchingWords.AddRange(buffer);
                         buffer = null;
                     }
                 }
@@ -48,9 +48,9 @@ internal static class MapHelper
                 }
             }
         }
-        // Returns the run still being built when the loop ends, so it is null whenever the full
-        // phrase was matched or nothing was started.
-        return buffer;
+        // Returns the words of every run that completed the phrase, in scan order; the list is
+        // empty when none did.
+        return matchingWords;
     }
 
     /// <summary>

@@ -19,8 +19,9 @@ public static class TypeHelper
     }
 
     /// <summary>
-    /// Drops any text before the first digit, removes spaces and the other separator, and maps the
-    /// cent separator to '.'. With "," set, "EUR 1.234,50" becomes 1234.50.
+    /// Drops any text before the first digit, except a minus sign right before it, removes spaces
+    /// and the other separator, and maps the cent separator to '.'. With "," set, "EUR 1.234,50"
+    /// becomes 1234.50 and "EUR -1.234,50" becomes -1234.50.
     /// </summary>
     public static decimal? AsDecimal(this string text, bool useRegex = false)
     {
@@ -28,6 +29,7 @@ public static class TypeHelper
         int i = text?.IndexOfAny(numbers.ToCharArray()) ?? -1;
         if (i > 0)
         {
+            if (text[i - 1] == '-') i--;
             text = text.Substring(i, text.Length - i);
         }
 
@@ -36,8 +38,7 @@ public static class TypeHelper
         text = (text?.Trim()?.Replace(" ", "")?.Replace(altSep, "").Replace(_centSeparator, ".")) ?? "";
         if (useRegex)
         {
-            // The '.' in this pattern is unescaped, so it matches any character.
-            var match = Regex.Match(text, @"\d+(.\d+)?");
+            var match = Regex.Match(text, @"-?\d+(\.\d+)?");
             text = match.Value;
         }
 
@@ -87,7 +88,7 @@ public static class TypeHelper
     /// Commas become dots before exact parsing, so "2020,01,02" can match a dotted format. A null
     /// format provider means the current culture is used.
     /// </summary>
-    public static DateTime? AsDate(this string text, string format = "yyyy-MM_dd")
+    public static DateTime? AsDate(this string text, string format = "yyyy-MM-dd")
     {
         if (format == "lt_long")
         {
@@ -103,8 +104,8 @@ public static class TypeHelper
     }
 
     /// <summary>
-    /// Expects text shaped as a four-digit year, then a month name whose first three letters select
-    /// the month, then the day in the last two characters. Text shorter than expected throws.
+    /// Expects text shaped as a four-digit year, then a month name that starts with one of the month
+    /// stems below, then the day in the last two characters. Text shorter than expected throws.
     /// </summary>
     public static DateTime? ParseDateString(string text, string format)
     {
@@ -120,8 +121,8 @@ public static class TypeHelper
                 "saus", "vasar", "kov", "baland", "geguž", "biržel", "liep", "rugpjū", "rugsėj", "spal", "lapkri", "gruod"
             };
 
-            var monthText = text.Remove(0, 4).Substring(0, 3).ToLower();
-            int month = months.FindIndex(x => x.StartsWith(monthText)) + 1;
+            var monthText = text.Remove(0, 4).ToLower();
+            int month = months.FindIndex(x => monthText.StartsWith(x)) + 1;
 
             if (month == 0)
             {
