@@ -53,10 +53,11 @@ namespace PdfPigDocumentParser
             ConverterContext = new PdfConverterContext(document, pdfBytes, null, password);
             ConverterContext.DocumentSourceData = ds;
 
-            // The repaired bytes are opened, but the context is still handed the stripped bytes,
-            // and the first opened document is replaced without being disposed.
+            // The repaired bytes are opened, but the context is still handed the stripped bytes;
+            // the first opened document is disposed before it is replaced.
             if (ConverterContext.HadImageError)
             {
+                document.Dispose();
                  document = PdfDocument.Open(ConverterContext.RepairedPdfBytes, new ParsingOptions()
                 {
                     ClipPaths = true,
@@ -85,6 +86,7 @@ namespace PdfPigDocumentParser
             
             if (ConverterContext.HadImageError)
             {
+                document.Dispose();
                  document = PdfDocument.Open(ConverterContext.RepairedPdfBytes, new ParsingOptions()
                 {
                     ClipPaths = true,
@@ -112,6 +114,7 @@ namespace PdfPigDocumentParser
             ConverterContext.DocumentSourceData = ds;
             if (ConverterContext.HadImageError)
             {
+                document.Dispose();
                  document = PdfDocument.Open(ConverterContext.RepairedPdfBytes, new ParsingOptions()
                 {
                     ClipPaths = true,
@@ -139,6 +142,7 @@ namespace PdfPigDocumentParser
             ConverterContext.DocumentSourceData  = ds;
             if (ConverterContext.HadImageError)
             {
+                document.Dispose();
                  document = PdfDocument.Open(ConverterContext.RepairedPdfBytes, new ParsingOptions()
                 {
                     ClipPaths = true,
@@ -179,15 +183,24 @@ namespace PdfPigDocumentParser
             return att;
         }
 
-        // Only a flat Names array is read; a tree that uses Kids gives null here and throws on
-        // Size.
-        var namesArray = embeddedFiles.GetAsArray(iTextSharp.text.pdf.PdfName.Names);
+        // The pairs sit in a flat Names array or, in a larger tree, in the leaves under Kids;
+        // they are gathered in tree order.
+        var namesArray = new iTextSharp.text.pdf.PdfArray();
+        void AddNames(iTextSharp.text.pdf.PdfDictionary node) {
+            var kids = node.GetAsArray(iTextSharp.text.pdf.PdfName.Kids);
+            for (int k = 0; kids != null && k < kids.Size; k++) AddNames(kids.GetAsDict(k));
+            var leaf = node.GetAsArray(iTextSharp.text.pdf.PdfName.Names);
+            for (int k = 0; leaf != null && k < leaf.Size; k++) namesArray.Add(leaf[k]);
+        }
+        AddNames(embeddedFiles);
         for (int i = 0; i < namesArray.Size; i += 2) {
             var filename = namesArray.GetAsString(i).ToUnicodeString();
             var fileSpec = namesArray.GetAsDict(i + 1);
             var ef = fileSpec.GetAsDict(iTextSharp.text.pdf.PdfName.EF);
-            // Each file spec must have an EF entry with an F stream, otherwise the cast or the Get
-            // call throws.
+            // A file spec without an EF entry names a file kept outside the PDF, so there are no
+            // bytes to read. An EF entry must have an F stream, otherwise the cast or the Get call
+            // throws.
+            if (ef == null) continue;
             var fileStream = (iTextSharp.text.pdf.PrStream)iTextSharp.text.pdf.PdfReader.GetPdfObject(
                 ef.Get(iTextSharp.text.pdf.PdfName.F));
 

@@ -135,11 +135,11 @@ public class PdfConverterContext
 
     public IReadOnlyList<Table> ExtractFirstTableByKey(string mapKey)
     {
-        // Throws NullReferenceException when no page holds the key, because FirstOrDefault returns
-        // null.
-        int firstPageIndex = PagedDocumentMap.FirstOrDefault(x => x.PageMap.ContainsKey(mapKey)).PageNumber;
+        // Returns null when no page holds the key, as ExtractTablesPaged does.
+        var firstPage = PagedDocumentMap.FirstOrDefault(x => x.PageMap.ContainsKey(mapKey));
+        if (firstPage == null) return null;
 
-        return ExtractTablesPaged(mapKey, firstPageIndex);
+        return ExtractTablesPaged(mapKey, firstPage.PageNumber);
     }
 
     /// <summary>

@@ -16,18 +16,20 @@ internal class PdfFixer
 
     /// <summary>
     /// Copies every page into a temporary file without fields, annotations or unused objects, and
-    /// returns the bytes of that file. The temporary file is not deleted here.
+    /// returns the bytes of that file. The temporary file is deleted once it is read back.
     /// </summary>
     public static byte[] RemoveImages(byte[] bytes)
     {
-        var reader = new PdfReader(bytes);
+        using var reader = new PdfReader(bytes);
 
         // The first page's rotated size seeds the document. Each page then sets its own size
         // before it is added.
         var document = new Document(reader.GetPageSizeWithRotation(1));
         var path = Path.GetTempFileName();
 
-        var copy = new PdfCopy(document, new FileStream(path, FileMode.Create));
+        using var output = new FileStream(path, FileMode.Create);
+        var copy = new PdfCopy(document, output);
+        copy.CompressionLevel = PdfStream.BEST_COMPRESSION;
 
         document.Open();
 
@@ -72,11 +74,12 @@ internal class PdfFixer
         // The document must be closed before the temporary file is read back, or the file is
         // incomplete.
         document.Close();
-        copy.CompressionLevel = PdfStream.BEST_COMPRESSION;
 
         reader.Close();
 
-        return File.ReadAllBytes(path);
+        var result = File.ReadAllBytes(path);
+        File.Delete(path);
+        return result;
     }
 }
 }

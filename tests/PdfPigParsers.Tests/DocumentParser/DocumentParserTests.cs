@@ -4,6 +4,7 @@ using System.Data;
 using PdfPigDocumentParser;
 using PdfPigDocumentParser.Enums;
 using PdfPigDocumentParser.Models.Exceptions;
+using iTextSharp.text.pdf;
 using Xunit;
 
 namespace PdfPigParsers.Tests.DocumentParser
@@ -46,15 +47,53 @@ namespace PdfPigParsers.Tests.DocumentParser
             using var stream = new MemoryStream();
             data.WriteXml(stream, XmlWriteMode.WriteSchema);
             var xml = stream.ToArray();
-            var bytes = new TestPdf().Lines(40, 800, "Sąskaita").Attach("report-data.xml", xml).Bytes();
-            var path = new TestPdf().Lines(40, 800, "Sąskaita").Attach("report-data.xml", xml).Save();
+            // A file spec without an EF entry names a file kept outside the PDF.
+            using var stamped = new MemoryStream();
+            var stamper = new PdfStamper(new PdfReader(new TestPdf().Lines(40, 800, "Sąskaita").Attach("report-data.xml", xml).Bytes()), stamped);
+            stamper.AddFileAttachment("external.xml", PdfFileSpecification.FileExtern(stamper.Writer, "external.xml"));
+            stamper.Close();
+            var bytes = stamped.ToArray();
+            // With more than 64 attachments the PDF keeps their names in a tree of Kids.
+            var many = new TestPdf().Lines(40, 800, "Sąskaita").Attach("report-data.xml", xml);
+            for (var i = 0; i < 64; i++) many.Attach($"priedas-{i}.txt", new byte[] { 1 });
+            var path = many.Save();
 
             using var parser = new PdfDocumentParser(path);
 
             Assert.Equal("report-data.xml", Assert.Single(parser.GetAttachments(bytes)).Name);
             Assert.Equal("VAL-7", PdfDocumentParser.ReadEmbeddedDataSet(bytes).Tables["Document"].Rows[0]["Number"]);
             Assert.Equal("VAL-7", parser.ConverterContext.DocumentSourceData.Tables["Document"].Rows[0]["Number"]);
+            Assert.Equal(65, parser.GetAttachments(File.ReadAllBytes(path)).Count);
             Assert.Throws<InvalidOperationException>(() => PdfDocumentParser.ReadEmbeddedDataSet(new TestPdf().Lines(40, 800, "Sąskaita").Bytes()));
+        }
+
+        [Fact]
+        public void ExtractFirstTableByKey_GivesNullForAKeyNoPageHolds()
+        {
+            using var parser = new PdfDocumentParser(new TestPdf().Lines(40, 800, "Sąskaita").Bytes());
+            parser.ConverterContext.AddPagedMapEntry(1, "Totals", new UglyToad.PdfPig.Core.PdfRectangle(0, 0, TestPdf.Width, TestPdf.Height));
+
+            Assert.NotNull(parser.ConverterContext.ExtractFirstTableByKey("Totals"));
+            Assert.Null(parser.ConverterContext.ExtractFirstTableByKey("ItemsTable"));
+        }
+
+        [Fact]
+        public void Constructor_LeavesNoTemporaryFile()
+        {
+            var bytes = new TestPdf().Lines(40, 800, "Sąskaita").Bytes();
+            var temp = Directory.CreateTempSubdirectory().FullName;
+            var saved = Environment.GetEnvironmentVariable("TMPDIR");
+            Environment.SetEnvironmentVariable("TMPDIR", temp);
+            try
+            {
+                using var parser = new PdfDocumentParser(bytes);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TMPDIR", saved);
+            }
+
+            Assert.Empty(Directory.GetFiles(temp));
         }
     }
 }
