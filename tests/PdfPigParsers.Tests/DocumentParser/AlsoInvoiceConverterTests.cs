@@ -23,8 +23,9 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Row(xs, 640, "ABC-1001", "PO-4500012345", "Skeneris X1", "vnt", "21", "CN", "2", "100,00", "200,00")
                 .Row(xs, 628, "", "", "EAN kodas: 4001234567890")
                 .Row(xs, 616, "Serijinis numeris", "SN0001")
-                .Row(xs, 604, "XYZ-2002", "PO-4500012345", "Spausdintuvas Y2", "vnt", "21", "DE", "1", "50,00", "50,00")
-                .Row(xs, 592, "", "", "EAN kodas: 4007654321098")
+                .Row(xs, 604, "Serijinis numeris", "SN0002")
+                .Row(xs, 592, "XYZ-2002", "PO-4500012345", "Spausdintuvas Y2", "vnt", "21", "DE", "1", "50,00", "50,00")
+                .Row(xs, 580, "", "", "EAN kodas: 4007654321098")
                 .Text(30, 570, "Paruo%imo pristatymo i%laidos").Text(527, 570, "10,00")
                 .Row(new float[] { 300, 360, 420, 525 }, 550, "Net Suma", "", "", "260,00")
                 .Row(new float[] { 300, 360, 420, 525 }, 538, "PVM", "tarifas", "21 %", "54,60")
@@ -53,7 +54,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal(new decimal?[] { 100, 50 }, document.Items.Select(x => x.UnitPrice));
             Assert.Equal(new decimal?[] { 200, 50 }, document.Items.Select(x => x.Total));
             Assert.Equal(new[] { "4001234567890", "4007654321098" }, document.Items.Select(x => x.Barcode));
-            Assert.Equal(new[] { "SN0001" }, document.Items[0].SerialNumbers);
+            Assert.Equal(new[] { "SN0001", "SN0002" }, document.Items[0].SerialNumbers);
         }
     }
 }

@@ -327,11 +327,13 @@ namespace PdfPigDocumentParser.Converters.Also
                     if (!string.IsNullOrEmpty(quantityStr))
                     {
                         // A serial-number row closes the current item immediately; rows after it
-                        // belong to no item until a new code appears in column 0.
+                        // belong to no item until a new code appears in column 0, and further
+                        // serial rows go to the item added last.
                         if (quantityStr.StartsWith("Serijinis numeris"))
                         {
-                            item.SerialNumbers.Add(row.GetTextAt(1));
-                            document.Items.Add(item);
+                            if (item != null)
+                                document.Items.Add(item);
+                            document.Items.LastOrDefault()?.SerialNumbers.Add(row.GetTextAt(1));
                             item = null;
                             continue;
                         }
