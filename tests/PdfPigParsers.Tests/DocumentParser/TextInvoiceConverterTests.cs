@@ -18,7 +18,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             ParsedPdfDocumentType.Artlist => new TestPdf()
                 .Lines(40, 800, "Artlist Ltd.", "11 Hamelacha St., Tel Aviv", "VAT Reg #: 514000000", "BILLED TO", Buyer[0], Buyer[1], "VAT Reg #: LT200000002")
                 .Lines(320, 800, "Invoice # 1001", "Invoice Date March 5, 2024", "Invoice Amount € 1,200.00")
-                .Lines(40, 700, "DESCRIPTION QTY PRICE VAT % AMOUNT", "Track license 1.00 € 21% 1,200.00 €"),
+                .Lines(40, 700, "DESCRIPTION QTY PRICE VAT % AMOUNT", "Track license 2.00 € 21% 1,200.00 €"),
             ParsedPdfDocumentType.TenisoPasaulis => new TestPdf()
                 .Lines(40, 800, "Nr. TP-1001", "Išrašymo data: 2024-03-05")
                 .Lines(40, 770, "Pardavėjas:", "UAB Teniso pasaulis", "Sporto g. 1, Vilnius", "Įmonės kodas: 300000001", "PVM mokėtojo kodas: LT300000001", "Apmokėti", "Aprašas Vnt. Kiekis")
@@ -88,6 +88,15 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal(issuer, document.Issuer.Title);
             Assert.Equal(Buyer[0], document.Recipient.Title);
             Assert.Equal(total, Assert.Single(document.Items).Total);
+        }
+
+        [Fact]
+        public void Parse_ArtlistLineOfTwo_UnitPriceIsTheAmountPerPiece()
+        {
+            using var parser = new PdfDocumentParser(Layout(ParsedPdfDocumentType.Artlist).Bytes());
+
+            var item = Assert.Single(parser.Parse().Items);
+            Assert.Equal((2m, 600m, 1200m), (item.Quantity, item.UnitPrice, item.Total));
         }
     }
 }

@@ -44,17 +44,18 @@ namespace PdfPigDocumentParser.Converters.Imported
 
       foreach (var line in text.Lines)
       {
-        // Item line format: title, quantity, "€", VAT percent, amount, "€". For "Track 1.00 € 21%
-        // 15.00 €", the quantity is 1.00 and the VAT is 21.
+        // Item line format: title, quantity, "€", VAT percent, amount, "€". For "Track 2.00 € 21%
+        // 15.00 €", the quantity is 2.00, the VAT is 21 and the unit price 7.50.
         var match = Regex.Match(line, @"^(.*?)\s+([\d.,]+)\s+€\s+(\d+)%\s+([\d.,]+)\s+€$");
         if (!match.Success) continue;
+        var quantity = DecimalValue(match.Groups[2].Value);
 
         document.Items.Add(
           Item(
             document.Items.Count + 1,
             title: match.Groups[1].Value,
-            quantity: DecimalValue(match.Groups[2].Value),
-            unitPrice: DecimalValue(match.Groups[4].Value),
+            quantity: quantity,
+            unitPrice: quantity > 0 ? DecimalValue(match.Groups[4].Value) / quantity : DecimalValue(match.Groups[4].Value),
             total: DecimalValue(match.Groups[4].Value),
             vatPercent: DecimalValue(match.Groups[3].Value)
           )
