@@ -151,8 +151,8 @@ namespace PdfPigDocumentParser.Converters.Jarltech
                 document.TaxPercent = totalTable.Row(1)?.GetDecimalAt(0, true);
                 document.TotalTax = totalTable.Row(1)?.LastOrDefault()?.GetDecimal(true);
                 document.TotalWTax = totalTable.Row(2)?.LastOrDefault()?.GetDecimal(true);
-                // Unlike the lines above, this has no null check on the row, so a table with fewer
-                // than three rows ends in InternalUnhandledException.
+                // GetTextAt gives null for a missing row, so a table with fewer than three rows
+                // leaves the currency null.
                 document.Currency = totalTable.Row(2).GetTextAt(1);
 
 
@@ -270,8 +270,8 @@ namespace PdfPigDocumentParser.Converters.Jarltech
                 }
 
                 // Once a footer line has been seen, no further items are started, so later rows
-                // with totals are not read as items.
-                if (documentRow == null && !hadFooter && hasValue)
+                // with totals are not read as items; nor is a footer line itself.
+                if (documentRow == null && !hadFooter && hasValue && firstText?.StartsWith("Percentage of the shipping") != true && firstText?.StartsWith("Freight insurance") != true)
                 {
                     documentRow = new ParsedDocumentItem();
                     isNewRow = true;
@@ -314,6 +314,8 @@ namespace PdfPigDocumentParser.Converters.Jarltech
                     }
                 }
             }
+            // The item still open after the last row is added too.
+            AddDocumentRow(document, documentRow);
 
             DebugUtils.ConsoleWriteTable(itemsTableStructure);
             return;
