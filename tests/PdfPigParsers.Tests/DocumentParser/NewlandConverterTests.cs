@@ -28,13 +28,16 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Row(items, 491, "NL-200", "Mobile computer MT90", "1", "pcs", "0%", "100,00", "100,00")
                 .Row(totals, 470, "Subtotal", "300,00")
                 .Row(totals, 458, "Freight", "15,00")
-                .Row(totals, 446, "VAT 0%", "0,00")
-                .Row(totals, 434, "Total", "315,00");
+                .Row(totals, 446, "VAT 21%", "66,15")
+                .Row(totals, 434, "Total", "381,15");
+            // NL-100's serials run on to the second page, whose first row repeats no code.
             var serials = new TestPdf()
                 .Row(new float[] { 30, 150 }, 700, "Itemcode", "Serial number(s)")
                 .Row(new float[] { 30, 150 }, 685, "NL-100", "SN-H1")
-                .Row(new float[] { 30, 150 }, 673, "", "SN-H2")
-                .Row(new float[] { 30, 150 }, 661, "NL-200", "SN-M1");
+                .NewPage()
+                .Row(new float[] { 30, 150 }, 700, "Itemcode", "Serial number(s)")
+                .Row(new float[] { 30, 150 }, 685, "", "SN-H2")
+                .Row(new float[] { 30, 150 }, 673, "NL-200", "SN-M1");
 
             using var parser = byPath ? new PdfDocumentParser(invoice.Save(), serials.Save(), null) : new PdfDocumentParser(invoice.Bytes(), serials.Bytes());
             Assert.Equal(ParsedPdfDocumentType.Newland, parser.GetConverterType());
@@ -44,7 +47,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal(new DateTime(2024, 2, 1), document.DocumentDate);
             Assert.Equal(new DateTime(2024, 3, 3), document.PayUntil);
             Assert.Equal("EUR", document.Currency.Trim());
-            Assert.Equal(new decimal?[] { 315.00m, 15.00m, 0m, 0.00m, 315.00m },
+            Assert.Equal(new decimal?[] { 315.00m, 15.00m, 21m, 66.15m, 381.15m },
                 new[] { document.Total, document.AdditionalExpenses, document.TaxPercent, document.TotalTax, document.TotalWTax });
             Assert.Equal("Newland Europe BV", document.Issuer.Title);
             Assert.Equal("Rijnzathe 6 3454 PV De Meern", document.Issuer.Address);

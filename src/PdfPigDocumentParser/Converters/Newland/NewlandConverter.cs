@@ -173,13 +173,13 @@ namespace PdfPigDocumentParser.Converters.Newland
                     return document;
                 }
                 // Positional rows in the totals table: row 1 holds additional expenses, row 2
-                // holds the tax percent and the tax amount, and row 3 holds the total. TotalWTax
-                // is calculated here, not read from the page, for example 100 + 21 = 121.
-                document.Total = totals.Row(3).GetDecimalAt(1, true);
+                // holds the tax percent and the tax amount, and row 3 holds the total with tax.
+                // Total is calculated here, not read from the page, for example 121 - 21 = 100.
+                document.TotalWTax = totals.Row(3).GetDecimalAt(1, true);
                 document.AdditionalExpenses = totals.Row(1).GetDecimalAt(1);
                 document.TaxPercent = totals.Row(2).GetDecimalAt(0, true);
                 document.TotalTax = totals.Row(2).GetDecimalAt(1);
-                document.TotalWTax = document.TotalTax + document.Total;                
+                document.Total = document.TotalWTax - document.TotalTax;
 
                 return document;
             }
@@ -482,6 +482,9 @@ namespace PdfPigDocumentParser.Converters.Newland
         {
             try
             {
+                // current is kept across pages, so rows without a code at the top of a page
+                // continue the last item of the page before.
+                ParsedDocumentItem current = null;
                 foreach (Page page in pdf.GetPages())
                 {
                     Table documentsTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf, null)?.FirstOrDefault();
@@ -493,7 +496,6 @@ namespace PdfPigDocumentParser.Converters.Newland
                         return;
                     }
 
-                    ParsedDocumentItem current = null;
                     for (int i = 0; i < documentsTable.Rows.Count; i++)
                     {
                         var row = documentsTable.Row(i);
