@@ -26,14 +26,16 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Row(items, 584, "", "", "Serijos numeriai SN001 SN002")
                 .Row(items, 572, "RX-2", "4770000000028", "Maršrutizatorius", "1", "vnt.", "60.00", "60.00", "21%")
                 .Row(items, 560, "", "", "Garantija: 24 mėn.")
-                .Text(30, 540, "Papildomos išlaidos")
-                .Row(new float[] { 30, 200, 300 }, 528, "Transportas", "21%", "5.00")
-                .Text(30, 505, "Sumos šaltinis")
-                .Row(grid, 490, "Šaltinis", "PVM %", "Bazė", "Nuolaida", "Kiekis", "Vnt.", "Be PVM", "PVM", "Su PVM")
-                .Row(grid, 478, "Prekės ir išlaidos", "21%", "", "", "", "", "75.00", "15.75", "90.75")
-                .Row(grid, 466, "Iš viso", "", "", "", "", "", "75.00", "15.75", "90.75")
-                .Text(30, 435, "Mokėtina suma 90.75 EUR")
-                .Row(grid, 420, "Apmokėti iki", "banko", "pavedimu", "į", "sąskaitą", "LT12", "3456", "EUR", "2024.03.01")
+                .Row(items, 548, "RX-3", "4770000000035", "Jungiklis", "3", "vnt.", "10.00", "30.00", "21%")
+                .Row(items, 536, "RX-4", "4770000000042", "Adapteris", "1", "vnt.", "5.00", "5.00", "21%")
+                .Text(30, 516, "Papildomos išlaidos")
+                .Row(new float[] { 30, 200, 300 }, 504, "Transportas", "21%", "5.00")
+                .Text(30, 481, "Sumos šaltinis")
+                .Row(grid, 466, "Šaltinis", "PVM %", "Bazė", "Nuolaida", "Kiekis", "Vnt.", "Be PVM", "PVM", "Su PVM")
+                .Row(grid, 454, "Prekės ir išlaidos", "21%", "", "", "", "", "75.00", "15.75", "90.75")
+                .Row(grid, 442, "Iš viso", "", "", "", "", "", "75.00", "15.75", "90.75")
+                .Text(30, 411, "Mokėtina suma 90.75 EUR")
+                .Row(grid, 396, "Apmokėti iki", "banko", "pavedimu", "į", "sąskaitą", "LT12", "3456", "EUR", "2024.03.01")
                 .Bytes();
 
             using var parser = new PdfDocumentParser(bytes);
@@ -50,13 +52,13 @@ namespace PdfPigParsers.Tests.DocumentParser
                 new[] { document.Issuer.Title, document.Issuer.Code, document.Issuer.VatCode, document.Issuer.Address, document.Issuer.Phone });
             Assert.Equal(new[] { "UAB Pirkėjas", "300000002", "LT100000002", "Gedimino pr. 2, Vilnius", "+370 600 00002" },
                 new[] { document.Recipient.Title, document.Recipient.Code, document.Recipient.VatCode, document.Recipient.Address, document.Recipient.Phone });
-            Assert.Equal(new[] { "RX-1", "RX-2" }, document.Items.Select(x => x.Code));
-            Assert.Equal(new[] { "4770000000011", "4770000000028" }, document.Items.Select(x => x.Barcode));
-            Assert.Equal(new[] { "Kabelis USB 2 m. ilgio", "Maršrutizatorius" }, document.Items.Select(x => x.Title));
-            Assert.Equal(new decimal?[] { 2, 1 }, document.Items.Select(x => x.Quantity));
-            Assert.Equal(new decimal?[] { 5, 60 }, document.Items.Select(x => x.UnitPrice));
-            Assert.Equal(new decimal?[] { 10, 60 }, document.Items.Select(x => x.Total));
-            Assert.Equal(new decimal?[] { 21, 21 }, document.Items.Select(x => x.VatPercent));
+            Assert.Equal(new[] { "RX-1", "RX-2", "RX-3", "RX-4" }, document.Items.Select(x => x.Code));
+            Assert.Equal(new[] { "4770000000011", "4770000000028", "4770000000035", "4770000000042" }, document.Items.Select(x => x.Barcode));
+            Assert.Equal(new[] { "Kabelis USB 2 m. ilgio", "Maršrutizatorius", "Jungiklis", "Adapteris" }, document.Items.Select(x => x.Title));
+            Assert.Equal(new decimal?[] { 2, 1, 3, 1 }, document.Items.Select(x => x.Quantity));
+            Assert.Equal(new decimal?[] { 5, 60, 10, 5 }, document.Items.Select(x => x.UnitPrice));
+            Assert.Equal(new decimal?[] { 10, 60, 30, 5 }, document.Items.Select(x => x.Total));
+            Assert.Equal(new decimal?[] { 21, 21, 21, 21 }, document.Items.Select(x => x.VatPercent));
             Assert.Equal(new[] { "SN001", "SN002" }, document.Items[0].SerialNumbers);
             Assert.Equal(new[] { "Garantija: 24 mėn." }, document.Items[1].AdditionalData);
         }

@@ -256,13 +256,13 @@ namespace PdfPigDocumentParser.Converters.Ralvibex {
                     var firstText = row.GetFirstText();
 
                     var nextRow = itemsTableWHeader.Row(j + 1)?.GetFirstText();
-                    bool isWarranty = firstText.StartsWith("Garantija:");
-                    var isSerial = firstText.StartsWith("Serijos numeriai");
+                    bool isWarranty = firstText?.StartsWith("Garantija:") == true;
+                    var isSerial = firstText?.StartsWith("Serijos numeriai") == true;
 
-                    // An item closes on its serial row, or on a warranty row that is not followed
-                    // by a serial row. An item with neither stays open and keeps absorbing rows as
-                    // title text.
-                    var finishRow = (isWarranty && nextRow?.StartsWith("Serijos numeriai") != true) || isSerial;
+                    // An item closes on its serial row, on a warranty row that is not followed by
+                    // a serial row, or before a row that carries the next item's code.
+                    var finishRow = (isWarranty && nextRow?.StartsWith("Serijos numeriai") != true) || isSerial
+                        || (!string.IsNullOrEmpty(itemsTableWHeader.Row(j + 1)?.GetRowValueFromHeaderMap(headerMap, 0)) && nextRow?.StartsWith("Garantija:") != true && nextRow?.StartsWith("Serijos numeriai") != true);
 
                     // Rows after the data row that are neither warranty nor serial rows are
                     // treated as wrapped title text.
@@ -274,13 +274,12 @@ namespace PdfPigDocumentParser.Converters.Ralvibex {
 
                     if (isSerial && firstText != null) {
                         // The match covers everything after the "Serijos numeriai" label; it is
-                        // trimmed of the space after the label and split on single spaces into the
-                        // list of serials.
-                        Regex SNFormat = new Regex(@"(?<=Serijos numeriai)(\s?\w+)+");
+                        // split on spaces into the list of serials, empty parts dropped.
+                        Regex SNFormat = new Regex(@"(?<=Serijos numeriai)(\s*\w+)+");
                         var serials = SNFormat.Match(firstText).Value;
 
                         if (serials != null)
-                            pdfDocumentItem.SerialNumbers = serials.Trim().Split(' ').ToList();
+                            pdfDocumentItem.SerialNumbers = serials.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
                     }
 
 
@@ -291,6 +290,10 @@ namespace PdfPigDocumentParser.Converters.Ralvibex {
                 }
 
             }
+
+            // The item still open after the last row is added too.
+            if (pdfDocumentItem != null)
+                document.Items.Add(pdfDocumentItem);
 
             // The raw item table is written out only for debugging and has no effect on the
             // result.
