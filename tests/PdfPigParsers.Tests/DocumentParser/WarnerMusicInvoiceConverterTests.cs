@@ -18,7 +18,7 @@ namespace PdfPigParsers.Tests.DocumentParser
             }
             return pdf.Text(15, 120, "Postiosoite", 6).Text(126, 120, "Y-tunnus", 6).Text(153, 120, "1234567-8", 6)
                 .Text(15, 112, "Warner Music Oy", 6).Text(126, 112, "ALV-rek./VAT", 6).Text(165, 112, "FI12345678", 6)
-                .Text(15, 104, "PL 169, 00101 Helsinki", 6);
+                .Text(15, 104, "PL 169", 6).Text(15, 96, "00101 Helsinki", 6);
         }
 
         [Fact]

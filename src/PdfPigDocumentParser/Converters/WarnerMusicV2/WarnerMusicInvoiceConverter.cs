@@ -174,7 +174,7 @@ namespace PdfPigDocumentParser.Converters.WarnerMusicV2
             var rows = ReadColumnRows(page, page.Width * 0.02, page.Width * 0.17);
             var labelIndex = rows.FindIndex(row => ContainsText(row.Text, "Postiosoite"));
             var issuerRows = labelIndex >= 0
-                ? rows.Skip(labelIndex + 1).Take(2).ToList()
+                ? rows.Skip(labelIndex + 1).Take(3).ToList()
                 : new List<ColumnRow>();
 
             // Without a postal address label, use the first three column rows above the "Tuotenro" table header.
