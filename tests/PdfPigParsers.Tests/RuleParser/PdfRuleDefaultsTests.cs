@@ -14,7 +14,7 @@ namespace PdfPigParsers.Tests.RuleParser
             .Lines(330, 800, "Invoice # 10045", "Invoice Date Mar 5, 2024", "Invoice Amount € 30.00")
             .Lines(40, 740, "BILLED TO", "UAB Pirkėjas", "Vilnius")
             .Lines(40, 690, "DESCRIPTION", "Music license", "Footage license")
-            .Lines(330, 690, "PRICE VAT % AMOUNT", "1.00 € 21% 15.00 €", "1.00 € 21% 15.00 €")
+            .Lines(330, 690, "PRICE VAT % AMOUNT", "1.00 € 21% 15.00 €", "2.00 € 21% 15.00 €")
             .Bytes();
 
         [Fact]
@@ -33,6 +33,7 @@ namespace PdfPigParsers.Tests.RuleParser
             Assert.Equal(30.00m, (decimal)result.Document["TotalWTax"]);
             Assert.Equal("Footage license", result.Document["Items"][1]["Title"]);
             Assert.Equal(21m, (decimal)result.Document["Items"][1]["VatPercent"]);
+            Assert.Equal(7.50m, (decimal)result.Document["Items"][1]["UnitPrice"]);
         }
     }
 }
