@@ -25,15 +25,18 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Lines(400, 540, "Net amount:", "VAT:", "Total amount:").Lines(500, 540, "3,021.00", "21%", "3,655.41")
                 .Lines(40, 480, "For payments in EUR:", "IBAN LT00 0000 0000 0000 0000", "Date of payment: 20.03.2024")
                 .Text(320, 300, "Issuer :").Text(320, 288, "Name:").Text(420, 288, "Jonas Jonaitis");
-            // Packing list: a row with a count closes the item whose text (with "SN:") began above it.
+            // Packing list: a row with a count closes the item whose text (with "SN:") began above it;
+            // an item without "SN:" has no serials, and text that starts with "SN:" names no item.
             float[] px = { 40, 100, 160 };
             var packing = new TestPdf()
                 .Text(40, 800, "Packing List", 12)
                 .Text(40, 760, "PALLET No: 1")
                 .Row(px, 740, "", "", "Router RT-100 (SN: A1,")
                 .Row(px, 728, "1", "2", "A2)")
-                .Row(px, 716, "2", "3", "Switch SW-8 (SN: B1, B2, B3)")
-                .Text(40, 690, "TOTAL");
+                .Row(px, 716, "3", "1", "Cable C-1")
+                .Row(px, 704, "2", "3", "Switch SW-8 (SN: B1, B2, B3)")
+                .Row(px, 692, "4", "1", "SN: C1")
+                .Text(40, 678, "TOTAL");
 
             using var parser = new PdfDocumentParser(invoice.Bytes(), packing.Bytes());
             Assert.Equal(ParsedPdfDocumentType.Elicom, parser.GetConverterType());
@@ -49,7 +52,7 @@ namespace PdfPigParsers.Tests.DocumentParser
                 x => Assert.Equal((1, "Router RT-100", "pcs", 2m, 10.50m, 21.00m), (x.Index, x.Code, x.Unit, x.Quantity, x.UnitPrice, x.Total)),
                 x => Assert.Equal((2, "Switch SW-8", "pcs", 3m, 1000m, 3000m), (x.Index, x.Code, x.Unit, x.Quantity, x.UnitPrice, x.Total)));
             Assert.Equal(new[] { KeyValuePair.Create("Router RT-100", "A1"), KeyValuePair.Create("Router RT-100", "A2"),
-                KeyValuePair.Create("Switch SW-8", "B1"), KeyValuePair.Create("Switch SW-8", "B2"), KeyValuePair.Create("Switch SW-8", "B3") }, doc.UnknownSerials);
+                KeyValuePair.Create("Switch SW-8", "B1"), KeyValuePair.Create("Switch SW-8", "B2"), KeyValuePair.Create("Switch SW-8", "B3"), KeyValuePair.Create("", "C1") }, doc.UnknownSerials);
             Assert.Empty(doc.ParseData);
         }
     }

@@ -11,16 +11,18 @@ namespace PdfPigParsers.Tests.DocumentParser
         public void Parse_ModusInvoice_IsDetectedAndParsedWithSerials()
         {
             // Each item's second cell holds its code with the unit just below it; the rows under
-            // an item list its serial numbers, as a range or separated by commas.
+            // an item list its serial numbers, as a range (one wider than the quantity gives its
+            // first serials) or separated by commas. The order line above the items is skipped.
             float[] xs = { 40, 70, 300, 360, 440, 520 };
             var pdf = new TestPdf()
                 .Text(40, 800, "D ate:").Text(100, 800, "2024-03-05.").Text(250, 800, "Invoice number:").Text(350, 800, "MD").Text(400, 800, "0042")
                 .Lines(40, 740, "Vendor", "VAT", "Address").Lines(150, 740, "UAB Modus", "LT222222222", "Kauno g. 2, Kaunas")
                 .Lines(40, 690, "Buyer", "VAT", "Address").Lines(150, 690, "UAB Pirkėjas", "LT123456789", "Gedimino pr. 1, Vilnius")
-                .Text(40, 630, "Payment").Text(150, 630, "Bank transfer")
-                .Row(xs, 610, "Nr.", "Pavadinimas", "Unit", "Price/unit", "Net")
+                .Text(40, 640, "Payment").Text(150, 640, "Bank transfer")
+                .Row(xs, 620, "Nr.", "Pavadinimas", "Unit", "Price/unit", "Net")
+                .Text(72, 602, "Užsakymas:").Text(150, 602, "PO-77")
                 .Row(xs, 590, "1", "MOD-1", "2", "10.50", "21.00").Text(72, 585, "vnt.")
-                .Row(xs, 570, "", "100-101")
+                .Row(xs, 570, "", "100-102")
                 .Row(xs, 550, "2", "MOD-2", "3", "1,000.00", "3,000.00").Text(72, 545, "vnt.")
                 .Row(xs, 530, "", "S1, S2, S3")
                 .Text(360, 480, "Net amount").Text(440, 480, "3,021.00 EUR")

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using PdfPigDocumentParser;
 using PdfPigDocumentParser.Enums;
 using Xunit;
@@ -28,8 +29,15 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Row(fx, 300, "Goods", "Exp fee", "COD fee", "Ins.", "Freight", "Other", "Net", "VAT %", "VAT", "Exempt", "Estimate", "TOTAL")
                 .Row(fx, 288, "3021.00", "0.00", "0.00", "0.00", "0.00", "0.00", "3021.00", "21", "634.41", "0.00", "0.00", "3655.41")
                 .Text(40, 200, "Page 1 of 1");
+            // The packing list: an entry closes on its count row; one without "SN:" has no serials.
+            float[] px = { 40, 100, 160 };
+            var packing = new TestPdf()
+                .Text(40, 760, "PALLET No: 1")
+                .Row(px, 740, "1", "2", "Album One (SN: A1, A2)")
+                .Row(px, 728, "2", "1", "Poster")
+                .Text(40, 700, "TOTAL");
 
-            using var parser = new PdfDocumentParser(pdf.Bytes());
+            using var parser = new PdfDocumentParser(pdf.Bytes(), packing.Bytes());
             Assert.Equal(ParsedPdfDocumentType.UniversalMusic, parser.GetConverterType());
             var doc = parser.Parse();
 
@@ -40,6 +48,8 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Collection(doc.Items,
                 x => Assert.Equal(("0602111", "Album One", 2m, 10.50m), (x.Code, x.Title, x.Quantity, x.UnitPrice)),
                 x => Assert.Equal(("0602222", "Album Two", 3m, 1000m), (x.Code, x.Title, x.Quantity, x.UnitPrice)));
+            Assert.Equal(new[] { KeyValuePair.Create("Album One", "A1"), KeyValuePair.Create("Album One", "A2") }, doc.UnknownSerials);
+            Assert.Empty(doc.ParseData);
         }
     }
 }

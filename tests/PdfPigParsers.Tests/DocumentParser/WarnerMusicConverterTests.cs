@@ -24,8 +24,17 @@ namespace PdfPigParsers.Tests.DocumentParser
                 .Text(470, 380, "Määrä Yhteensä").Text(760, 380, "65,00")
                 .Text(40, 60, "Postiosoite").Lines(200, 60, "Y-tunnus: 1234567-8", "ALV-rek./VAT No.: FI12345678")
                 .Bytes();
+            // The packing list: an entry closes on its count row; one without "SN:" has no serials.
+            float[] px = { 40, 100, 160 };
+            var packing = new TestPdf()
+                .Text(40, 760, "PALLET No: 1")
+                .Row(px, 740, "1", "2", "Album A (SN: A1, A2)")
+                .Row(px, 728, "2", "1", "Poster")
+                .Row(px, 716, "3", "3", "Album B (SN: B1, B2, B3)")
+                .Text(40, 690, "TOTAL")
+                .Bytes();
             using var pdf = UglyToad.PdfPig.PdfDocument.Open(bytes);
-            var context = new PdfConverterContext(pdf, bytes);
+            var context = new PdfConverterContext(pdf, bytes, followingPdfBytes: packing);
             var converter = new WarnerMusicConverter();
 
             Assert.True(converter.CanParse(context));
@@ -36,6 +45,8 @@ namespace PdfPigParsers.Tests.DocumentParser
             Assert.Equal("Evlavia UAB|Gedimino pr. 10|LT100000003", string.Join("|", doc.Recipient.Title, doc.Recipient.Address, doc.Recipient.VatCode));
             Assert.Equal(new[] { "1 0190295 Album A 2 10.00", "2 0190296 Album B 3 15.00" },
                 doc.Items.Select(i => Invariant($"{i.Index} {i.Code} {i.Title} {i.Quantity} {i.UnitPrice}")));
+            Assert.Equal("Album A:A1 Album A:A2 Album B:B1 Album B:B2 Album B:B3", string.Join(" ", doc.UnknownSerials.Select(s => $"{s.Key}:{s.Value}")));
+            Assert.Empty(doc.ParseData);
         }
     }
 }

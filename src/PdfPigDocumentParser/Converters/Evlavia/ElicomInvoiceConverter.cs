@@ -242,7 +242,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             }
             catch (Exception ex)
             {
-                throw new PdfConvertException(PdfParseError.FailedToParseTheIssuer, ex.Message, ex);
+                throw new PdfConvertException(PdfParseError.FailedToParseTheRecipient, ex.Message, ex);
             }
         }
 
@@ -345,7 +345,10 @@ namespace PdfPigDocumentParser.Converters.Evlavia
         {
             try
             {
-                // The maps are built per page, so the table is extracted page by page
+                // The maps are built per page, so the table is extracted page by page. The payload
+                // is kept across pages, so an item that runs across a page break keeps the part
+                // from the earlier page.
+                var payload = "";
                 foreach (var page in pdf.GetPages())
                 {
                     var table = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
@@ -357,9 +360,6 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                         return;
                     }
 
-                    // The payload is reset on each page, so an item that runs across a page break
-                    // loses the part from the earlier page.
-                    var payload = "";
                     for (int i = 0; i < table.Rows.Count; i++)
                     {
                         var row = table.Row(i);
@@ -385,10 +385,12 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                             payload += textValue;
                             // Cut at the SN:, get the first and second halfes
                             var SNindex = payload.IndexOf("SN:");
+                            // An item without "SN:" has no serials to read
+                            if (SNindex < 0) { payload = ""; continue; }
                             // SNindex - 1 also drops the character just before "SN:". The double
                             // space is collapsed once, so three or more spaces in a row leave some
                             // doubles.
-                            var item = payload.Substring(0, SNindex - 1).Replace("  ", " ").Trim();
+                            var item = payload.Substring(0, Math.Max(SNindex - 1, 0)).Replace("  ", " ").Trim();
                             var payloadWOPrefix = payload.Substring(SNindex + 3);
                             // Closing parentheses and all spaces are stripped before the split, so
                             // "SN: A1, B2)" becomes the serials "A1" and "B2". A trailing comma

@@ -296,7 +296,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 // The company code is the text between "Įm.k.:" and the first comma after it;
                 // without a comma the regex has no match.
                 parsedIssuer.Code = issuerInfoTable.Rows.FirstOrDefault(x => x.ElementAtOrDefault(0)?.GetText()?.StartsWith("Įm.k.:") == true)?
-                    .GetTextAt(0, "(?:Įm.k.:\\s*?)(.+)(?=,)", 1)?.Trim();
+                    .GetTextAt(0, "(?:Įm.k.:\\s*?)(.+?)(?=,)", 1)?.Trim();
 
                 parsedIssuer.VatCode = issuerInfoTable.Rows.FirstOrDefault(x => x.ElementAtOrDefault(0)?.GetText()?.Contains("PVM k.:") == true)?
                     .GetTextAt(0, "(?:PVM k.:\\s*?)(.+)", 1)?.Trim();
@@ -342,9 +342,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             catch (PdfConvertException) { throw; }
             catch (Exception ex)
             {
-                // Buyer failures are reported with the same FailedToParseTheIssuer code as seller
-                // failures.
-                throw new PdfConvertException(PdfParseError.FailedToParseTheIssuer, ex.Message, ex);
+                throw new PdfConvertException(PdfParseError.FailedToParseTheRecipient, ex.Message, ex);
             }
         }
 

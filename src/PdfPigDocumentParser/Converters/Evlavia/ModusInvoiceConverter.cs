@@ -225,7 +225,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             }
             catch (Exception e)
             {
-                throw new PdfConvertException(PdfParseError.FailedToParseTheIssuer, e.Message, e);
+                throw new PdfConvertException(PdfParseError.FailedToParseTheRecipient, e.Message, e);
             }
         }
 
@@ -269,6 +269,11 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                         else
                         {
                             var lastItem = document.Items.LastOrDefault();
+                            // A row before the first item has no item to take serials
+                            if (lastItem == null)
+                            {
+                                continue;
+                            }
                             var serialsText = row.GetTextAt(1);
                             // A dash means space-separated ranges in the form first-last,
                             // inclusive. For example, "100-102 200-201" yields 100, 101, 102, 200
@@ -282,9 +287,9 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                                     var first = long.Parse(serialParts[0]);
                                     var last = long.Parse(serialParts[1]);
                                     // The range is expanded only while the item's serial count is
-                                    // at most its quantity, so a wide range cannot add far more
-                                    // serials than the row's quantity.
-                                    for (var n = first; n <= last && lastItem.SerialNumbers.Count <= lastItem.Quantity; n++)
+                                    // below its quantity, so a wide range cannot add more serials
+                                    // than the row's quantity.
+                                    for (var n = first; n <= last && lastItem.SerialNumbers.Count < lastItem.Quantity; n++)
                                     {
                                         lastItem.SerialNumbers.Add(n.ToString());
                                     }

@@ -113,6 +113,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             document.Issuer = ParseIssuer(context);
             document.Recipient = ParseRecipient(context);
             ParseItems(document, context);
+            ParseFollowingSerial(context, document);
             return document;
         }
 
@@ -206,7 +207,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             }
             catch (Exception e)
             {
-                throw new PdfConvertException(PdfParseError.FailedToParseTheIssuer, e.Message, e);
+                throw new PdfConvertException(PdfParseError.FailedToParseTheRecipient, e.Message, e);
             }
         }
 
@@ -319,6 +320,9 @@ namespace PdfPigDocumentParser.Converters.Evlavia
         {
             try
             {
+				// The buffer is kept across pages, so a product that runs across a page break
+				// keeps the part from the earlier page.
+				var buffer = "";
 				foreach (var page in pdf.GetPages())
 				{
 					var firstPageTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
@@ -328,7 +332,6 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 						// A page without rows stops serial parsing for all remaining pages.
 						return;
 					}
-					var buffer = "";
 					for (int r = 0; r < firstPageTable.Rows.Count; r++)
 					{
 						var row = firstPageTable.Row(r);
@@ -347,9 +350,13 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 							buffer += text3;
 							var snPosition = buffer.IndexOf("SN:");
 							// The product code is the buffered text up to the character before
-							// "SN:"; a buffer without "SN:" gives IndexOf -1 and Substring throws,
-							// which the catch records in ParseData and rethrows.
-							var productCode = buffer.Substring(0, snPosition - 1)?.Replace("  ", " ")?.Trim();
+							// "SN:"; a buffer without "SN:" has no serials and is skipped.
+							if (snPosition < 0)
+							{
+								buffer = "";
+								continue;
+							}
+							var productCode = buffer.Substring(0, Math.Max(snPosition - 1, 0))?.Replace("  ", " ")?.Trim();
 							// Serials follow "SN:" as a comma list; closing parentheses and all
 							// spaces are removed, so "SN: A1, B2)" yields "A1" and "B2", each
 							// paired with the same product code.

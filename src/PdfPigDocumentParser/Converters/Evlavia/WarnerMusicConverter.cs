@@ -56,6 +56,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             document.Issuer = ParseIssuer(context);
             document.Recipient = ParseRecipient(context);
             ParseItems(document, context);
+            ParseFollowingSerial(context, document);
             return document;
         }
 
@@ -209,9 +210,8 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 if (recipientInfo == null || recipientInfo.RowCount == 0)
                     throw new PdfConvertException(PdfParseError.DocumentDoesntMatchTheType, "The recipient info area doesnt have sufficient information for this converter");
 
-                // These fixed row positions depend on the recipient block layout. If there are
-                // fewer than seven rows, the call throws and is reported as
-                // FailedToParseTheIssuer.
+                // These fixed row positions depend on the recipient block layout. A failure is
+                // reported as FailedToParseTheRecipient.
                 return new ParsedCustomer
                 {
                     Title = recipientInfo.Row(1).GetFirstText(),
@@ -222,7 +222,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             catch (PdfConvertException) { throw; }
             catch (Exception ex)
             {
-                throw new PdfConvertException(PdfParseError.FailedToParseTheIssuer, ex.Message, ex);
+                throw new PdfConvertException(PdfParseError.FailedToParseTheRecipient, ex.Message, ex);
             }
         }
 
@@ -360,7 +360,9 @@ namespace PdfPigDocumentParser.Converters.Evlavia
         {
             try
             {
-
+                // The buffer is kept across pages, so an entry that runs across a page break keeps
+                // the part from the earlier page.
+                var miniClosedBuffer = "";
                 foreach (var page in pdf.GetPages())
                 {
                     var firstPageTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
@@ -373,7 +375,6 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                         return;
                     }
 
-                    var miniClosedBuffer = "";
                     for (int ri = 0; ri < firstPageTable.Rows.Count; ri++)
                     {
                         var row = firstPageTable.Row(ri);
@@ -389,14 +390,14 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 
                         // A filled second column closes an entry. Its text is split at "SN:", and
                         // the character just before "SN:" is dropped. For example, "Item X (SN:
-                        // A1, B2)" gives the item "Item X" with the serials "A1" and "B2". Text
-                        // without "SN:" makes Substring throw, and that failure is recorded and
-                        // rethrown.
+                        // A1, B2)" gives the item "Item X" with the serials "A1" and "B2". An
+                        // entry without "SN:" has no serials and is skipped.
                         if (!string.IsNullOrEmpty(c2))
                         {
                             miniClosedBuffer += c3;
                             var sn = miniClosedBuffer.IndexOf("SN:");
-                            var item = miniClosedBuffer.Substring(0, sn - 1)?.Replace("  ", " ")?.Trim();
+                            if (sn < 0) { miniClosedBuffer = ""; continue; }
+                            var item = miniClosedBuffer.Substring(0, Math.Max(sn - 1, 0))?.Replace("  ", " ")?.Trim();
                             var serials = miniClosedBuffer.Substring(sn + 3).Replace(")", "").Replace(" ", "").Split(',');
                             foreach (var serial in serials)
                                 parsed.UnknownSerials.Add(new KeyValuePair<string, string>(item, serial));
