@@ -62,9 +62,9 @@ namespace PdfPigRuleParser.Rules
             // Explicit nulls must reach the object so that Validate rejects them instead of
             // keeping the defaults.
             serializer.NullValueHandling = NullValueHandling.Include;
-            var r = obj.ToObject<RuleDefinition>(serializer);
-            Validate(r);
-            return r;
+            var rule = obj.ToObject<RuleDefinition>(serializer);
+            Validate(rule);
+            return rule;
         }
 
         public static Regex Regex(string pattern)
@@ -88,19 +88,19 @@ namespace PdfPigRuleParser.Rules
                 // Compiling the pattern first makes a bad pattern throw ArgumentException before
                 // the empty-text check runs.
                 Regex(d.Pattern);
-                Selector(d.Source);
+                ValidateSelector(d.Source);
                 // A pattern that matches empty text would match every document.
                 if (Regex(d.Pattern).IsMatch("")) Fail("Atpažinimo sąlyga negali atitikti tuščio teksto.");
             }
-            Fields(rule.Fields, false);
+            ValidateFields(rule.Fields, false);
             ValidateTables(rule);
             if (rule.Items == null || rule.Items.Count > 100) Fail("Netinkamas items sąrašas.");
             foreach (var item in rule.Items)
             {
                 if (item == null || string.IsNullOrWhiteSpace(item.Pattern)) Fail("Trūksta prekės eilutės pattern.");
                 if (Regex(item.Pattern).IsMatch("")) Fail("Prekių pattern negali atitikti tuščio teksto.");
-                Selector(item.Source);
-                Fields(item.Fields, true);
+                ValidateSelector(item.Source);
+                ValidateFields(item.Fields, true);
                 ValidateBlock(item);
                 // The negated comparisons are true when TakeRows is null, so a missing TakeRows
                 // passes.
@@ -130,21 +130,21 @@ namespace PdfPigRuleParser.Rules
             if (following.Detection == null || following.Detection.Count == 0 || following.Detection.Count > 50 || !following.Detection.Any(d => d != null && !d.Exclude)) Fail("followingDocument needs positive detection conditions.");
             foreach (var d in following.Detection) {
                 if (d == null || string.IsNullOrWhiteSpace(d.Pattern) || Regex(d.Pattern).IsMatch("")) Fail("Invalid followingDocument detection.");
-                Selector(d.Source);
+                ValidateSelector(d.Source);
             }
             var identifiers = new[] { "Code", "Barcode", "Index" };
             if (following.MatchBy == null || following.MatchBy.Count == 0 || following.MatchBy.Count > 3 || following.MatchBy.Distinct().Count() != following.MatchBy.Count || following.MatchBy.Any(f => !identifiers.Contains(f))) Fail("followingDocument.matchBy supports Code, Barcode and Index.");
             // Follow-up documents may only point back to the invoice number; their item fields are
             // limited further down.
             if (following.Fields == null || following.Fields.Keys.Any(f => f != "DocumentNumber")) Fail("followingDocument.fields only supports the source invoice DocumentNumber reference.");
-            foreach (var value in following.Fields.Values) Value(value, 0);
+            foreach (var value in following.Fields.Values) ValidateValue(value, 0);
             var extraction = FollowingExtraction(following);
             ValidateTables(extraction);
             if (following.Items == null || following.Items.Count == 0 || following.Items.Count > 100) Fail("followingDocument needs item extraction rules.");
             foreach (var item in following.Items) {
                 if (item == null || string.IsNullOrWhiteSpace(item.Pattern) || Regex(item.Pattern).IsMatch("")) Fail("Invalid followingDocument item pattern.");
-                Selector(item.Source);
-                Fields(item.Fields, true);
+                ValidateSelector(item.Source);
+                ValidateFields(item.Fields, true);
                 ValidateBlock(item);
                 // Each row must contain SerialNumbers and at least one matchBy column, and nothing
                 // outside Code, Barcode, Index and SerialNumbers.
@@ -189,12 +189,12 @@ namespace PdfPigRuleParser.Rules
             if (value.ColumnName != null && !rule.Tables.Any(t => t.Id == value.Table && t.Columns.Contains(value.ColumnName))) Fail("Unknown data column: " + value.ColumnName);
             foreach (var arg in value.Args) ValidateReferences(arg, rule);
         }
-        private static void Fields(Dictionary<string, ValueRule> fields, bool item)
+        private static void ValidateFields(Dictionary<string, ValueRule> fields, bool item)
         {
             if (fields == null || fields.Count == 0 || fields.Count > 100) Fail("Netinkamas fields objektas.");
-            foreach (var kv in fields){if (!(item?ItemFields:DocumentFields).Contains(kv.Key))Fail("Nežinomas laukas: "+kv.Key);Value(kv.Value,0);}
+            foreach (var kv in fields){if (!(item?ItemFields:DocumentFields).Contains(kv.Key))Fail("Nežinomas laukas: "+kv.Key);ValidateValue(kv.Value,0);}
         }
-        private static void Value(ValueRule value, int depth)
+        private static void ValidateValue(ValueRule value, int depth)
         {
             if (value == null || depth > 16) Fail("Tuščia arba per gili lauko išraiška.");
             // The number is the exact argument count; -1 means one or more arguments.
@@ -211,14 +211,14 @@ namespace PdfPigRuleParser.Rules
             if(value.Op=="field"){ if(!DocumentFields.Contains(fieldName??"")){ if((value.Field??"").StartsWith("document.",StringComparison.Ordinal)||!ItemFields.Contains(fieldName??""))Fail("Nežinomas field.");} }
             if (value.Match<-1)Fail("match gali būti -1 arba neneigiamas skaičius.");
             if ((value.Op=="extract"||value.Op=="group")&&string.IsNullOrEmpty(value.Group)) Fail("Trūksta group.");
-            Selector(value.Source);
+            ValidateSelector(value.Source);
             if (value.Pattern!=null) Regex(value.Pattern);
             if (value.RowPattern!=null) Regex(value.RowPattern);
             if (value.ColumnPattern!=null) Regex(value.ColumnPattern);
             if (value.Replacement!=null&&value.Pattern==null) Fail("replacement reikalingas pattern.");
             if (value.DecimalSeparator != "." && value.DecimalSeparator != "," && value.DecimalSeparator != "auto") Fail("decimalSeparator gali būti . arba ,");
             if (value.DateFormats == null || value.DateFormats.Length == 0 || value.DateFormats.Any(string.IsNullOrWhiteSpace)) Fail("Netinkami dateFormats.");
-            foreach (var arg in value.Args) Value(arg, depth + 1);
+            foreach (var arg in value.Args) ValidateValue(arg, depth + 1);
             if(value.DateCulture==null)Fail("Invalid dateCulture.");
             // Throws CultureNotFoundException for an unknown culture name.
             CultureInfo.GetCultureInfo(value.DateCulture);
@@ -238,14 +238,14 @@ namespace PdfPigRuleParser.Rules
             if(item.Table==null||item.WholeText||Regex(item.BlockStartPattern).IsMatch(""))Fail("Invalid item block.");
         }
 
-        private static void Selector(TextSelector source)
+        private static void ValidateSelector(TextSelector source)
         {
             if (source == null) Fail("Tuščias source objektas.");
-            var n = new[] { source.XFrom, source.XTo, source.YFrom, source.YTo };
+            var coordinates = new[] { source.XFrom, source.XTo, source.YFrom, source.YTo };
             if (!(source.Page >= 0 && source.AnchorMatch >= -1 &&
                   (source.Take == null || (source.Take >= 0 && source.Take <= 10000)) &&
                   (source.AnchorPattern != null || source.Offset >= 0) &&
-                  !n.Any(v => double.IsNaN(v) || double.IsInfinity(v) || v < 0 || v > 1) &&
+                  !coordinates.Any(v => double.IsNaN(v) || double.IsInfinity(v) || v < 0 || v > 1) &&
                   !(source.XFrom >= source.XTo) && !(source.YFrom >= source.YTo)))
                 Fail("Netinkamos source koordinatės arba eilučių parinkimas.");
             foreach (var p in new[]{source.AnchorPattern,source.StartPattern,source.EndPattern})if(p!=null)Regex(p);
