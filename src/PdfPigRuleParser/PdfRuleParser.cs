@@ -99,10 +99,10 @@ namespace PdfPigRuleParser
             {
                 var parsed = engine.Parse(rule, input);
                 if (followingInput == null) { cancellationToken.ThrowIfCancellationRequested(); return Result(parsed, null); }
-                var pair = new FollowingDocumentParser();
-                if (pair.Matches(rule.FollowingDocument, followingInput))
+                var followingParser = new FollowingDocumentParser();
+                if (followingParser.Matches(rule.FollowingDocument, followingInput))
                 {
-                    parsed.FollowingDocument = pair.Apply(rule.FollowingDocument, followingInput, parsed.Document);
+                    parsed.FollowingDocument = followingParser.Apply(rule.FollowingDocument, followingInput, parsed.Document);
                     cancellationToken.ThrowIfCancellationRequested();
                     return Result(parsed, null);
                 }

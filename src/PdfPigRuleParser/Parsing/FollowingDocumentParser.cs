@@ -51,10 +51,10 @@ namespace PdfPigRuleParser.Parsing
             JObject parsed = new RuleEngine().ExtractFollowing(rule, input);
             if (rule.Fields.ContainsKey("DocumentNumber"))
             {
-                string ref0 = Text(parsed["DocumentNumber"]);
+                string reference = Text(parsed["DocumentNumber"]);
                 // Whitespace is removed before comparing, so "INV 12 34" equals "INV1234"; case is
                 // ignored too.
-                if (ref0.Length == 0 || !String.Equals(NormalizeReference(ref0), NormalizeReference(Text(document["DocumentNumber"])), StringComparison.OrdinalIgnoreCase))
+                if (reference.Length == 0 || !String.Equals(NormalizeReference(reference), NormalizeReference(Text(document["DocumentNumber"])), StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidDataException("The following document's invoice reference is missing or does not match the invoice.");
                 }

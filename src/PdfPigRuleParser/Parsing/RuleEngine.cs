@@ -303,14 +303,14 @@ namespace PdfPigRuleParser.Parsing
                     case "tableText":
                     case "blockText":
                         var rows = _tables.Read(value.Table, value.Page ?? (_itemTable == value.Table ? _itemTablePage : null));
-                        int r0 = value.Row ?? (value.Op == "blockText" ? _tableRow : 0);
+                        int startRow = value.Row ?? (value.Op == "blockText" ? _tableRow : 0);
                         // A negative row counts from the end: -1 is the last row.
-                        if (r0 < 0) r0 += rows.Count;
+                        if (startRow < 0) startRow += rows.Count;
                         // blockText stops at the current block end, while tableText runs to the
                         // end of the table. RowOffset shifts the start and shortens the count
                         // alike.
-                        int rowsToTake = value.TakeRows ?? (value.Op == "blockText" ? _blockEnd - r0 - value.RowOffset : rows.Count - r0 - value.RowOffset);
-                        string tableText = string.Join("\n", rows.Skip(Math.Max(0, r0 + value.RowOffset)).Take(Math.Max(0, rowsToTake))
+                        int rowsToTake = value.TakeRows ?? (value.Op == "blockText" ? _blockEnd - startRow - value.RowOffset : rows.Count - startRow - value.RowOffset);
+                        string tableText = string.Join("\n", rows.Skip(Math.Max(0, startRow + value.RowOffset)).Take(Math.Max(0, rowsToTake))
                             .Select(r => value.Column == -1 ? string.Join(" ", r.Where(t => !string.IsNullOrWhiteSpace(t)))
                                 : r.ElementAtOrDefault(value.Column)));
                         return value.Pattern == null ? tableText : MatchText(value, tableText);

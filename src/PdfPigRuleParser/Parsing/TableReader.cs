@@ -59,10 +59,9 @@ namespace PdfPigRuleParser.Parsing
             // PdfRectangle takes left, bottom, right, top; each edge is resolved on this page, so
             // anchors can move per page.
             PdfRectangle region = new PdfRectangle(Coordinate(definition.Left, page), Coordinate(definition.Bottom, page), Coordinate(definition.Right, page), Coordinate(definition.Top, page));
-            byte[] source = _input.SourceBytes;
             // The document is reopened for every uncached page because Tabula needs a PdfPig
             // document, not PdfInput's words.
-            using (PdfDocument document = PdfDocument.Open(source, new ParsingOptions { Password = _input.Password, ClipPaths = true }))
+            using (PdfDocument document = PdfDocument.Open(_input.SourceBytes, new ParsingOptions { Password = _input.Password, ClipPaths = true }))
             {
                 PageArea area = ObjectExtractor.Extract(document, number).GetArea(region);
                 // Only the first table found in the region is used; an empty region gives zero
@@ -115,9 +114,9 @@ namespace PdfPigRuleParser.Parsing
                 if (rule.Fallback.HasValue) return rule.Fallback.Value;
                 throw new InvalidDataException("Table anchor not found: " + rule.Pattern);
             }
-            PdfWord value = matches[index];
+            PdfWord anchor = matches[index];
             // Any edge that is not left, right or bottom reads the word's top.
-            return (rule.Edge == "left" ? value.Left : rule.Edge == "right" ? value.Right : rule.Edge == "bottom" ? value.Bottom : value.Top) * rule.Scale + rule.Offset;
+            return (rule.Edge == "left" ? anchor.Left : rule.Edge == "right" ? anchor.Right : rule.Edge == "bottom" ? anchor.Bottom : anchor.Top) * rule.Scale + rule.Offset;
         }
     }
 }
