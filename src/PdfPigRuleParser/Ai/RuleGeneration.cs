@@ -2,8 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PdfPigRuleParser.Parsing;
+using PdfPigRuleParser.Rules;
 
 namespace PdfPigRuleParser.Ai
 {
@@ -28,7 +32,7 @@ namespace PdfPigRuleParser.Ai
                 // Fails at construction so that no instance can exist without a schema to send to
                 // the generator.
                 if (stream == null) throw new InvalidOperationException("Embedded PDF rule schema is missing.");
-                using (var reader = new StreamReader(stream, System.Text.Encoding.UTF8))
+                using (var reader = new StreamReader(stream, Encoding.UTF8))
                     _schema = AiRuleReply.CreateSchema(JObject.Parse(reader.ReadToEnd()));
             }
         }
@@ -96,9 +100,9 @@ namespace PdfPigRuleParser.Ai
             prompt.AppendLine(
                 "Items: each item rule selects rows with source; pattern captures fields via op=group. wholeText=true applies regex to the whole selected block instead of each line. Use source column crops and regex across lines for multiline descriptions. Document sumItems fields are evaluated after items. All field references must be acyclic.");
             prompt.AppendLine(
-                "Document fields: " + string.Join(", ", PdfPigRuleParser.Rules.RuleJson.DocumentFields));
+                "Document fields: " + string.Join(", ", RuleJson.DocumentFields));
             prompt.AppendLine(
-                "Item fields: " + string.Join(", ", PdfPigRuleParser.Rules.RuleJson.ItemFields));
+                "Item fields: " + string.Join(", ", RuleJson.ItemFields));
             prompt.AppendLine(
                 "Keep validation strict: require identity, parties, totals and items where present. checkTotals validates Total+TotalTax=TotalWTax; checkItemTotals compares item net/tax/gross to document. Explicitly set false only if the PDF does not contain corresponding data. Do not hide extraction failures with guessed constants.");
             prompt.AppendLine(
@@ -169,28 +173,28 @@ namespace PdfPigRuleParser.Ai
         /// <summary>
         /// Convenience overload that drops the arithmetic check and returns only the rule JSON.
         /// </summary>
-        public async System.Threading.Tasks.Task<string> GenerateAsync(IRuleGenerator generator, PdfInput input,
-            string userNotes, string existingRuleJson, System.Threading.CancellationToken cancellationToken,
-            int maxAttempts = 3, System.IProgress<RuleGenerationProgress> progress = null)
+        public async Task<string> GenerateAsync(IRuleGenerator generator, PdfInput input,
+            string userNotes, string existingRuleJson, CancellationToken cancellationToken,
+            int maxAttempts = 3, IProgress<RuleGenerationProgress> progress = null)
         {
             return (await GenerateWithCheckAsync(generator, input, userNotes, existingRuleJson, cancellationToken,
                                                  maxAttempts, progress).ConfigureAwait(false)).RuleJson;
         }
 
-        public async System.Threading.Tasks.Task<string> GenerateAsync(IRuleGenerator generator, PdfInput input,
+        public async Task<string> GenerateAsync(IRuleGenerator generator, PdfInput input,
             PdfInput followingInput, string userNotes, string existingRuleJson,
-            System.Threading.CancellationToken cancellationToken, int maxAttempts = 3,
-            System.IProgress<RuleGenerationProgress> progress = null, bool preserveInvoiceRule = false)
+            CancellationToken cancellationToken, int maxAttempts = 3,
+            IProgress<RuleGenerationProgress> progress = null, bool preserveInvoiceRule = false)
         {
             return (await GenerateWithCheckAsync(generator, input, followingInput, userNotes, existingRuleJson,
                                                  cancellationToken, maxAttempts, progress, preserveInvoiceRule)
                 .ConfigureAwait(false)).RuleJson;
         }
 
-        public System.Threading.Tasks.Task<AiRuleReply> GenerateWithCheckAsync(IRuleGenerator generator,
+        public Task<AiRuleReply> GenerateWithCheckAsync(IRuleGenerator generator,
             PdfInput input, string userNotes, string existingRuleJson,
-            System.Threading.CancellationToken cancellationToken, int maxAttempts = 3,
-            System.IProgress<RuleGenerationProgress> progress = null)
+            CancellationToken cancellationToken, int maxAttempts = 3,
+            IProgress<RuleGenerationProgress> progress = null)
         {
             return GenerateWithCheckAsync(generator, input, null, userNotes, existingRuleJson, cancellationToken,
                                           maxAttempts, progress, false);
@@ -201,15 +205,15 @@ namespace PdfPigRuleParser.Ai
         /// argument, timeout and overflow exceptions trigger a retry. Cancellation and any other
         /// exception propagate at once.
         /// </summary>
-        public async System.Threading.Tasks.Task<AiRuleReply> GenerateWithCheckAsync(IRuleGenerator generator,
+        public async Task<AiRuleReply> GenerateWithCheckAsync(IRuleGenerator generator,
             PdfInput input, PdfInput followingInput, string userNotes, string existingRuleJson,
-            System.Threading.CancellationToken cancellationToken, int maxAttempts = 3,
-            System.IProgress<RuleGenerationProgress> progress = null, bool preserveInvoiceRule = false)
+            CancellationToken cancellationToken, int maxAttempts = 3,
+            IProgress<RuleGenerationProgress> progress = null, bool preserveInvoiceRule = false)
         {
-            if (generator == null) throw new System.ArgumentNullException("generator");
+            if (generator == null) throw new ArgumentNullException("generator");
             // At most three attempts are allowed. Each attempt is a paid round trip with a prompt
             // of up to 500000 characters.
-            if (maxAttempts < 1 || maxAttempts > 3) throw new System.ArgumentOutOfRangeException("maxAttempts");
+            if (maxAttempts < 1 || maxAttempts > 3) throw new ArgumentOutOfRangeException("maxAttempts");
             // The learning view is used only for prompts. Preview below runs against the original
             // inputs, so the rule is proven on the same data it will read later.
             var learningInput = input.ForLearning();
@@ -223,24 +227,23 @@ namespace PdfPigRuleParser.Ai
             {
                 if (originalRule == null || followingInput == null)
                 {
-                    throw new System.ArgumentException("Extending a rule requires both an existing invoice rule and a following PDF.");
+                    throw new ArgumentException("Extending a rule requires both an existing invoice rule and a following PDF.");
                 }
             }
             string validationError = null;
             // Validation settings may only stay the same or get stricter across attempts. Without
             // an existing rule, the floor is the first candidate that parses, even if that
             // candidate later fails Preview.
-            PdfPigRuleParser.Rules.ValidationRule validationFloor = originalRule?.Validation;
+            ValidationRule validationFloor = originalRule?.Validation;
             for (var attempt = 1; attempt <= maxAttempts; attempt++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var progressSink = progress;
-                if (progressSink != null)
+                if (progress != null)
                 {
                     var progressMessage = attempt == 1
                         ? "generuojama taisykle ir tikrinamos sumos."
                         : "taisoma pagal vietines patikros klaida.";
-                    progressSink.Report(new RuleGenerationProgress
+                    progress.Report(new RuleGenerationProgress
                     {
                         Attempt = attempt,
                         MaximumAttempts = maxAttempts,
@@ -256,7 +259,7 @@ namespace PdfPigRuleParser.Ai
                 if (preserveInvoiceRule)
                 {
                     prompt += "\nORIGINAL INVOICE RULE (immutable invoice section; change only followingDocument):\n" +
-                              PdfPigRuleParser.Rules.RuleJson.Write(originalRule);
+                              RuleJson.Write(originalRule);
                 }
                 // Checked again because the appended original rule can push a prompt that passed
                 // the first check over the limit.
@@ -319,7 +322,7 @@ namespace PdfPigRuleParser.Ai
                     }
                     return reply;
                 }
-                catch (Exception ex) when (ex is InvalidDataException || ex is IOException || ex is Newtonsoft.Json.JsonException || ex is ArgumentException || ex is System.TimeoutException || ex is OverflowException)
+                catch (Exception ex) when (ex is InvalidDataException || ex is IOException || ex is JsonException || ex is ArgumentException || ex is TimeoutException || ex is OverflowException)
                 {
                     if (attempt == maxAttempts)
                     {
@@ -370,11 +373,11 @@ namespace PdfPigRuleParser.Ai
         /// Serializes both rules in the same way so that the comparison ignores in-memory
         /// differences and sees only the JSON form.
         /// </summary>
-        internal static bool SameInvoiceRule(PdfPigRuleParser.Rules.RuleDefinition original,
-            PdfPigRuleParser.Rules.RuleDefinition candidate)
+        internal static bool SameInvoiceRule(RuleDefinition original,
+            RuleDefinition candidate)
         {
-            var a = JObject.Parse(PdfPigRuleParser.Rules.RuleJson.Write(original));
-            var b = JObject.Parse(PdfPigRuleParser.Rules.RuleJson.Write(candidate));
+            var a = JObject.Parse(RuleJson.Write(original));
+            var b = JObject.Parse(RuleJson.Write(candidate));
             a.Remove("followingDocument");
             b.Remove("followingDocument");
             return JToken.DeepEquals(a, b);
