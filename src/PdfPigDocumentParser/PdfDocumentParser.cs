@@ -167,20 +167,20 @@ namespace PdfPigDocumentParser
         /// </summary>
         public List<PdfPigDocumentParser.Models.PdfAtt> GetAttachments(byte[] pdfBytes)
         {
-            var att = new List<PdfPigDocumentParser.Models.PdfAtt>();
+            var attachments = new List<PdfPigDocumentParser.Models.PdfAtt>();
            using (var pdfReader = new iTextSharp.text.pdf.PdfReader(pdfBytes)) {
         var catalog = pdfReader.Catalog;
         var names = catalog.GetAsDict(iTextSharp.text.pdf.PdfName.Names);
 
         if (names == null) {
             Console.WriteLine("No Names dictionary.");
-            return att;
+            return attachments;
         }
 
         var embeddedFiles = names.GetAsDict(iTextSharp.text.pdf.PdfName.Embeddedfiles);
         if (embeddedFiles == null) {
             Console.WriteLine("No embedded files.");
-            return att;
+            return attachments;
         }
 
         // The pairs sit in a flat Names array or, in a larger tree, in the leaves under Kids;
@@ -205,11 +205,11 @@ namespace PdfPigDocumentParser
                 ef.Get(iTextSharp.text.pdf.PdfName.F));
 
             var bytes = iTextSharp.text.pdf.PdfReader.GetStreamBytes(fileStream);
-            att.Add(new Models.PdfAtt(filename, bytes)); 
+            attachments.Add(new Models.PdfAtt(filename, bytes)); 
             Console.WriteLine($"{filename}: {bytes.Length} bytes");
         }
     }
-    return att;
+    return attachments;
         }
         
         private byte[] RemoveUnusedObjectsFromFile(string path)
@@ -311,8 +311,7 @@ namespace PdfPigDocumentParser
                 {
                     try
                     {
-                    var attempt = converter.Parse(ConverterContext);
-                    return attempt;
+                    return converter.Parse(ConverterContext);
                     }
                     catch (Exception)
                     {

@@ -102,8 +102,8 @@ internal static class MapHelper
         // needs at least one occurrence on the anchor's line.
         for (int i = 0; i < rows.First().Count(); i++)
         {
-            Word prev = rows.First()[i];
-            matchedWords = new List<Word>() { prev };
+            Word anchor = rows.First()[i];
+            matchedWords = new List<Word>() { anchor };
 
             var foundMatch = true;
             for (int z = 1; z < rows.Count(); z++)
@@ -113,11 +113,11 @@ internal static class MapHelper
                 for (var k = 0; k < row.Count(); k++)
                 {
                     Word next = row[k];
-                    if (prev.BoundingBox.BottomRight.Y - next.BoundingBox.BottomRight.Y < -1)
+                    if (anchor.BoundingBox.BottomRight.Y - next.BoundingBox.BottomRight.Y < -1)
                     {
                         // skip words above the first row, not a match
                     }
-                    else if (prev.BoundingBox.BottomRight.Y - next.BoundingBox.BottomRight.Y > 1)
+                    else if (anchor.BoundingBox.BottomRight.Y - next.BoundingBox.BottomRight.Y > 1)
                     {
                         // skip words on a lower line, not a match
                     }
@@ -148,40 +148,35 @@ internal static class MapHelper
     }
 
     /// <summary>
-    /// Counts how many map entries before tableIndex repeat the previous entry. That count selects
+    /// Counts how many map entries before fieldIndex repeat the previous entry. That count selects
     /// which text element of the cell to read.
     /// </summary>
-    public static string GetRowValueFromHeaderMap(this IReadOnlyList<Cell> row, List<int> map, int tableIndex)
+    public static string GetRowValueFromHeaderMap(this IReadOnlyList<Cell> row, List<int> map, int fieldIndex)
     {
-        int tablesUpToNow = 0;
-        int buffer = 0;
-        int lastType = -1;
+        int repeats = 0;
+        int previousColumn = -1;
         for (int i = 0; i < map.Count; i++)
         {
-            if (lastType == map[i])
+            if (previousColumn == map[i])
             {
-                buffer++;
+                repeats++;
             }
             else
             {
-                lastType = map[i];
-                buffer = 0;
+                previousColumn = map[i];
+                repeats = 0;
             }
 
-            if (i == tableIndex)
+            if (i == fieldIndex)
             {
                 break;
-            }
-            if (map[i] == tableIndex)
-            {
-                tablesUpToNow++;
             }
 
         }
 
-        // map[tableIndex] is the cell column, so tableIndex must be below map.Count. A missing
+        // map[fieldIndex] is the cell column, so fieldIndex must be below map.Count. A missing
         // cell or missing text elements gives null.
-        var columnCell = row.ElementAtOrDefault(map[tableIndex]);
+        var columnCell = row.ElementAtOrDefault(map[fieldIndex]);
 
         if (columnCell == null)
         {
@@ -194,7 +189,7 @@ internal static class MapHelper
             return null;
         }
 
-        return columnTextElements.ElementAtOrDefault(buffer)?.GetText()?.Trim();
+        return columnTextElements.ElementAtOrDefault(repeats)?.GetText()?.Trim();
     }
 }
 }
