@@ -103,18 +103,18 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 }
 
                 // Get the position of the totals table, taking the right third of the page
-                var totalsEndPosition = MapHelper.FindPhrase(phraseWords, "Net amount:", true);
-                var itemsEndPosition = MapHelper.FindPhrase(phraseWords, "Total amount:", true);
+                var totalsStartPosition = MapHelper.FindPhrase(phraseWords, "Net amount:", true);
+                var totalsEndPosition = MapHelper.FindPhrase(phraseWords, "Total amount:", true);
                 // The right third of the page, from the top of "Net amount:" down to just above
                 // "Total amount:".
-                context.AddPagedMapEntry(page.Number, "TotalTable", new UglyToad.PdfPig.Core.PdfRectangle(page.Width - page.Width/3, totalsEndPosition[0].BoundingBox.TopLeft.Y, page.Width, itemsEndPosition[0].BoundingBox.TopLeft.Y - 20));
+                context.AddPagedMapEntry(page.Number, "TotalTable", new UglyToad.PdfPig.Core.PdfRectangle(page.Width - page.Width/3, totalsStartPosition[0].BoundingBox.TopLeft.Y, page.Width, totalsEndPosition[0].BoundingBox.TopLeft.Y - 20));
                 var totalsTable = context.ExtractTablesPaged("TotalTable")?.FirstOrDefault();
 
                 // Get the position of the items table, we're taking the whole page width for this
                 var itemsStartPosition = MapHelper.FindPhrase(phraseWords, "No Item description", true);
                 // The items table runs the full width, from just above its header row down to the
                 // top of "Net amount:".
-                context.AddPagedMapEntry(page.Number, "ItemsTable", new UglyToad.PdfPig.Core.PdfRectangle(0, itemsStartPosition[0].BoundingBox.TopLeft.Y - 10, page.Width, totalsEndPosition[0].BoundingBox.TopLeft.Y));
+                context.AddPagedMapEntry(page.Number, "ItemsTable", new UglyToad.PdfPig.Core.PdfRectangle(0, itemsStartPosition[0].BoundingBox.TopLeft.Y - 10, page.Width, totalsStartPosition[0].BoundingBox.TopLeft.Y));
                 var itemsTable = context.ExtractTablesPaged("ItemsTable")?.FirstOrDefault();
 
                 // Payment until
@@ -127,7 +127,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 // The area runs from the issuer label to the bottom of the page (y = 0) on the
                 // right half.
                 context.AddPagedMapEntry(page.Number, "IssuedBy;", new UglyToad.PdfPig.Core.PdfRectangle(page.Width / 2, issuerPerson[0].BoundingBox.TopLeft.Y, page.Width, 0));
-                var issuerPersonPayUntilInfoTable = context.ExtractTablesPaged("IssuedBy;")?.FirstOrDefault();
+                var issuedByTable = context.ExtractTablesPaged("IssuedBy;")?.FirstOrDefault();
             }
         }
 
@@ -173,12 +173,12 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 parsed.TotalWTax = totalTable.Row(2).GetDecimalAt(1);
 
 
-                var issuerInfo = context.ExtractTablesPaged("IssuedBy;")?.FirstOrDefault();
-                if (issuerInfo?.RowCount > 0)
+                var issuedByTable = context.ExtractTablesPaged("IssuedBy;")?.FirstOrDefault();
+                if (issuedByTable?.RowCount > 0)
                 {
                     // The issuing person's name is in the second cell of the second row of the
                     // IssuedBy area.
-                    parsed.IssuedBy = issuerInfo.Row(1).GetTextAt(1);
+                    parsed.IssuedBy = issuedByTable.Row(1).GetTextAt(1);
                 }
 
                 return parsed;
@@ -201,14 +201,13 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 if (table == null || table.RowCount == 0)
                     throw new PdfConvertException(PdfParseError.DocumentDoesntMatchTheType, "The issuer info area doesnt have sufficient information for this converter");
 
-                var parsed = new ParsedCustomer
+                return new ParsedCustomer
                 {
                     Title = table.Row(5).GetFirstText()?.Replace("Buyer: ", ""),
                     Code = table.Row(10).GetFirstText()?.Replace("ID code: ", ""),
                     VatCode = table.Row(9).GetFirstText()?.Replace("ID VAT code: ", ""),
                     Address = table.Row(8).GetFirstText(),
                 };
-                return parsed;
             }
             catch (PdfConvertException)
             {
@@ -228,13 +227,12 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 if (table == null || table.RowCount == 0)
                     throw new PdfConvertException(PdfParseError.DocumentDoesntMatchTheType, "The recipient info area doesnt have sufficient information for this converter");
 
-                var parsed = new ParsedCustomer
+                return new ParsedCustomer
                 {
                     Title = table.Row(0).GetFirstText()?.Replace("Seller: ", ""),
                     VatCode = table.Row(4).GetFirstText()?.Replace("ID VAT code: ", "")?.Trim(),
                     Address = table.Row(3).GetFirstText(),
                 };
-                return parsed;
             }
             catch (PdfConvertException)
             {
@@ -330,7 +328,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                     // The serial table spans the full width, from the bottom of "PALLET No:" to
                     // the bottom of "TOTAL" on each page.
                     context.AddPagedMapEntry(page.Number, "FirstPageTable", new UglyToad.PdfPig.Core.PdfRectangle(0, headerPosition[0].BoundingBox.BottomRight.Y, page.Width, footerPosition[0].BoundingBox.BottomRight.Y));
-                    var infoTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
+                    var serialTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
                 }
             }
             catch(Exception)
@@ -384,19 +382,19 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                             // +3 for the 'SN:'
                             payload += textValue;
                             // Cut at the SN:, get the first and second halfes
-                            var SNindex = payload.IndexOf("SN:");
+                            var snIndex = payload.IndexOf("SN:");
                             // An item without "SN:" has no serials to read
-                            if (SNindex < 0) { payload = ""; continue; }
-                            // SNindex - 1 also drops the character just before "SN:". The double
+                            if (snIndex < 0) { payload = ""; continue; }
+                            // snIndex - 1 also drops the character just before "SN:". The double
                             // space is collapsed once, so three or more spaces in a row leave some
                             // doubles.
-                            var item = payload.Substring(0, Math.Max(SNindex - 1, 0)).Replace("  ", " ").Trim();
-                            var payloadWOPrefix = payload.Substring(SNindex + 3);
+                            var item = payload.Substring(0, Math.Max(snIndex - 1, 0)).Replace("  ", " ").Trim();
+                            var payloadWOPrefix = payload.Substring(snIndex + 3);
                             // Closing parentheses and all spaces are stripped before the split, so
                             // "SN: A1, B2)" becomes the serials "A1" and "B2". A trailing comma
                             // yields an empty serial entry.
-                            var sparts = payloadWOPrefix.Replace(")", "").Replace(" ", "").Split(',');
-                            foreach (var serialText in sparts)
+                            var serials = payloadWOPrefix.Replace(")", "").Replace(" ", "").Split(',');
+                            foreach (var serialText in serials)
                                 parsed.UnknownSerials.Add(new KeyValuePair<string, string>(item, serialText));
                             payload = "";
                         }

@@ -75,7 +75,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 
             context.PagedDocumentMap = new List<DocumentMapPage>();
 
-            var IsFirstPage = true;
+            var isFirstPage = true;
 
             // Iterating over each page and investigating what kind information we have
             // There can be some pages where the table has been spread out trough another page
@@ -100,9 +100,9 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 // Header, due date, seller and buyer regions are mapped only on the first page.
                 // The items table, totals, issuer and comments are mapped on every page, so each
                 // page must carry those phrases or indexing the first match fails.
-                if (IsFirstPage)
+                if (isFirstPage)
                 {
-                    IsFirstPage = false;
+                    isFirstPage = false;
                     var invoiceInfoStart = MapHelper.FindPhrase(words, "SĄSKAITA FAKTŪRA", true);
                     var invoiceInfoEnd = MapHelper.FindPhrase(words, "Apmokėti sąskaitą pavedimu", true);
                     // PayUntil is the band occupied by the "Apmokėti sąskaitą pavedimu" line

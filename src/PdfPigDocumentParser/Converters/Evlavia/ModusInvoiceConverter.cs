@@ -100,17 +100,17 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                     var recipientRect = new PdfRectangle(0, buyer[0].BoundingBox.TopLeft.Y + 5, page.Width, payment[0].BoundingBox.TopLeft.Y);
                     context.AddPagedMapEntry(page.Number, "RecipientInfo", recipientRect);
                 }
-                var pavadinimas = MapHelper.FindPhrase(searchWords, "Payment");
+                var paymentHeading = MapHelper.FindPhrase(searchWords, "Payment");
                 var amount = MapHelper.FindPhrase(searchWords, "amount");
                 // The items area runs from just above the Payment heading down past the amount
                 // label.
-                var itemsRect = new PdfRectangle(0, pavadinimas[0].BoundingBox.TopLeft.Y - 35, page.Width, amount[0].BoundingBox.TopLeft.Y + 40);
+                var itemsRect = new PdfRectangle(0, paymentHeading[0].BoundingBox.TopLeft.Y - 35, page.Width, amount[0].BoundingBox.TopLeft.Y + 40);
                 context.AddPagedMapEntry(page.Number, "ItemsTable", itemsRect);
                 var invoice = MapHelper.FindPhrase(searchWords, "Invoice");
                 // The totals area starts just below the amount label and ends a little past the
                 // Invoice word.
-                var totalTableRec = new PdfRectangle(0, amount[0].BoundingBox.TopLeft.Y + 5, page.Width, invoice[0].BoundingBox.BottomRight.Y + 10);
-                context.AddPagedMapEntry(page.Number, "TotalTable", totalTableRec);
+                var totalTableRect = new PdfRectangle(0, amount[0].BoundingBox.TopLeft.Y + 5, page.Width, invoice[0].BoundingBox.BottomRight.Y + 10);
+                context.AddPagedMapEntry(page.Number, "TotalTable", totalTableRect);
                 // This phrase is optional: a null result means no IssuedBy area is added for the
                 // page.
                 var issuedBy = MapHelper.FindPhrase(searchWords, "issued by:", false);
@@ -127,7 +127,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             try
             {
                 var output = new ParsedPdfDocument();
-                output.Type = this.AcceptedType;
+                output.Type = AcceptedType;
                 var infoTable = context.ExtractTablesPaged("InvoiceInfo")?.FirstOrDefault();
                 if (infoTable == null || infoTable.RowCount == 0)
                 {

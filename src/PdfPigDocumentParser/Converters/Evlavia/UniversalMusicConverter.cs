@@ -38,7 +38,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
         {
 			string[] phrases = { "Nummer:", "Date:", "Due", "TOTAL", "VAT", "%", "Customer", "Delivery", "Address", "Cont.", "no", "Del.", "way:", "Nr:", "Ralvibex", "no:", "Exempt", "supply", "of", "goods", "Estimate", "Page", "Exp", "Fee", "fee", "COD" };
 			context.PagedDocumentMap = new List<DocumentMapPage>();
-            var skipInvoicing = true;
+            var isFirstPage = true;
 			foreach (var page in context.PdfDocument.GetPages())
 			{
                 var matchedWords = new List<Word>();
@@ -55,9 +55,9 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 // Invoice, issuer and recipient areas exist only on the first page; the flag is
                 // cleared before those lookups so every later page maps just the totals, items and
                 // PayUntil areas.
-                if (skipInvoicing)
+                if (isFirstPage)
                 {
-                    skipInvoicing = false;
+                    isFirstPage = false;
                     var invoiceNumberStart = MapHelper.FindPhrase(matchedWords, "Nummer:", true);
                     var invoiceNumberEnd = MapHelper.FindPhrase(matchedWords, "Del. way:", true);
                     // The area runs from 20 units past the "Nummer:" phrase to 20 units short of
@@ -80,16 +80,16 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                     testTable = context.ExtractTablesPaged("RecipientInfo", 1)?.FirstOrDefault();
                 }
 
-                var tableEnd = MapHelper.FindPhrase(matchedWords, "COD fee", true);
-				var itemsEnd = MapHelper.FindPhrase(matchedWords, "Page", true);
+                var itemsEnd = MapHelper.FindPhrase(matchedWords, "COD fee", true);
+				var totalsEnd = MapHelper.FindPhrase(matchedWords, "Page", true);
 				// Totals sit between the "COD fee" line and the "Page" footer; the items area
 				// below ends at the same "COD fee" line, so both areas depend on that phrase.
-				context.AddPagedMapEntry(page.Number, "TotalTable", new PdfRectangle(0, tableEnd[0].BoundingBox.TopLeft.Y + 10, page.Width, itemsEnd[0].BoundingBox.TopLeft.Y));
-				var tt1Table = context.ExtractTablesPaged("TotalTable", 1)?.FirstOrDefault();
+				context.AddPagedMapEntry(page.Number, "TotalTable", new PdfRectangle(0, itemsEnd[0].BoundingBox.TopLeft.Y + 10, page.Width, totalsEnd[0].BoundingBox.TopLeft.Y));
+				var totalTable = context.ExtractTablesPaged("TotalTable", 1)?.FirstOrDefault();
 
-				var itemsEnd2 = MapHelper.FindPhrase(matchedWords, "Cont. no", true);
-				context.AddPagedMapEntry(page.Number, "ItemsTable", new PdfRectangle(0, itemsEnd2[0].BoundingBox.TopLeft.Y - 10, page.Width, tableEnd[0].BoundingBox.TopLeft.Y));
-				var tt2Table = context.ExtractTablesPaged("ItemsTable", 1)?.FirstOrDefault();
+				var itemsStart = MapHelper.FindPhrase(matchedWords, "Cont. no", true);
+				context.AddPagedMapEntry(page.Number, "ItemsTable", new PdfRectangle(0, itemsStart[0].BoundingBox.TopLeft.Y - 10, page.Width, itemsEnd[0].BoundingBox.TopLeft.Y));
+				var itemsTable = context.ExtractTablesPaged("ItemsTable", 1)?.FirstOrDefault();
 
 				var payUntilStart = MapHelper.FindPhrase(matchedWords, "Nummer:", true);
 				var payUntilEnd = MapHelper.FindPhrase(matchedWords, "Del. way:", true);
@@ -301,12 +301,12 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 						}
 					}
 
-					var tableEnd = MapHelper.FindPhrase(matchedWords, "PALLET No:", true);
-					var itemsEnd = MapHelper.FindPhrase(matchedWords, "TOTAL", true);
+					var tableStart = MapHelper.FindPhrase(matchedWords, "PALLET No:", true);
+					var tableEnd = MapHelper.FindPhrase(matchedWords, "TOTAL", true);
 					// The serial table spans the full page width from the "PALLET No:" line down
 					// to the "TOTAL" line.
-					context.AddPagedMapEntry(page.Number, "FirstPageTable", new PdfRectangle(0, tableEnd[0].BoundingBox.BottomRight.Y, page.Width, itemsEnd[0].BoundingBox.BottomRight.Y));
-					var tt1Table = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
+					context.AddPagedMapEntry(page.Number, "FirstPageTable", new PdfRectangle(0, tableStart[0].BoundingBox.BottomRight.Y, page.Width, tableEnd[0].BoundingBox.BottomRight.Y));
+					var serialTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
 				}
             }
             catch (Exception)
@@ -335,19 +335,19 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 					for (int r = 0; r < firstPageTable.Rows.Count; r++)
 					{
 						var row = firstPageTable.Row(r);
-						var text1 = row.GetTextAt(0);
-						var text2 = row.GetTextAt(1);
-						var text3 = row.GetTextAt(2);
+						var label = row.GetTextAt(0);
+						var countValue = row.GetTextAt(1);
+						var textValue = row.GetTextAt(2);
 						// A row with only the third column filled continues the description of the
 						// current product, so its text is appended to the buffer until a row with
 						// a second-column value closes the entry.
-						if (string.IsNullOrEmpty(text1) && string.IsNullOrEmpty(text2) && !string.IsNullOrEmpty(text3))
+						if (string.IsNullOrEmpty(label) && string.IsNullOrEmpty(countValue) && !string.IsNullOrEmpty(textValue))
 						{
-							buffer += text3;
+							buffer += textValue;
 						}
-						if (!string.IsNullOrEmpty(text2))
+						if (!string.IsNullOrEmpty(countValue))
 						{
-							buffer += text3;
+							buffer += textValue;
 							var snPosition = buffer.IndexOf("SN:");
 							// The product code is the buffered text up to the character before
 							// "SN:"; a buffer without "SN:" has no serials and is skipped.

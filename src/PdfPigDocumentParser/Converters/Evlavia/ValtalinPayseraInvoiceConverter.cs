@@ -68,7 +68,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             // Words whose exact text is in this list are kept, and the phrase lookups below search
             // only these kept words. A phrase that is not spelled out here word by word can never
             // be found. The encoded entries are matched exactly as they appear on the page.
-            var itemsHeaderWord = new[] { "UAB", "VALTALIN", "Adresas: ", "Dok.", "Nr:", "PVM", "mokėtojo", "faktūra", "kodas", "Telefonas,", "faksas:", "Įmonės", "Sąskaitą", "išrašė:", "kodas:", "Data:", "Mokėti", "iki:", "Bankas:", "Banko", "sąskaitos", "Nr:", "Komentaras:", "Pristatymo", "adresas:", "Kasos", "aparato", "Nr.", "Pirkėjas", "Įmonės","kodas:", "Kvito", "Pavadinimas", "Suma", "su", "nuol.", "Mokėjimo", "suma:", "Suma", "žodžiais:", "be", "PVM:", "sąskaita", "Serija", "0RNơMLPR\u0003VXPD\u001D", "0RNơWL\u0003LNL\u001D", "6ąVNDLWą\u0003LãUDãơ\u001D\u0003\u0003", "0RNơMLPR\u0003VXPD"};
+            var keywords = new[] { "UAB", "VALTALIN", "Adresas: ", "Dok.", "Nr:", "PVM", "mokėtojo", "faktūra", "kodas", "Telefonas,", "faksas:", "Įmonės", "Sąskaitą", "išrašė:", "kodas:", "Data:", "Mokėti", "iki:", "Bankas:", "Banko", "sąskaitos", "Nr:", "Komentaras:", "Pristatymo", "adresas:", "Kasos", "aparato", "Nr.", "Pirkėjas", "Įmonės","kodas:", "Kvito", "Pavadinimas", "Suma", "su", "nuol.", "Mokėjimo", "suma:", "Suma", "žodžiais:", "be", "PVM:", "sąskaita", "Serija", "0RNơMLPR\u0003VXPD\u001D", "0RNơWL\u0003LNL\u001D", "6ąVNDLWą\u0003LãUDãơ\u001D\u0003\u0003", "0RNơMLPR\u0003VXPD"};
 
             context.PagedDocumentMap = new List<DocumentMapPage>();
             var isFirstPage = true;
@@ -82,11 +82,11 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 // GetWords is called again here with no extractor, and only this second result is
                 // filtered. The neighbour-based result from the line above is discarded, as is
                 // currentText.
-                foreach (var c in page.GetWords())
+                foreach (var word in page.GetWords())
                 {
-                    if (itemsHeaderWord.Contains(c.Text))
+                    if (keywords.Contains(word.Text))
                     {
-                        words.Add(c);
+                        words.Add(word);
                     }
                 }
 
@@ -175,14 +175,14 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 tablesPayUntil?.FirstOrDefault();
                 #endregion
 
-                #region All you need section
-                var allYouNeedSection = MapHelper.FindPhrase(words, "6ąVNDLWą\u0003LãUDãơ\u001D\u0003\u0003");
+                #region Issued by section
+                var issuedBySection = MapHelper.FindPhrase(words, "6ąVNDLWą\u0003LãUDãơ\u001D\u0003\u0003");
                 // The map key includes a trailing ';'. ParseDocument must look it up with the same
                 // spelling.
                 context.AddPagedMapEntry(
                     page.Number,
                     "IssuedBy;",
-                    new PdfRectangle(allYouNeedSection[0].BoundingBox.TopLeft.X, allYouNeedSection[0].BoundingBox.TopLeft.Y, page.Width / 2, allYouNeedSection[0].BoundingBox.TopLeft.Y - 10));
+                    new PdfRectangle(issuedBySection[0].BoundingBox.TopLeft.X, issuedBySection[0].BoundingBox.TopLeft.Y, page.Width / 2, issuedBySection[0].BoundingBox.TopLeft.Y - 10));
 
                 var tablesIssuedBy = context.ExtractTablesPaged("IssuedBy;");
                 tablesIssuedBy?.FirstOrDefault();
@@ -198,7 +198,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             {
                 var document = new ParsedPdfDocument
                 {
-                    Type = this.AcceptedType
+                    Type = AcceptedType
                 };
 
                 var tables = context.ExtractTablesPaged("InvoiceInfo");
@@ -282,14 +282,12 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 
                 // Rows are read by position. Row 0 is the name, row 3 is the company code and row
                 // 4 is the VAT code, each with its encoded label stripped.
-                var customer = new ParsedCustomer
+                return new ParsedCustomer
                 {
                     Title = table.Row(0).GetFirstText(),
                     Code = table.Row(3).GetFirstText()?.Replace("ƲPRQơV NRGDV", "")?.Trim(),
                     VatCode = table.Row(4).GetFirstText()?.Replace("390 PRNơWRMR NRGDV", "")?.Trim()
                 };
-
-                return customer;
             }
             catch (PdfConvertException) { throw; }
             catch (Exception ex)
@@ -307,14 +305,13 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 if (table == null || table.RowCount == 0)
                     throw new PdfConvertException(PdfParseError.DocumentDoesntMatchTheType, $"The recipient info area doesnt have sufficient information for this converter");
 
-                var customer = new ParsedCustomer
+                return new ParsedCustomer
                 {
                     Title = table.Row(0).GetFirstText()?.Replace("3LUNơMDV", "")?.Trim(),
                     Code = table.Row(1).GetFirstText()?.Replace("ƲPRQơV NRGDV", "")?.Trim(),
                     VatCode = table.Row(2).GetFirstText()?.Replace("ƲPRQơV 390 NRGDV", "")?.Trim(),
                     Address = table.Row(3).GetFirstText()?.Replace("Adresas:", "")?.Trim()
                 };
-                return customer;
             }
             catch (PdfConvertException) { throw; }
             catch (Exception ex)

@@ -59,7 +59,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                     Type = AcceptedType
                 };
                 var docInfoRow = context.DocumentSourceData.Tables["Document"].Rows[0];
-                var issuerInfoRow = context.DocumentSourceData.Tables["User"].Rows[0];
+                var userInfoRow = context.DocumentSourceData.Tables["User"].Rows[0];
 
                 // Field<string> throws if the column is missing, unlike the Get helpers below,
                 // which return null for a missing column.
@@ -68,7 +68,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 document.PayUntil = GetDateTime(docInfoRow, "payuntil");
                 document.Total = GetDecimal(docInfoRow, "sellsum");
                 document.TotalWTax = GetDecimal(docInfoRow, "sellsumwtax");
-                document.IssuedBy = issuerInfoRow.Field<string>("title");
+                document.IssuedBy = userInfoRow.Field<string>("title");
 
                 return document;
             }

@@ -77,7 +77,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             // Only words whose text exactly matches one of these entries are kept as anchor
             // candidates; entries are single words, and FindPhrase matches multi-word phrases
             // against them.
-            string[] firstPagePhrases = new string[]
+            string[] keywords = new string[]
             {
                 "UAB", "VALTALIN", /*Title*/
                 "Adresas: ", /* Issuer info >> Address*/
@@ -125,7 +125,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 
                 foreach (var word in page.GetWords())
                 {
-                    if (firstPagePhrases.Contains(word.Text))
+                    if (keywords.Contains(word.Text))
                     {
                         targetWords.Add(word);
                     }
@@ -146,7 +146,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                         page.Width,
                         startRow[0].BoundingBox.TopLeft.Y - 20));
 
-                    var extractedInvoiceNumber = context.ExtractTablesPaged("InvoiceInfo", 1)?.FirstOrDefault();
+                    var extractedInvoiceInfo = context.ExtractTablesPaged("InvoiceInfo", 1)?.FirstOrDefault();
 
                     var startOwnerInfoRow = MapHelper.FindPhrase(targetWords, "Data:");
                     var endOwnerInfoRow = MapHelper.FindPhrase(targetWords, "Banko kodas:");
@@ -182,7 +182,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                         page.Width,
                         footerText[0].BoundingBox.TopLeft.Y - 20));
 
-                var extractedItemTable = context.ExtractTablesPaged("TotalTable", 1)?.FirstOrDefault();
+                var extractedTotalTable = context.ExtractTablesPaged("TotalTable", 1)?.FirstOrDefault();
 
                 var startItemsTableRow = MapHelper.FindPhrase(targetWords, "Kvito Nr.");
 
@@ -196,24 +196,24 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 
                 context.ExtractTablesPaged("ItemsTable", 1);
 
-                var endDataTable = MapHelper.FindPhrase(targetWords, "0RNơWL\u0003LNL\u001D");
+                var payUntilLabel = MapHelper.FindPhrase(targetWords, "0RNơWL\u0003LNL\u001D");
                 context.AddPagedMapEntry(page.Number, "PayUntil",
                     new PdfRectangle(
-                        endDataTable[0].BoundingBox.TopLeft.X,
-                        endDataTable[0].BoundingBox.TopLeft.Y,
+                        payUntilLabel[0].BoundingBox.TopLeft.X,
+                        payUntilLabel[0].BoundingBox.TopLeft.Y,
                         page.Width,
-                        endDataTable[0].BoundingBox.TopLeft.Y - 10));
-                var extractedBottomDataTable = context.ExtractTablesPaged("PayUntil", 1)?.FirstOrDefault();
+                        payUntilLabel[0].BoundingBox.TopLeft.Y - 10));
+                var extractedPayUntil = context.ExtractTablesPaged("PayUntil", 1)?.FirstOrDefault();
 
-                var endIssuedByDataTable = MapHelper.FindPhrase(targetWords, "6ąVNDLWą\u0003LãUDãơ\u001D\u0003\u0003");
+                var issuedByLabel = MapHelper.FindPhrase(targetWords, "6ąVNDLWą\u0003LãUDãơ\u001D\u0003\u0003");
                 // The key contains a trailing semicolon; ParseDocument looks it up with the same
                 // spelling, so both must change together.
                 context.AddPagedMapEntry(page.Number, "IssuedBy;",
                     new PdfRectangle(
-                        endIssuedByDataTable[0].BoundingBox.TopLeft.X,
-                        endIssuedByDataTable[0].BoundingBox.TopLeft.Y,
+                        issuedByLabel[0].BoundingBox.TopLeft.X,
+                        issuedByLabel[0].BoundingBox.TopLeft.Y,
                         page.Width / 2,
-                        endIssuedByDataTable[0].BoundingBox.TopLeft.Y - 10));
+                        issuedByLabel[0].BoundingBox.TopLeft.Y - 10));
                 var extractedIssuedByDataTable = context.ExtractTablesPaged("IssuedBy;", 1)?.FirstOrDefault();
             }
         }

@@ -69,7 +69,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
         {
             // Words are matched one at a time, so each multi-word anchor such as "Lasku Nro.:" or
             // "ALV-rek./VAT No.:" only works if every one of its tokens is listed here.
-            var sections = new string[] { "Lasku", "Toimitusosoite", "Asiakasnumero", "Nro.:", "Päiväys", "Valuutta", "Eräpäivä:", "Pos.",
+            var keywords = new string[] { "Lasku", "Toimitusosoite", "Asiakasnumero", "Nro.:", "Päiväys", "Valuutta", "Eräpäivä:", "Pos.",
                 "Asiakasviite / Päiväys", "Määrä", "Yhteensä", "Yhteensä", "Listahinta", "/", "Net", "Value", "Yhteensä", "Maksuehto", "Y-tunnus:",
                 "ALV-rek", "VAT", "No", "ALV-rek./VAT No:", "ALV", "rek", "-", "ALV-rek./VAT", "No.", "No.:", "Postiosoite"};
 
@@ -80,11 +80,11 @@ namespace PdfPigDocumentParser.Converters.Evlavia
 
             foreach (var page in context.PdfDocument.GetPages())
             {
-                var catchedPhrases = new List<Word>();
+                var matchedWords = new List<Word>();
 
                 foreach (var word in page.GetWords())
-                    if (sections.Contains(word.Text))
-                        catchedPhrases.Add(word);
+                    if (keywords.Contains(word.Text))
+                        matchedWords.Add(word);
 
                 // 1st page bounding boxes
                 if (mapHeader)
@@ -94,32 +94,32 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                     // These areas are placed relative to the anchor words rather than at fixed
                     // positions. The offsets of plus or minus 20 and 60 points pad each box past
                     // the anchor line.
-                    var invoiceInfo = MapHelper.FindPhrase(catchedPhrases, "Lasku Nro.:");
-                    var eraPaivaInvoice = MapHelper.FindPhrase(catchedPhrases, "Eräpäivä:");
+                    var invoiceInfo = MapHelper.FindPhrase(matchedWords, "Lasku Nro.:");
+                    var eraPaivaInvoice = MapHelper.FindPhrase(matchedWords, "Eräpäivä:");
                     context.AddPagedMapEntry(page.Number, "InvoiceInfo", new PdfRectangle(page.Width / 2 + 220, eraPaivaInvoice[0].BoundingBox.TopLeft.Y - 20, page.Width, invoiceInfo[0].BoundingBox.BottomRight.Y + 20));
                     context.ExtractTablesPaged("InvoiceInfo", 1);
 
-                    var lasku = MapHelper.FindPhrase(catchedPhrases, "Lasku");
-                    var asiakasnumero = MapHelper.FindPhrase(catchedPhrases, "Asiakasnumero");
+                    var lasku = MapHelper.FindPhrase(matchedWords, "Lasku");
+                    var asiakasnumero = MapHelper.FindPhrase(matchedWords, "Asiakasnumero");
                     context.AddPagedMapEntry(page.Number, "RecipientInfo", new PdfRectangle(150, lasku[0].BoundingBox.BottomRight.Y + 60, page.Width / 2 - 100, asiakasnumero[0].BoundingBox.TopLeft.Y - 20));
                     context.ExtractTablesPaged("RecipientInfo", 1);
 
-                    var yTunnus = MapHelper.FindPhrase(catchedPhrases, "Y-tunnus:");
-                    var alvRekVat = MapHelper.FindPhrase(catchedPhrases, "ALV-rek./VAT No.:");
+                    var yTunnus = MapHelper.FindPhrase(matchedWords, "Y-tunnus:");
+                    var alvRekVat = MapHelper.FindPhrase(matchedWords, "ALV-rek./VAT No.:");
                     context.AddPagedMapEntry(page.Number, "IssuerInfo", new PdfRectangle(page.Width / 5, yTunnus[0].BoundingBox.BottomRight.Y + 20, page.Width / 2, alvRekVat[0].BoundingBox.TopLeft.Y - 20));
                     context.ExtractTablesPaged("IssuerInfo", 1);
                 }
 
-                var pos = MapHelper.FindPhrase(catchedPhrases, "Pos.");
-                var postiosoite = MapHelper.FindPhrase(catchedPhrases, "Postiosoite");
+                var pos = MapHelper.FindPhrase(matchedWords, "Pos.");
+                var postiosoite = MapHelper.FindPhrase(matchedWords, "Postiosoite");
                 // When this phrase is not found the result is null. Only the page carrying the
                 // totals has it, and there the table ends just below it. Other pages end at the
                 // "Postiosoite" footer.
-                var maaraYhteenstPhrase = MapHelper.FindPhrase(catchedPhrases, "Määrä Yhteensä", false);
+                var maaraYhteensaPhrase = MapHelper.FindPhrase(matchedWords, "Määrä Yhteensä", false);
 
-                if (maaraYhteenstPhrase != null)
+                if (maaraYhteensaPhrase != null)
                 {
-                    context.AddPagedMapEntry(page.Number, "ItemsTable", new PdfRectangle(0, pos[0].BoundingBox.TopLeft.Y - 10, page.Width, maaraYhteenstPhrase[0].BoundingBox.TopLeft.Y + 10));
+                    context.AddPagedMapEntry(page.Number, "ItemsTable", new PdfRectangle(0, pos[0].BoundingBox.TopLeft.Y - 10, page.Width, maaraYhteensaPhrase[0].BoundingBox.TopLeft.Y + 10));
                 }
                 else
                     context.AddPagedMapEntry(page.Number, "ItemsTable", new PdfRectangle(0, pos[0].BoundingBox.TopLeft.Y - 10, page.Width, postiosoite[0].BoundingBox.TopLeft.Y));
@@ -285,10 +285,9 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                     // This replaces the invoice map on the context, so it has to run only after
                     // the invoice itself has been fully parsed.
                     context.PagedDocumentMap = new List<DocumentMapPage>();
-                    var path = context.FollowingFilePath;
                     // A file path takes precedence over FollowingFileBytes. If both are null,
                     // nothing is read.
-                    using (PdfDocument pdf = PdfDocument.Open(path, new ParsingOptions() { ClipPaths = true }))
+                    using (PdfDocument pdf = PdfDocument.Open(context.FollowingFilePath, new ParsingOptions() { ClipPaths = true }))
                     {
                         BuildFollowingSerialDocumentMap(context, pdf, document);
                         ParseSerials(context, pdf, document);
@@ -297,8 +296,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                 else if (context.FollowingFileBytes != null)
                 {
                     context.PagedDocumentMap = new List<DocumentMapPage>();
-                    var bytes = context.FollowingFileBytes;
-                    using (PdfDocument pdf = PdfDocument.Open(bytes, new ParsingOptions() { ClipPaths = true }))
+                    using (PdfDocument pdf = PdfDocument.Open(context.FollowingFileBytes, new ParsingOptions() { ClipPaths = true }))
                     {
                         BuildFollowingSerialDocumentMap(context, pdf, document);
                         ParseSerials(context, pdf, document);
@@ -324,15 +322,15 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             {
                 foreach (var page in pdf.GetPages())
                 {
-                    var sections = new string[] { "Packing", "List", "Exporter:", "No:", "PALLET", "TOTAL" };
-                    var catchedPhrases = new List<Word>();
+                    var keywords = new string[] { "Packing", "List", "Exporter:", "No:", "PALLET", "TOTAL" };
+                    var matchedWords = new List<Word>();
 
                     foreach (var word in page.GetWords())
-                        if (sections.Contains(word.Text))
-                            catchedPhrases.Add(word);
+                        if (keywords.Contains(word.Text))
+                            matchedWords.Add(word);
 
-                    var palletNo = MapHelper.FindPhrase(catchedPhrases, "PALLET No:");
-                    var total = MapHelper.FindPhrase(catchedPhrases, "TOTAL");
+                    var palletNo = MapHelper.FindPhrase(matchedWords, "PALLET No:");
+                    var total = MapHelper.FindPhrase(matchedWords, "TOTAL");
 
                     // The table runs from the "PALLET No:" line down to "TOTAL". A page missing
                     // either phrase throws, and the whole map build fails.
@@ -362,7 +360,7 @@ namespace PdfPigDocumentParser.Converters.Evlavia
             {
                 // The buffer is kept across pages, so an entry that runs across a page break keeps
                 // the part from the earlier page.
-                var miniClosedBuffer = "";
+                var buffer = "";
                 foreach (var page in pdf.GetPages())
                 {
                     var firstPageTable = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
@@ -379,30 +377,30 @@ namespace PdfPigDocumentParser.Converters.Evlavia
                     {
                         var row = firstPageTable.Row(ri);
 
-                        var c1 = row.GetTextAt(0);
-                        var c2 = row.GetTextAt(1);
-                        var c3 = row.GetTextAt(2);
+                        var label = row.GetTextAt(0);
+                        var countValue = row.GetTextAt(1);
+                        var textValue = row.GetTextAt(2);
 
                         // A row with only the third column filled continues the text of the entry
                         // above it, so it is appended until the closing row arrives.
-                        if (string.IsNullOrEmpty(c1) && string.IsNullOrEmpty(c2) && !string.IsNullOrEmpty(c3))
-                            miniClosedBuffer += c3;
+                        if (string.IsNullOrEmpty(label) && string.IsNullOrEmpty(countValue) && !string.IsNullOrEmpty(textValue))
+                            buffer += textValue;
 
                         // A filled second column closes an entry. Its text is split at "SN:", and
                         // the character just before "SN:" is dropped. For example, "Item X (SN:
                         // A1, B2)" gives the item "Item X" with the serials "A1" and "B2". An
                         // entry without "SN:" has no serials and is skipped.
-                        if (!string.IsNullOrEmpty(c2))
+                        if (!string.IsNullOrEmpty(countValue))
                         {
-                            miniClosedBuffer += c3;
-                            var sn = miniClosedBuffer.IndexOf("SN:");
-                            if (sn < 0) { miniClosedBuffer = ""; continue; }
-                            var item = miniClosedBuffer.Substring(0, Math.Max(sn - 1, 0))?.Replace("  ", " ")?.Trim();
-                            var serials = miniClosedBuffer.Substring(sn + 3).Replace(")", "").Replace(" ", "").Split(',');
+                            buffer += textValue;
+                            var snIndex = buffer.IndexOf("SN:");
+                            if (snIndex < 0) { buffer = ""; continue; }
+                            var item = buffer.Substring(0, Math.Max(snIndex - 1, 0))?.Replace("  ", " ")?.Trim();
+                            var serials = buffer.Substring(snIndex + 3).Replace(")", "").Replace(" ", "").Split(',');
                             foreach (var serial in serials)
                                 parsed.UnknownSerials.Add(new KeyValuePair<string, string>(item, serial));
 
-                            miniClosedBuffer = "";
+                            buffer = "";
                         }
                     }
                 }
