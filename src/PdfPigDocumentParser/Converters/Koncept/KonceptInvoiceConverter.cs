@@ -217,7 +217,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
 
                 recipient.Title = infoArea.Row(1)?.GetFirstText();
 
-                var addressRow = new List<string>();
+                var addressLines = new List<string>();
                 int i = 2;
                 // Address lines are collected until the "NIP:" line or an empty row, and i is left
                 // on that stop row so the tax number can be read from it.
@@ -231,10 +231,10 @@ namespace PdfPigDocumentParser.Converters.Koncept
                         break;
                     }
 
-                    addressRow.Add(paragraph);
+                    addressLines.Add(paragraph);
                 }
 
-                recipient.Address = string.Join(" ", addressRow);
+                recipient.Address = string.Join(" ", addressLines);
 
                 var lastRow = infoArea.Row(i)?.GetFirstText();
                 if (!string.IsNullOrEmpty(lastRow) && lastRow.StartsWith("NIP:"))
@@ -266,7 +266,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                 }
                 else
                 {
-                    itemsArea = context.ExtractTablesPaged("FollowingPageTable", i)?.FirstOrDefault(); ;
+                    itemsArea = context.ExtractTablesPaged("FollowingPageTable", i)?.FirstOrDefault();
                 }
 
                 if (itemsArea == null || itemsArea.RowCount == 0)
@@ -317,9 +317,9 @@ namespace PdfPigDocumentParser.Converters.Koncept
                         // nextRow is null past the last row, and that also closes the item. A
                         // following row whose first cell is index + 2 means the next item starts
                         // there. Either way the current item is finished on this row.
-                        bool hasMultipleLines = nextRow == null || nextRow.GetTextAt(0) == (index + 2).ToString();
+                        bool isLastRowOfItem = nextRow == null || nextRow.GetTextAt(0) == (index + 2).ToString();
 
-                        if (hasMultipleLines && !isFirstRow)
+                        if (isLastRowOfItem && !isFirstRow)
                         {
                             // The closing row of an item carries "code / barcode" in the title
                             // column. Any row between the first and the closing one is treated as
@@ -328,14 +328,14 @@ namespace PdfPigDocumentParser.Converters.Koncept
                             item.Code = codeParts?.FirstOrDefault()?.Trim();
                             item.Barcode = codeParts?.ElementAtOrDefault(1)?.Trim();
                         }
-                        else if (!hasMultipleLines && !isFirstRow)
+                        else if (!isLastRowOfItem && !isFirstRow)
                         {
                             // Continuation lines are appended with no separator, so words broken
                             // across lines join directly.
                             item.Title += row.GetTextAt(2);
                         }
 
-                        if (hasMultipleLines)
+                        if (isLastRowOfItem)
                         {
                             if (item != null)
                             {
@@ -557,10 +557,10 @@ namespace PdfPigDocumentParser.Converters.Koncept
                     // Only a "Page:" word lying below the header (Y smaller than the header bottom
                     // plus a 10 unit margin) counts as the footer, so a "Page:" printed in the top
                     // block is ignored. The last matching word is taken.
-                    var page_num = wordsOfInterests.LastOrDefault(x => x.Text == "Page:" && x.BoundingBox.TopLeft.Y < (tableStart[0].BoundingBox.BottomRight.Y + 10));
-                    if (page_num != null)
+                    var pageLabel = wordsOfInterests.LastOrDefault(x => x.Text == "Page:" && x.BoundingBox.TopLeft.Y < (tableStart[0].BoundingBox.BottomRight.Y + 10));
+                    if (pageLabel != null)
                     {
-                        tableBottomBorder = page_num.BoundingBox.TopLeft.Y;
+                        tableBottomBorder = pageLabel.BoundingBox.TopLeft.Y;
                     }
                     else
                     {
@@ -606,8 +606,6 @@ namespace PdfPigDocumentParser.Converters.Koncept
 
                 foreach (var page in pdf.GetPages())
                 {
-                    var pageNum = page.Number;
-
                     var table = context.ExtractTablesPaged("FirstPageTable", page.Number, pdf)?.FirstOrDefault();
 
                     if (table == null || table.RowCount == 0)
@@ -657,20 +655,20 @@ namespace PdfPigDocumentParser.Converters.Koncept
                         // treated as section starts.
                         if (!string.IsNullOrEmpty(itemCode) && string.IsNullOrEmpty(serial) && !codeDetectedPrevPos)
                         {
-                            var isLastLine = false;
+                            var continuesOnNextPage = false;
                             // On the last row of a page, the next page is checked first. If it
                             // continues the current item, the current item is kept and no new one
                             // is looked up for this row.
                             if ((i + 1) == table.Rows.Count())
                             {
-                                isLastLine = IsNextPageIsSameItem(context, pdf, page.Number);
-                                nextPageSameItemCode = isLastLine;
+                                continuesOnNextPage = IsNextPageSameItem(context, pdf, page.Number);
+                                nextPageSameItemCode = continuesOnNextPage;
                             }
 
                             // Items are matched by case-insensitive substring: the row text only
                             // has to contain the item code, so a short code can match a longer row
                             // label.
-                            if (!isLastLine)
+                            if (!continuesOnNextPage)
                                 item = parsed.Items.FirstOrDefault(x => x.Code != null && itemCode.ToLower().Contains(x.Code.ToLower()));
 
                             // An unmatched code, other than the "EAN" and "SN type" header words,
@@ -678,7 +676,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
                             // instead of being dropped.
                             if (item == null 
                                 && itemCode != "EAN" 
-                                && itemCode != "SN type" && !isLastLine) // serials can be split on page by code we need to forecast the next page
+                                && itemCode != "SN type" && !continuesOnNextPage) // serials can be split on page by code we need to forecast the next page
                             {
                                 prevItemCode = itemCode;
                                 codeDetectedPrevPos = true;
@@ -730,7 +728,7 @@ namespace PdfPigDocumentParser.Converters.Koncept
         /// own code, when the page has no table, or on any error. If no row decides either way, it
         /// returns true.
         /// </summary>
-        private bool IsNextPageIsSameItem(PdfConverterContext context, PdfDocument pdf, int pageNumber)
+        private bool IsNextPageSameItem(PdfConverterContext context, PdfDocument pdf, int pageNumber)
         {
             try
             {

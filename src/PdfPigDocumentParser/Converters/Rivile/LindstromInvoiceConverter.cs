@@ -89,20 +89,20 @@ namespace PdfPigDocumentParser.Converters.Rivile
             // from it.
             foreach (var page in context.PdfDocument.GetPages().Take(1))
             {
-                var potentialWordsT = new List<Word>();
+                var potentialWords = new List<Word>();
                 foreach (var word in page.GetWords())
                 {
                     if (invoiceMetaKeys.Contains(word.Text))
                     {
-                        potentialWordsT.Add(word);
+                        potentialWords.Add(word);
                     }
                 }
 
                 if (first)
                 {
-                    var sellerInfoP1 = MapHelper.FindPhrase(potentialWordsT, "LINDSTROM UAB", true);
-                    var buyerInfoP1 = MapHelper.FindPhrase(potentialWordsT, "PVM sąskaita - faktūra", true);
-                    var invoiceInfoP1 = MapHelper.FindPhrase(potentialWordsT, "Puslapis", true);
+                    var sellerInfoP1 = MapHelper.FindPhrase(potentialWords, "LINDSTROM UAB", true);
+                    var buyerInfoP1 = MapHelper.FindPhrase(potentialWords, "PVM sąskaita - faktūra", true);
+                    var invoiceInfoP1 = MapHelper.FindPhrase(potentialWords, "Puslapis", true);
 
                     // Each region is anchored on its phrase's bounding box with fixed offsets, so
                     // the rectangles assume this supplier's exact page layout.
@@ -137,7 +137,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
                     var invoiceInfo = context.ExtractFirstTableByKey("InvoiceInfo")?.ElementAtOrDefault(0);
                 }
 
-                var totalWordsP1 = MapHelper.FindPhrase(potentialWordsT, "vieta:", true);
+                var totalWordsP1 = MapHelper.FindPhrase(potentialWords, "vieta:", true);
                 // The items area starts 40 units left of and 30 below the "vieta:" word and runs
                 // to the full page width, so the totals in column 7 stay inside it.
                 var itemsTableRec = new PdfRectangle(
@@ -174,14 +174,14 @@ namespace PdfPigDocumentParser.Converters.Rivile
                     // The number cell holds "Serija <series> Nr. <number>"; the document number is
                     // the series joined directly to the number with no separator. Any failure here
                     // leaves DocumentNumber unset rather than failing the whole parse.
-                    int serijaIndex = invoiceTable.Row(0).GetTextAt(1).IndexOf("Nr.");
-                    if (serijaIndex >= 0)
+                    int nrIndex = invoiceTable.Row(0).GetTextAt(1).IndexOf("Nr.");
+                    if (nrIndex >= 0)
                     {
                         Match serijaMatch = Regex.Match(invoiceTable.Row(0).GetTextAt(1), @"Serija\s+(.+?)\s+Nr\.");
                         if (serijaMatch.Success)
                         {
                             string serijaNumber = serijaMatch.Groups[1].Value;
-                            string nrNumber = invoiceTable.Row(0).GetTextAt(1).Substring(serijaIndex + 3).Trim();
+                            string nrNumber = invoiceTable.Row(0).GetTextAt(1).Substring(nrIndex + 3).Trim();
                             document.DocumentNumber = serijaNumber + nrNumber;
                         }
                     }
@@ -219,9 +219,9 @@ namespace PdfPigDocumentParser.Converters.Rivile
             {
                 throw;
             }
-            catch (Exception sub)
+            catch (Exception ex)
             {
-                throw new PdfConvertException(PdfParseError.InternalUnhandledException, sub.Message, sub);
+                throw new PdfConvertException(PdfParseError.InternalUnhandledException, ex.Message, ex);
             }
         }
 
@@ -249,9 +249,9 @@ namespace PdfPigDocumentParser.Converters.Rivile
             {
                 throw;
             }
-            catch (Exception sub)
+            catch (Exception ex)
             {
-                throw new PdfConvertException(PdfParseError.InternalUnhandledException, sub.Message, sub);
+                throw new PdfConvertException(PdfParseError.InternalUnhandledException, ex.Message, ex);
             }
         }
         private ParsedCustomer ParseRecipient(PdfConverterContext context)
@@ -289,9 +289,9 @@ namespace PdfPigDocumentParser.Converters.Rivile
             {
                 throw;
             }
-            catch (Exception sub)
+            catch (Exception ex)
             {
-                throw new PdfConvertException(PdfParseError.InternalUnhandledException, sub.Message, sub);
+                throw new PdfConvertException(PdfParseError.InternalUnhandledException, ex.Message, ex);
             }
         }
 

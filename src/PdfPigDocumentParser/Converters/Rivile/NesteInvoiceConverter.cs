@@ -50,13 +50,13 @@ namespace PdfPigDocumentParser.Converters.Rivile
 
             // The document header is parsed first because it throws when the invoice areas are
             // missing. That stops the issuer, recipient and item parsing early.
-            var _document = ParseDocument(context);
-            _document.Issuer = ParseIssuer(context);
-            _document.Recipient = ParseRecipient(context);
-            ParseDocumentItems(_document, context);
+            var document = ParseDocument(context);
+            document.Issuer = ParseIssuer(context);
+            document.Recipient = ParseRecipient(context);
+            ParseDocumentItems(document, context);
 
 
-            return _document;
+            return document;
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
         {
             try
             {
-                var _document = new Models.ParsedPdfDocument
+                var document = new Models.ParsedPdfDocument
                 {
                     Type = Enums.ParsedPdfDocumentType.Neste
                 };
@@ -177,7 +177,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
                             var serial = serialMatch.Groups[1].Value;
                             // The +3 skips the three characters of "Nr." itself.
                             var number = invoiceNumberTable.Row(1).GetTextAt(0).Substring(index + 3).Trim();
-                            _document.DocumentNumber = serial + number;
+                            document.DocumentNumber = serial + number;
                         }
                     }
                 }
@@ -188,7 +188,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
 
                 // The date is parsed after the "Data: " prefix is stripped, in the form
                 // yyyy.MM.dd, for example "2020.01.31".
-                _document.DocumentDate = Utils.TypeHelper.AsDate(invoiceNumberTable.Row(2)?.GetTextAt(0)?.Replace("Data: ", ""), "yyyy.MM.dd");
+                document.DocumentDate = Utils.TypeHelper.AsDate(invoiceNumberTable.Row(2)?.GetTextAt(0)?.Replace("Data: ", ""), "yyyy.MM.dd");
 
 
                 var payUntilTable = context.ExtractTablesPaged("PayUntil")?.ElementAtOrDefault(0);
@@ -199,7 +199,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
                         "The invoice number area doesnt have sufficient information for this converter");
 
                 // The due date is read from column 1 of the first row. Column 0 holds the label.
-                _document.PayUntil = payUntilTable.Row(0)?.GetDateAt(1, "yyyy.MM.dd");
+                document.PayUntil = payUntilTable.Row(0)?.GetDateAt(1, "yyyy.MM.dd");
 
                 var totalsTable = context.ExtractTablesPaged("InvoiceTotals")?.ElementAtOrDefault(0);
 
@@ -210,11 +210,11 @@ namespace PdfPigDocumentParser.Converters.Rivile
 
                 // The totals come from row 4, columns 5 to 7 in order: net, tax, gross. These are
                 // the same columns the item rows use.
-                _document.Total = totalsTable.Row(4)?.GetDecimalAt(5);
-                _document.TotalTax = totalsTable.Row(4)?.GetDecimalAt(6);
-                _document.TotalWTax = totalsTable.Row(4)?.GetDecimalAt(7);
+                document.Total = totalsTable.Row(4)?.GetDecimalAt(5);
+                document.TotalTax = totalsTable.Row(4)?.GetDecimalAt(6);
+                document.TotalWTax = totalsTable.Row(4)?.GetDecimalAt(7);
 
-                return _document;
+                return document;
             }
             catch (Models.Exceptions.PdfConvertException)
             {

@@ -197,9 +197,9 @@ namespace PdfPigDocumentParser.Converters.Rivile
                     var fullInvoiceMatch = Regex.Match(billNumberTable.Row(1).GetTextAt(0), @"Serija\s+(.+?)\s+Nr\.");
                     if (fullInvoiceMatch.Success)
                     {
-                        var generalPart = fullInvoiceMatch.Groups[1].Value;
+                        var seriesPart = fullInvoiceMatch.Groups[1].Value;
                         var numberPart = billNumberTable.Row(1).GetTextAt(1);
-                        document.DocumentNumber = generalPart + numberPart;
+                        document.DocumentNumber = seriesPart + numberPart;
                     }
                 }
                 catch
@@ -321,7 +321,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
         /// </summary>
         private void ParseDocumentItems(ParsedPdfDocument document, PdfConverterContext context)
         {
-            int amount = 1;
+            int quantity = 1;
             // The VAT rate on the taxed item is fixed at 21 and not read from the document.
             int vatPercent = 21;
 
@@ -343,7 +343,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
                 VatPercent = 0,
                 TotalTax = 0,
 
-                Quantity = amount,
+                Quantity = quantity,
                 Total = nonVatTotal,
                 TotalWTax = nonVatTotal
             };
@@ -358,7 +358,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
                 VatPercent = vatPercent,
                 TotalTax = vatTotal,
 
-                Quantity = amount,
+                Quantity = quantity,
                 Total = withVatTotal,
                 TotalWTax = vatTotal + withVatTotal,
             };

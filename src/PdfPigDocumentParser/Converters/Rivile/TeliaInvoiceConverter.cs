@@ -161,10 +161,10 @@ namespace PdfPigDocumentParser.Converters.Rivile
                     var numberMatch = Regex.Match(invoiceInfoArea.Row(0).GetTextAt(0), "Serija\\s+(.+?)\\s+nr\\.");
                     if (numberMatch.Success)
                     {
-                        var serialNumber = numberMatch.Groups[1].Value;
+                        var series = numberMatch.Groups[1].Value;
                         var number = invoiceInfoArea.Row(0).GetTextAt(1);
 
-                        pdfDocument.DocumentNumber = serialNumber + number;
+                        pdfDocument.DocumentNumber = series + number;
                     }
                 }
                 catch
@@ -206,7 +206,7 @@ namespace PdfPigDocumentParser.Converters.Rivile
                 // before tax and 121,00 after gives (121/100 − 1) × 100 = 21.00. A missing total,
                 // or a zero total before tax, throws here and is wrapped as
                 // InternalUnhandledException.
-                pdfDocument.TaxPercent = decimal.Round(((pdfDocument.TotalWTax.Value / pdfDocument.Total.Value) - decimal.One) * 100, 2);
+                pdfDocument.TaxPercent = decimal.Round(((pdfDocument.TotalWTax.Value / pdfDocument.Total.Value) - 1) * 100, 2);
 
                 return pdfDocument;
             }

@@ -274,7 +274,7 @@ namespace PdfPigDocumentParser.Converters.Tele2V2
                 // TotalWTax of this item is the document total minus the non-VAT line. This lets
                 // the item sums in Validate add up to the document total with VAT. Without a
                 // document total, it falls back to the VAT base plus the tax.
-                var without_vat = invoice.TotalWTax.HasValue
+                var total_with_vat = invoice.TotalWTax.HasValue
                     ? invoice.TotalWTax - non_vat_total.GetValueOrDefault()
                     : vat_total + invoice.TotalTax;
 
@@ -287,7 +287,7 @@ namespace PdfPigDocumentParser.Converters.Tele2V2
                     UnitPrice = vat_total,
                     Total = vat_total,
                     TotalTax = invoice.TotalTax,
-                    TotalWTax = without_vat,
+                    TotalWTax = total_with_vat,
                     VatPercent = PercentValue(with_vat_row.Text)
                 });
             }
@@ -327,10 +327,10 @@ namespace PdfPigDocumentParser.Converters.Tele2V2
             // from the same page text, any mismatch means a line was misread or is missing.
             var total = invoice.Items.Sum(item => item.Total.GetValueOrDefault());
             var total_tax = invoice.Items.Sum(item => item.TotalTax.GetValueOrDefault());
-            var total_without_tax = invoice.Items.Sum(item => item.TotalWTax.GetValueOrDefault());
+            var total_with_tax = invoice.Items.Sum(item => item.TotalWTax.GetValueOrDefault());
             if (Math.Abs(total - invoice.Total.Value) > 0.00001m ||
                 Math.Abs(total_tax - invoice.TotalTax.Value) > 0.00001m ||
-                Math.Abs(total_without_tax - invoice.TotalWTax.Value) > 0.00001m)
+                Math.Abs(total_with_tax - invoice.TotalWTax.Value) > 0.00001m)
             {
                 throw new PdfConvertException(
                     PdfParseError.DocumentDoesntMatchTheType,
