@@ -105,23 +105,23 @@ namespace PdfPigDocumentParser.Converters.Also
                 if (firstPage)
                 {
                     firstPage = false;
-                    var info1 = MapHelper.FindPhrase(onlyValidWords, "PVM skaita-fakt!ra", true);
-                    var info2 = MapHelper.FindPhrase(onlyValidWords, "Prek\"s kodas Apra%ymas", true);
+                    var invoiceTitle = MapHelper.FindPhrase(onlyValidWords, "PVM skaita-fakt!ra", true);
+                    var itemsHeader = MapHelper.FindPhrase(onlyValidWords, "Prek\"s kodas Apra%ymas", true);
 
                     // The company block sits left of the invoice title, from 10 units above the
                     // title down to the items header, ending 10 units before the title's left
                     // edge.
                     context.AddPagedMapEntry(page.Number, "CompanyInfo", new UglyToad.PdfPig.Core.PdfRectangle(0,
-                        info1[0].BoundingBox.TopLeft.Y + 10,
-                        info1[0].BoundingBox.TopLeft.X - 10,
-                        info2[0].BoundingBox.TopLeft.Y
+                        invoiceTitle[0].BoundingBox.TopLeft.Y + 10,
+                        invoiceTitle[0].BoundingBox.TopLeft.X - 10,
+                        itemsHeader[0].BoundingBox.TopLeft.Y
                     ));
 
                     context.AddPagedMapEntry(page.Number, "InvoiceInfo", new UglyToad.PdfPig.Core.PdfRectangle(
-                        info1[0].BoundingBox.TopLeft.X,
-                        info1[0].BoundingBox.TopLeft.Y,
+                        invoiceTitle[0].BoundingBox.TopLeft.X,
+                        invoiceTitle[0].BoundingBox.TopLeft.Y,
                         page.Width,
-                        info2[0].BoundingBox.TopLeft.Y
+                        itemsHeader[0].BoundingBox.TopLeft.Y
                     ));
                 }
 
@@ -167,8 +167,8 @@ namespace PdfPigDocumentParser.Converters.Also
 
                 // Header fields are always read from page 1, matching where BuildMap placed the
                 // InvoiceInfo region.
-                var tejbleInvoiceInfo = context.ExtractTablesPaged("InvoiceInfo", 1)?.FirstOrDefault();
-                if (tejbleInvoiceInfo == null || tejbleInvoiceInfo.RowCount == 0)
+                var tableInvoiceInfo = context.ExtractTablesPaged("InvoiceInfo", 1)?.FirstOrDefault();
+                if (tableInvoiceInfo == null || tableInvoiceInfo.RowCount == 0)
                     throw new PdfConvertException(PdfParseError.DocumentDoesntMatchTheType,
                         "The document info area doesnt have sufficient information for this converter");
 
@@ -176,14 +176,14 @@ namespace PdfPigDocumentParser.Converters.Also
                 {
                     // A failure reading the number is swallowed, so DocumentNumber is left null
                     // rather than failing the whole parse.
-                    document.DocumentNumber = tejbleInvoiceInfo.Rows.FirstOrDefault(x => x.GetTextAt(0)?.StartsWith("Numeris OCR") ?? false)?.GetTextAt(1);
+                    document.DocumentNumber = tableInvoiceInfo.Rows.FirstOrDefault(x => x.GetTextAt(0)?.StartsWith("Numeris OCR") ?? false)?.GetTextAt(1);
                 }
                 catch
                 {
                 }
 
-                document.DocumentDate = tejbleInvoiceInfo.Rows.FirstOrDefault(x => x.GetTextAt(0)?.StartsWith("Data") ?? false)?.GetDateAt(1, "dd.MM.yyyy");
-                document.PayUntil = tejbleInvoiceInfo.Rows.FirstOrDefault(x => x.GetTextAt(0)?.StartsWith("Mok\"jimo terminas") ?? false)?.GetDateAt(1, "dd.MM.yyyy");
+                document.DocumentDate = tableInvoiceInfo.Rows.FirstOrDefault(x => x.GetTextAt(0)?.StartsWith("Data") ?? false)?.GetDateAt(1, "dd.MM.yyyy");
+                document.PayUntil = tableInvoiceInfo.Rows.FirstOrDefault(x => x.GetTextAt(0)?.StartsWith("Mok\"jimo terminas") ?? false)?.GetDateAt(1, "dd.MM.yyyy");
 
                 var tableTransportExpenses = context.ExtractTablesPaged("TransportExpenses", 1)?.FirstOrDefault();
                 if (tableTransportExpenses != null && tableTransportExpenses.RowCount > 0)
@@ -260,28 +260,28 @@ namespace PdfPigDocumentParser.Converters.Also
                 // Recipient data starts right after the header row; blank rows are skipped until
                 // the first non-empty one, which becomes the title.
                 var rowIndexOfHeader = tableCompanyInfo.Rows.ToList().FindIndex(x => x.GetTextAt(0).StartsWith("Sskaitos gav\"jas")) + 1;
-                var data = "";
-                while(string.IsNullOrWhiteSpace(data) && tableCompanyInfo.RowCount > rowIndexOfHeader)
+                var title = "";
+                while(string.IsNullOrWhiteSpace(title) && tableCompanyInfo.RowCount > rowIndexOfHeader)
                 {
-                    data = string.Join(" ", tableCompanyInfo.Row(rowIndexOfHeader).Select(x => x.GetText()));
+                    title = string.Join(" ", tableCompanyInfo.Row(rowIndexOfHeader).Select(x => x.GetText()));
                     rowIndexOfHeader++;
                 }
 
                 var recipient = new ParsedCustomer();
-                recipient.Title = data;
+                recipient.Title = title;
 
                 var address = "";
                 // Every following non-empty row is appended to the address until the
                 // delivery-address heading or the end of the table.
                 while(tableCompanyInfo.RowCount > rowIndexOfHeader)
                 {
-                    var data2 = string.Join(" ", tableCompanyInfo.Row(rowIndexOfHeader).Select(x => x.GetText().Trim())).Trim();
+                    var rowText = string.Join(" ", tableCompanyInfo.Row(rowIndexOfHeader).Select(x => x.GetText().Trim())).Trim();
 
-                    if (data2.StartsWith("Pristatymo adresas"))
+                    if (rowText.StartsWith("Pristatymo adresas"))
                         break;
 
-                    if (!string.IsNullOrWhiteSpace(data2))
-                        address = string.Join(" ", new[] { address, data2 });
+                    if (!string.IsNullOrWhiteSpace(rowText))
+                        address = string.Join(" ", new[] { address, rowText });
 
                     rowIndexOfHeader++;
                 }
@@ -323,13 +323,13 @@ namespace PdfPigDocumentParser.Converters.Also
                     var row = table.Row(rowIndex);
                     var takeFirstRow = (item == null);
 
-                    var quantityStr = row.GetTextAt(0);
-                    if (!string.IsNullOrEmpty(quantityStr))
+                    var code = row.GetTextAt(0);
+                    if (!string.IsNullOrEmpty(code))
                     {
                         // A serial-number row closes the current item immediately; rows after it
                         // belong to no item until a new code appears in column 0, and further
                         // serial rows go to the item added last.
-                        if (quantityStr.StartsWith("Serijinis numeris"))
+                        if (code.StartsWith("Serijinis numeris"))
                         {
                             if (item != null)
                                 document.Items.Add(item);
@@ -346,7 +346,7 @@ namespace PdfPigDocumentParser.Converters.Also
                             //touch fresh one
                             item = new ParsedDocumentItem();
                             item.IsInvertedVat = false;
-                            item.Code = quantityStr;
+                            item.Code = code;
                             // Index is 1-based and counts items already added across all pages.
                             item.Index = document.Items.Count() + 1;
                             takeFirstRow = true;

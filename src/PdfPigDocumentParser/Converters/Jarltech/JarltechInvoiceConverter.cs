@@ -49,12 +49,12 @@ namespace PdfPigDocumentParser.Converters.Jarltech
 
             // Order matters: Parse creates the document that later steps fill, and ParseFollowing
             // can only attach serials once Items exist.
-            var recipient = ParseDocument(context);
-            recipient.Recipient = ParseRecipient(context);
-            recipient.Issuer = ParseIssuer(context);
-            ParseItems(context, recipient);
-            ParseFollowing(context, recipient);
-            return recipient;
+            var document = ParseDocument(context);
+            document.Recipient = ParseRecipient(context);
+            document.Issuer = ParseIssuer(context);
+            ParseItems(context, document);
+            ParseFollowing(context, document);
+            return document;
         }
 
         private Dictionary<string, PdfRectangle> BuildMap(PdfDocument document)
@@ -174,17 +174,17 @@ namespace PdfPigDocumentParser.Converters.Jarltech
             {
                 var customer = new ParsedCustomer();
 
-                var recipientTables = context.ExtractTables("RecipientInfo", 1)?.FirstOrDefault();
-                if (recipientTables == null || recipientTables.RowCount == 0)
+                var recipientInfoTable = context.ExtractTables("RecipientInfo", 1)?.FirstOrDefault();
+                if (recipientInfoTable == null || recipientInfoTable.RowCount == 0)
                     throw new PdfConvertException(PdfParseError.DocumentDoesntMatchTheType, "The recipient info area doesnt have sufficient information for this converter", null);
 
                 // Row 0 holds the issuer line, used by ParseIssuer, and row 1 the recipient name;
                 // all later rows are joined into the address with spaces.
-                customer.Title = recipientTables.Row(1).GetFirstText();
+                customer.Title = recipientInfoTable.Row(1).GetFirstText();
 
-                for (var i = 2; i < recipientTables.RowCount; i++)
+                for (var i = 2; i < recipientInfoTable.RowCount; i++)
                 {
-                    var text = recipientTables.Row(i)?.GetFirstText();
+                    var text = recipientInfoTable.Row(i)?.GetFirstText();
                     if (!string.IsNullOrEmpty(text))
                         customer.Address += text + " ";
                 }
@@ -208,12 +208,12 @@ namespace PdfPigDocumentParser.Converters.Jarltech
             {
                 var issuer = new ParsedCustomer();
 
-                var recipientTables = context.ExtractTables("RecipientInfo", 1)?.FirstOrDefault();
-                if (recipientTables == null || recipientTables.RowCount == 0)
+                var recipientInfoTable = context.ExtractTables("RecipientInfo", 1)?.FirstOrDefault();
+                if (recipientInfoTable == null || recipientInfoTable.RowCount == 0)
                     throw new PdfConvertException(PdfParseError.DocumentDoesntMatchTheType, "The recipient info area doesnt have sufficient information for this converter", null);
 
                 // Only the text before the first hyphen is kept as the issuer name.
-                issuer.Title = recipientTables.Row(0)?.GetFirstText()?.Split('-')[0]?.Trim();
+                issuer.Title = recipientInfoTable.Row(0)?.GetFirstText()?.Split('-')[0]?.Trim();
 
                 return issuer;
             }
@@ -332,16 +332,16 @@ namespace PdfPigDocumentParser.Converters.Jarltech
                 return null;
 
             var header = itemsTableWHeader.Row(0).ToList();
-            var itemC = header.FindIndex(x => x.GetText()?.StartsWith("Art. no.") ?? false);
-            if (itemC < 0)
+            var codeColumn = header.FindIndex(x => x.GetText()?.StartsWith("Art. no.") ?? false);
+            if (codeColumn < 0)
                 return null;
 
-            var itemD = header.FindIndex(x => x.GetText()?.Contains("Description") ?? false);
-            var itemQ = header.FindIndex(x => x.GetText()?.Contains("Qty") ?? false);
-            var itemU = header.FindIndex(x => x.GetText()?.Contains("Unit price") ?? false);
-            var itemT = header.FindIndex(x => x.GetText()?.Contains("Total") ?? false);
+            var descriptionColumn = header.FindIndex(x => x.GetText()?.Contains("Description") ?? false);
+            var quantityColumn = header.FindIndex(x => x.GetText()?.Contains("Qty") ?? false);
+            var unitPriceColumn = header.FindIndex(x => x.GetText()?.Contains("Unit price") ?? false);
+            var totalColumn = header.FindIndex(x => x.GetText()?.Contains("Total") ?? false);
 
-            return new List<int> { itemC, itemD, itemQ, itemU, itemT };
+            return new List<int> { codeColumn, descriptionColumn, quantityColumn, unitPriceColumn, totalColumn };
         }
 
         private void AddDocumentRow(ParsedPdfDocument document, ParsedDocumentItem parsedRow)
@@ -354,8 +354,8 @@ namespace PdfPigDocumentParser.Converters.Jarltech
             var barcodeEntry = System.Text.RegularExpressions.Regex.Match(parsedRow.Title, @"\([^\(]+\)", System.Text.RegularExpressions.RegexOptions.RightToLeft).Value;
             if (!string.IsNullOrEmpty(barcodeEntry))
             {
-                var newIndex = parsedRow.Title.IndexOf(barcodeEntry);
-                parsedRow.Title = parsedRow.Title.Substring(0, newIndex);
+                var barcodeIndex = parsedRow.Title.IndexOf(barcodeEntry);
+                parsedRow.Title = parsedRow.Title.Substring(0, barcodeIndex);
                 parsedRow.Barcode = barcodeEntry.Replace("(", "").Replace(")", "");
             }
 

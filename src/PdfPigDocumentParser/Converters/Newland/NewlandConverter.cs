@@ -154,8 +154,7 @@ namespace PdfPigDocumentParser.Converters.Newland
                     // The invoice number is split across two cells and is joined without a
                     // separator. If a cell is missing, DocumentNumber stays unset instead of
                     // failing the whole parse.
-                    var docNumberArray = invoice.Row(0).GetTextAt(2) + invoice.Row(0).GetTextAt(3);
-                    document.DocumentNumber = docNumberArray;
+                    document.DocumentNumber = invoice.Row(0).GetTextAt(2) + invoice.Row(0).GetTextAt(3);
                 }
                 catch { }
 
@@ -247,18 +246,18 @@ namespace PdfPigDocumentParser.Converters.Newland
                 
                 ParsedCustomer customer = new ParsedCustomer();
 
-                Table buyerNifo = context.ExtractTables("BuyerInfo")?.FirstOrDefault();
-                if (buyerNifo == null || buyerNifo.RowCount == 0)
+                Table buyerInfo = context.ExtractTables("BuyerInfo")?.FirstOrDefault();
+                if (buyerInfo == null || buyerInfo.RowCount == 0)
                 {
                     throw new PdfConvertException(PdfParseError.DocumentDoesntMatchTheType, "The isrecipient info area doesnt have sufficient information for this converter");
                 }
 
                 // first row is Sold to:
-                customer.Title = buyerNifo.Row(1).GetFirstText();
+                customer.Title = buyerInfo.Row(1).GetFirstText();
                 int index = 2;
                 // Row 2 is read without a bounds check. A buyer block with fewer than three rows
                 // throws and is reported as an internal error.
-                var currRow = buyerNifo.Row(index).GetFirstText();
+                var currRow = buyerInfo.Row(index).GetFirstText();
                 if (currRow.StartsWith("Attn:"))
                 {
                     index++;
@@ -267,9 +266,9 @@ namespace PdfPigDocumentParser.Converters.Newland
 
                 customer.Address = "";
 
-                for (; index < buyerNifo.Rows.Count; index++)
+                for (; index < buyerInfo.Rows.Count; index++)
                 {
-                    currRow = buyerNifo.Row(index).GetFirstText();
+                    currRow = buyerInfo.Row(index).GetFirstText();
                     if (currRow.StartsWith("VAT no.:"))
                     {
                         break;
@@ -371,15 +370,15 @@ namespace PdfPigDocumentParser.Converters.Newland
 
             var headerContainers = itemsTableWHeader.Row(0).ToList();
 
-            int headerColumnIdx = headerContainers.FindIndex(x => x.GetText()?.StartsWith("Itemcode") == true);
-            if (headerColumnIdx < 0)
+            int codeColumnIdx = headerContainers.FindIndex(x => x.GetText()?.StartsWith("Itemcode") == true);
+            if (codeColumnIdx < 0)
             {
                 return null;
             }
 
             return new List<int>()
                 {
-                    headerColumnIdx,
+                    codeColumnIdx,
                     headerContainers.FindIndex(x => x.GetText()?.Contains("Description") == true),
                     headerContainers.FindIndex(x => x.GetText()?.Contains("Quantity") == true),
                     headerContainers.FindLastIndex(x => x.GetText()?.Contains("Unit price") == true),

@@ -63,7 +63,6 @@ namespace PdfPigDocumentParser.Converters.Ralvibex {
             // areas.
             foreach (var page in document.GetPages()) {
                 var words = new List<Word>();
-                var actualwords = page.GetWords();
 
                 foreach (var word in page.GetWords())
                     if (phrases.Contains(word.Text))
@@ -275,8 +274,8 @@ namespace PdfPigDocumentParser.Converters.Ralvibex {
                     if (isSerial && firstText != null) {
                         // The match covers everything after the "Serijos numeriai" label; it is
                         // split on spaces into the list of serials, empty parts dropped.
-                        Regex SNFormat = new Regex(@"(?<=Serijos numeriai)(\s*\w+)+");
-                        var serials = SNFormat.Match(firstText).Value;
+                        Regex serialNumberPattern = new Regex(@"(?<=Serijos numeriai)(\s*\w+)+");
+                        var serials = serialNumberPattern.Match(firstText).Value;
 
                         if (serials != null)
                             pdfDocumentItem.SerialNumbers = serials.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
@@ -314,12 +313,12 @@ namespace PdfPigDocumentParser.Converters.Ralvibex {
             if (codeHeader < 0)
                 return null;
 
-            int quantityHeader = headerRow.FindIndex(x => x.GetText()?.Contains("Prekė") == true);
+            int barcodeHeader = headerRow.FindIndex(x => x.GetText()?.Contains("Prekė") == true);
             int descriptionHeader = headerRow.FindIndex(x => x.GetText()?.Contains("Prekės/paslaugos") == true);
-            int barcodeHeader = headerRow.FindIndex(x => x.GetText()?.Contains("Kiekis") == true);
+            int quantityHeader = headerRow.FindIndex(x => x.GetText()?.Contains("Kiekis") == true);
             int unitHeader = headerRow.FindIndex(x => x.GetText()?.Contains("Vnt.") == true);
             int unitPriceHeader = headerRow.FindIndex(x => x.GetText()?.Contains("Kaina") == true);
-            int priceHeader = headerRow.FindIndex(x => x.GetText()?.Contains("Suma be PVM") == true);
+            int totalHeader = headerRow.FindIndex(x => x.GetText()?.Contains("Suma be PVM") == true);
             // FindLastIndex is used because "PVM" also occurs in "Suma be PVM". The rightmost
             // matching column is taken as the VAT percent.
             int vatHeader = headerRow.FindLastIndex(x => x.GetText()?.Contains("PVM") == true);
@@ -327,7 +326,7 @@ namespace PdfPigDocumentParser.Converters.Ralvibex {
 
             // The order of this list is relied upon by the positional reads in ParseDocumentItems,
             // so entries must not be reordered.
-            return new List<int> { codeHeader, quantityHeader, descriptionHeader, barcodeHeader, unitHeader, unitPriceHeader, priceHeader, vatHeader };
+            return new List<int> { codeHeader, barcodeHeader, descriptionHeader, quantityHeader, unitHeader, unitPriceHeader, totalHeader, vatHeader };
         }
 
     }

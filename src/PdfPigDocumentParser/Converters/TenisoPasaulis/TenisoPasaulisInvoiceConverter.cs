@@ -52,7 +52,7 @@ namespace PdfPigDocumentParser.Converters.TenisoPasaulis
                 // Each line's tax is rounded to cents with midpoint away from zero. For example,
                 // 10.05 at 21% gives 2.1105, which becomes 2.11. If the total or the rate is
                 // missing, the tax and gross stay null and the gross falls back to the net total.
-                var lineTax = lineTotal.HasValue && lineTaxRate.HasValue ? System.Math.Round(lineTotal.Value * lineTaxRate.Value / 100m, 2, System.MidpointRounding.AwayFromZero) : new decimal?();
+                var lineTax = lineTotal.HasValue && lineTaxRate.HasValue ? System.Math.Round(lineTotal.Value * lineTaxRate.Value / 100m, 2, System.MidpointRounding.AwayFromZero) : (decimal?)null;
                 document.Items.Add(Item(position++, null, match.Groups[1].Value, match.Groups[2].Value, DecimalValue(match.Groups[3].Value), DecimalValue(match.Groups[4].Value), lineTotal, lineTax, lineTotal.HasValue && lineTax.HasValue ? lineTotal.Value + lineTax.Value : lineTotal, lineTaxRate));
             }
             if (document.TotalTax.HasValue && document.Items.Count > 0)

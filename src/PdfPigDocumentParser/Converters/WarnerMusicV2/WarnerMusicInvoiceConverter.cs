@@ -218,8 +218,8 @@ namespace PdfPigDocumentParser.Converters.WarnerMusicV2
             {
                 // A row counts as an item only when the leftmost column holds an integer position
                 // number. Wrapped description lines and other text are skipped.
-                var index = TextBetween(row, 0, page.Width * 0.052).Trim();
-                if (!int.TryParse(index, out var positionNo))
+                var positionText = TextBetween(row, 0, page.Width * 0.052).Trim();
+                if (!int.TryParse(positionText, out var positionNo))
                 {
                     continue;
                 }
@@ -443,7 +443,7 @@ namespace PdfPigDocumentParser.Converters.WarnerMusicV2
 
             if (labelWord == null) return null;
 
-            var value = words
+            return words
                        .Where(word => word.BoundingBox.Left > labelWord.BoundingBox.Right
                                       && Math.Abs(word.BoundingBox.Bottom - labelWord.BoundingBox.Bottom) <= 3
                                       && !string.Equals(word.Text.TrimEnd(':'), "No.", StringComparison.OrdinalIgnoreCase)
@@ -451,8 +451,6 @@ namespace PdfPigDocumentParser.Converters.WarnerMusicV2
                        .OrderBy(word => word.BoundingBox.Left)
                        .Select(word => Clean(word.Text))
                        .FirstOrDefault();
-
-            return value;
         }
 
         private static string JoinAddress(IEnumerable<string> rows)
